@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+
+namespace Alsaren.vCloud.Common.FIS.AfterSales.Model
+{
+    [Serializable()]
+    [XmlInclude(typeof(NetworkPrinterInfo))]
+    public class PrinterInfo : ISerializable
+    {
+        public string Name { get; set; }
+
+        public string PageSize { get; set; }
+
+        public string PageOrientation { get; set; }
+
+        public List<string> PageOrientationList { get; set; }
+
+        public List<string> PageSizeList { get; set; }
+
+        public string Manufacturer { get; set; }
+        public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            info.AddValue("Name", Name);
+            info.AddValue("PageSize", PageSize);
+            info.AddValue("PageOrientation", PageOrientation);
+            info.AddValue("PageOrientationList", PageOrientationList);
+            info.AddValue("PageSizeList", PageSizeList);
+            info.AddValue("Manufacturer", Manufacturer);
+        }
+    }
+}

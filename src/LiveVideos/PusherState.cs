@@ -1,0 +1,8 @@
+namespace Alsaren.vCloud.Common.FIS.LiveVideos
+{
+    public enum PusherState
+    {
+        Preparing = 0,
+        Prepared = 1,
+    }
+}
