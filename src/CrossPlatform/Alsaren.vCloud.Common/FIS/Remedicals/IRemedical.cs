@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.AlsarenReport;
 
 namespace Alsaren.vCloud.Common.FIS.Remedicals
 {

@@ -1,0 +1,9 @@
+using System;
+
+namespace Alsaren.vCloud.Common.FIS.AfterSales.Model
+{
+    [Serializable()]
+    public class ExecuteResultInfo
+    {
+    }
+}

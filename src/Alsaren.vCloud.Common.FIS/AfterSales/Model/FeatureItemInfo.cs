@@ -1,0 +1,20 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Alsaren.vCloud.Common.FIS.AfterSales.Model
+{
+    [Serializable()]
+    public class FeatureItemInfo : NameItemSettingInfo
+    {
+        public string Details { get; set; }
+
+        public string Status { get; set; }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("Details", Details);
+            info.AddValue("Status", Status);
+        }
+    }
+}
