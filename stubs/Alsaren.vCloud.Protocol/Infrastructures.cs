@@ -5,6 +5,7 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
     public enum GenderType
     {
         None,
+        Undefined = None,
         Male,
         Female
     }

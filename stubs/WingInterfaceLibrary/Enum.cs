@@ -1,4 +1,5 @@
 // Stands in for the enums of WingInterfaceLibrary.Enum (the vCloud V2 interface library, not served by any registry).
+// Where the SDK's files name one value differently, both names share one value.
 namespace WingInterfaceLibrary.Enum
 {
     public enum AgeUnitsEnum
@@ -21,5 +22,108 @@ namespace WingInterfaceLibrary.Enum
         TVLMP,
         FirstCycleTVLMP,
         AID
+    }
+
+    public enum OrganizationPatientTypeEnum
+    {
+        PatientType,
+        AnimalType
+    }
+
+    public enum TransactionStatusEnum
+    {
+        TransactionInit,
+        TransactionSuccess,
+        TransactionFailed,
+        TransactionFinished
+    }
+
+    public enum RecordStatusEnum
+    {
+        WaitScan
+    }
+
+    public enum PatientGenderEnum
+    {
+        Unknow,
+        Male,
+        Female
+    }
+
+    public enum AnimalGenderEnum
+    {
+        Unknown,
+        Male,
+        Female
+    }
+
+    public enum LoginSource
+    {
+        Agent,
+        Interaction,
+        AlsarenLinkProject,
+        AndroidAudioPhone,
+        iOSPhone
+    }
+
+    public enum LiveMemberEnum
+    {
+        LoginedUser,
+        LiveTerminal
+    }
+
+    public enum VideoDeviceSourceTypeEnum
+    {
+        TerminalCamera,
+        ExternalCamera
+    }
+
+    public class NotificationEnum
+    {
+        /// <summary>
+        /// The kind of a pushed notification. FISWebSocket parses by the first name of each pair, the handlers
+        /// (vCloudTerminalV2, AfterSalesV2, LiveVideoV2) read the second: both name one value.
+        /// </summary>
+        public enum NotificationTypeEnum
+        {
+            ConnectionNotification,
+            Connected = ConnectionNotification,
+            DisconnectNotification,
+            Disconnected = DisconnectNotification,
+            ConnectStatusToDeviceNotification,
+            ConnectStatusToDevice = ConnectStatusToDeviceNotification,
+            DeviceControlledParametersNotification,
+            SetDeviceControlledParameters = DeviceControlledParametersNotification,
+            PushDevicePatchToDeviceNotification,
+            PushDevicePatchToDevice = PushDevicePatchToDeviceNotification,
+            GetRemoteLogToDeviceNotification,
+            GetRemoteLogToDevice = GetRemoteLogToDeviceNotification,
+            CancelLogDownloadNotification,
+            CancelLogDownload = CancelLogDownloadNotification,
+            DevicePrinterRequestNotification,
+            PrinterRequestToDevice = DevicePrinterRequestNotification,
+            SendCommandToDeviceNotification,
+            SendCommandToDevice = SendCommandToDeviceNotification,
+            RestartDeviceNotification,
+            RestartDevice = RestartDeviceNotification,
+            ApplyProbeApplicationSettingNotification,
+            ApplyProbeApplicationSetting = ApplyProbeApplicationSettingNotification,
+            StartLiveToDeviceNotification,
+            RpcStartLiveToDevice = StartLiveToDeviceNotification,
+            CloseLiveToDeviceNotification,
+            RpcCloseLiveToDevice = CloseLiveToDeviceNotification,
+            ModifyDeviceMergedVideoSizeNotification,
+            RpcModifyDeviceMergedVideoSize = ModifyDeviceMergedVideoSizeNotification,
+            StartConsolutionHeartRateToDeviceNotification,
+            RpcStartConsolutionHeartRateToDevice = StartConsolutionHeartRateToDeviceNotification,
+            CloseConsolutionHeartRateToDeviceNotification,
+            RpcCloseConsolutionHeartRateToDevice = CloseConsolutionHeartRateToDeviceNotification,
+            ChangeConsultationToDeviceNotification,
+            RpcChangeConsultation = ChangeConsultationToDeviceNotification,
+            StartEducationHeartRateToDeviceNotification,
+            RpcStartEducationHeartRateToDevice = StartEducationHeartRateToDeviceNotification,
+            CloseCourseHeartRateToDeviceNotification,
+            RpcCloseCourseHeartRateToDevice = CloseCourseHeartRateToDeviceNotification
+        }
     }
 }

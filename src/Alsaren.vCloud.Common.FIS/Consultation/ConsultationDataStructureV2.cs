@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using System.Resources;
 using Alsaren.IUS.Common;
 using Alsaren.IUS.Common.Log;
-using Alsaren.vCloud.Common.Storage.Clinic;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.Messages.Client.UserSystem;
 
 namespace Alsaren.vCloud.Common.FIS.Consultation
 {

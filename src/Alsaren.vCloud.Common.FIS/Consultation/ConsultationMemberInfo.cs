@@ -1,5 +1,3 @@
-using WingInterfaceLibrary.DTO.Business;
-using WingInterfaceLibrary.DTO.LiveConsultation;
 using Alsaren.vCloud.Protocol.Infrastructures;
 
 namespace Alsaren.vCloud.Common.FIS.Consultation

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using WingInterfaceLibrary.DTO.Terminal;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
-using WingInterfaceLibrary.DTO.Business;
 using Alsaren.vCloud.Protocol.Infrastructures;
 
 namespace Alsaren.vCloud.Common.FIS.Consultation

@@ -1,4 +1,3 @@
-using WingInterfaceLibrary.DTO.Connection;
 using WingInterfaceLibrary.DTO.Consultation;
 
 namespace Alsaren.vCloud.Common.FIS.Consultation

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using WingInterfaceLibrary.DTO.Connection;
 using WingInterfaceLibrary.DTO.Consultation;
 
 namespace Alsaren.vCloud.Common.FIS.Consultation

@@ -1,0 +1,292 @@
+// Stands in for the DTO classes of WingInterfaceLibrary (the vCloud V2 interface library, not served by any registry),
+// in the namespaces the SDK imports them from; members as the SDK's code uses them.
+using System;
+using System.Collections.Generic;
+using WingInterfaceLibrary.DTO.Common;
+using WingInterfaceLibrary.Enum;
+
+namespace WingInterfaceLibrary.DTO
+{
+    public class EchoResult
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Common
+{
+    public class DataItemDTO
+    {
+        public string Key { get; set; }
+
+        public string Value { get; set; }
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Record
+{
+    public class PatientInfoExt
+    {
+        public string PatientScanType { get; set; }
+
+        public List<DataItemDTO> Content { get; set; }
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Consultation
+{
+    public class ConsultationDetailDTO
+    {
+        public string PatientCode { get; set; }
+
+        public DateTime CreateTime { get; set; }
+
+        public OrganizationPatientTypeEnum PatientType { get; set; }
+
+        public List<DataItemDTO> PatientDatas { get; set; }
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Device
+{
+    public class CacheDeviceDTO
+    {
+    }
+
+    public class DeviceExtendInfoDTO
+    {
+    }
+
+    public class BrandModelOutputConfigDTO
+    {
+    }
+
+    public class VideoDeviceDTO
+    {
+        public string VideoDeviceId { get; set; }
+
+        public VideoDeviceSourceTypeEnum VideoDeviceSourceType { get; set; }
+
+        public int OutputWidth { get; set; }
+
+        public int OutputHeight { get; set; }
+
+        public int VideoFps { get; set; }
+
+        public int VideoBitrate { get; set; }
+
+        public int MinVideoBitrate { get; set; }
+    }
+
+    public class DevicePrinterParameterDTO
+    {
+        public string Name { get; set; }
+
+        public string Brand { get; set; }
+
+        public int InstallPrinterProgress { get; set; }
+
+        public string PageOrientation { get; set; }
+
+        public string PageSize { get; set; }
+
+        public List<string> PageOrientationList { get; set; }
+
+        public List<string> PageSizeList { get; set; }
+
+        public string IPAddress { get; set; }
+    }
+
+    /// <summary>The system settings a remote-maintenance user reads and edits; JSON through the SDK's converters.</summary>
+    public class SystemSettingInfoDTO
+    {
+        public string SelectedListPageKey { get; set; }
+
+        public string SelectedGroupKey { get; set; }
+
+        public List<ListPageSettingInfoDTO> ListPages { get; set; }
+
+        public string ApplyLicenseResult { get; set; }
+    }
+
+    public class NameItemSettingInfoDTO
+    {
+        public string Key { get; set; }
+
+        public string Name { get; set; }
+    }
+
+    public class FeatureItemInfoDTO : NameItemSettingInfoDTO
+    {
+        public string Details { get; set; }
+
+        public string Status { get; set; }
+    }
+
+    public class ApplyLicenseInfoDTO : NameItemSettingInfoDTO
+    {
+        public string ApplyLicenseDescription { get; set; }
+    }
+
+    public class BoolParameterInfoDTO : NameItemSettingInfoDTO
+    {
+        public bool Value { get; set; }
+    }
+
+    public class StringParameterInfoDTO : NameItemSettingInfoDTO
+    {
+        public string Value { get; set; }
+    }
+
+    public class ChoiceParameterInfoDTO : NameItemSettingInfoDTO
+    {
+        public string Value { get; set; }
+
+        public List<string> Items { get; set; }
+    }
+
+    public class GroupSettingInfoDTO : NameItemSettingInfoDTO
+    {
+        public List<NameItemSettingInfoDTO> Items { get; set; }
+    }
+
+    public class ListPageSettingInfoDTO : NameItemSettingInfoDTO
+    {
+        public List<GroupSettingInfoDTO> Groups { get; set; }
+    }
+
+    public class CommandSettingInfoDTO : NameItemSettingInfoDTO
+    {
+        public string CommandDescription { get; set; }
+    }
+
+    public class CommandResultPageSettingInfoDTO : ListPageSettingInfoDTO
+    {
+        public string Result { get; set; }
+    }
+
+    public class ExtendCommandSettingInfoDTO : NameItemSettingInfoDTO
+    {
+        public string Value { get; set; }
+
+        public string AdditionalDescription { get; set; }
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.RemoteParameters
+{
+    public class ControlParameterDTO
+    {
+        public bool CanExecute { get; set; }
+
+        public string Description { get; set; }
+
+        public string DisplayValue { get; set; }
+
+        public string ParentDescription { get; set; }
+
+        public string ValuesMapString { get; set; }
+
+        public List<ControlParameterDTO> Children { get; set; }
+    }
+
+    public class ProbeApplicationInfoDTO
+    {
+        public string ActiveProbe { get; set; }
+
+        public string ActiveApplication { get; set; }
+
+        public List<ProbeInfoDTO> Probes { get; set; }
+    }
+
+    public class ProbeInfoDTO
+    {
+        public string Name { get; set; }
+
+        public List<string> Applications { get; set; }
+
+        public List<ApplicationSettingInfoDTO> ApplicationInfos { get; set; }
+    }
+
+    public class ApplicationSettingInfoDTO
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public bool IsUserDefined { get; set; }
+
+        public bool IsHidden { get; set; }
+
+        public bool IsPreferred { get; set; }
+    }
+
+    public class ProbeApplicationSettingInfoDTO
+    {
+        public List<ProbeSettingInfoDTO> Probes { get; set; }
+
+        public int MaxNumberForApplication { get; set; }
+
+        public int MaxNumberForApplicationOfUserDefine { get; set; }
+
+        public string ActiveProbe { get; set; }
+
+        public string ActiveApplication { get; set; }
+    }
+
+    public class ProbeSettingInfoDTO
+    {
+        public string Name { get; set; }
+
+        public List<ApplicationSettingInfoDTO> Applications { get; set; }
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Organization
+{
+    public class OrganizationDTO
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Package
+{
+    public class PackagesDTO
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.User
+{
+    public class UserDTO
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Report
+{
+    public class DeviceExamReportDTO
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.ServerInfo
+{
+    public class ServerInfoDTO
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Storage
+{
+    public class StorageServiceSettingDTO
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Education
+{
+    public class LiveHeartRateResult
+    {
+        public string LiveCode { get; set; }
+    }
+}

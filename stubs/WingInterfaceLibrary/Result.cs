@@ -1,0 +1,79 @@
+// Stands in for the result classes of WingInterfaceLibrary (the vCloud V2 interface library, not served by any registry),
+// in the namespaces the SDK imports them from; members as the SDK's code reads them.
+using System;
+using System.Collections.Generic;
+using WingInterfaceLibrary.DTO.Common;
+using WingInterfaceLibrary.DTO.Record;
+using WingInterfaceLibrary.Enum;
+
+namespace WingInterfaceLibrary.Result
+{
+    public class PageResult<T>
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.Result.Device
+{
+    public class ConnectResult
+    {
+        public string UniqueCode { get; set; }
+
+        public string Token { get; set; }
+    }
+
+    public class CreateLiveRoomInfoResult
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.Result.Languge
+{
+    public class DeviceServerSettingResult
+    {
+    }
+
+    public class ServerSettingResult
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.Result.Examine
+{
+    public class CreateExaminfoResult
+    {
+    }
+
+    public class QueryExamInfoResult
+    {
+        public string ExamCode { get; set; }
+
+        public string PatientCode { get; set; }
+
+        public RecordStatusEnum ExamStatus { get; set; }
+
+        public string PatientSex { get; set; }
+
+        public DateTime CreateTime { get; set; }
+
+        public string PatientName { get; set; }
+
+        public List<DataItemDTO> PatientAgeInfo { get; set; }
+
+        public List<PatientInfoExt> PatientInfoExtList { get; set; }
+    }
+}
+
+namespace WingInterfaceLibrary.Result.Organization
+{
+    public class OrganizationSettingResult
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.Result.Upgrade
+{
+    public class GetUpgradeInfoResult
+    {
+    }
+}
