@@ -1780,7 +1780,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             return new Alsaren.vCloud.Common.FIS.AfterSales.Model.ProbeApplicationSettingInfo
             {
                 Probes = probes,
-                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfoDTO.MaxNumberForApplication,
+                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfoDTO.MaxNumberForApplicationOfUserDefine,
                 MaxNumberForApplication = probeApplicationSettingInfoDTO.MaxNumberForApplication,
                 ActiveProbe = probeApplicationSettingInfoDTO.ActiveProbe,
                 ActiveApplication = probeApplicationSettingInfoDTO.ActiveApplication
@@ -1850,7 +1850,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             return new WingInterfaceLibrary.DTO.RemoteParameters.ProbeApplicationSettingInfoDTO
             {
                 Probes = probes,
-                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfo.MaxNumberForApplication,
+                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfo.MaxNumberForApplicationOfUserDefine,
                 MaxNumberForApplication = probeApplicationSettingInfo.MaxNumberForApplication,
                 ActiveProbe = probeApplicationSettingInfo.ActiveProbe,
                 ActiveApplication = probeApplicationSettingInfo.ActiveApplication
@@ -1988,7 +1988,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             return new Alsaren.vCloud.Common.FIS.Consultation.ConsultationMemberNotificaiton(meetingMemberNotification.RoomId, consultationMemberInfos, terminalInfos);
         }
 
-        internal static ConsultationMemberInfo ConvertMeetingMemberInfoMessageToMeetingMemberInfo(MeetingMemberInfoMessage memberInfoMessage)
+        internal static ConsultationMemberInfo ConvertMeetingMemberInfoMessageToMeetingMemberInfo(this MeetingMemberInfoMessage memberInfoMessage)
         {
             if (memberInfoMessage == null)
             {

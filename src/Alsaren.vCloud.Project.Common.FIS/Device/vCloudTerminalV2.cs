@@ -19,7 +19,7 @@ using Alsaren.vCloud.FIS.CrossPlatform.Common.SQLite;
 using WingInterfaceLibrary.DTO.Device;
 using WingInterfaceLibrary.DTO.Organization;
 using WingInterfaceLibrary.Enum;
-using WingInterfaceLibrary.Enum.NotificationEnum;
+using static WingInterfaceLibrary.Enum.NotificationEnum;
 using WingInterfaceLibrary.Interface;
 using WingInterfaceLibrary.LiveConsultation;
 using WingInterfaceLibrary.Notifications.Live;

@@ -13,7 +13,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
     using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
     using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo;
     using WingInterfaceLibrary.Enum;
-    using WingInterfaceLibrary.Enum.NotificationEnum;
+    using static WingInterfaceLibrary.Enum.NotificationEnum;
     using WingInterfaceLibrary.Interface;
     using WingInterfaceLibrary.LiveConsultation;
     using WingInterfaceLibrary.Notifications;

@@ -183,7 +183,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales.Converters
                             }
                             break;
                         case "Groups":
-                            nameItemTypeTemp = EnumNameItemType.ListPageSettingInfo;
+                            nameItemTypeTemp = nameItemTypeTemp == EnumNameItemType.CommandResultPageSettingInfo ? nameItemTypeTemp : EnumNameItemType.ListPageSettingInfo;
                             groupSettingInfoDTOList = JsonSerializer.Deserialize<List<GroupSettingInfoDTO>?>(ref reader, options)!;
                             break;
                         case "CommandDescription":
@@ -193,7 +193,6 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales.Converters
                         case "Result":
                             nameItemTypeTemp = EnumNameItemType.CommandResultPageSettingInfo;
                             resultData = reader.GetString()!;
-                            groupSettingInfoDTOList = JsonSerializer.Deserialize<List<GroupSettingInfoDTO>?>(ref reader, options)!;
                             break;
                         case "AdditionalDescription":
                             nameItemTypeTemp = EnumNameItemType.ExtendCommandSettingInfo;
@@ -238,7 +237,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales.Converters
                 writer.WritePropertyName("Items");
                 JsonSerializer.Serialize(writer, ((GroupSettingInfoDTO)value).Items, options);
             }
-            else if (value is ListPageSettingInfoDTO)
+            else if (value is ListPageSettingInfoDTO and not CommandResultPageSettingInfoDTO)
             {
                 writer.WritePropertyName("Groups");
                 JsonSerializer.Serialize(writer, ((ListPageSettingInfoDTO)value).Groups, options);
