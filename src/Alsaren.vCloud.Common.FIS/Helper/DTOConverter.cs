@@ -13,14 +13,10 @@ using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Client.LiveTalking;
 using Alsaren.vCloud.Protocol.Messages.Live;
-using Alsaren.vCloud.Protocol.Requests;
-using Alsaren.vCloud.Protocol.Responses;
 using WingInterfaceLibrary.DTO.Common;
 using WingInterfaceLibrary.Enum;
 using WingInterfaceLibrary.LiveConsultation;
-using WingInterfaceLibrary.Request.Consultation;
 using WingInterfaceLibrary.Request.Device;
-using WingInterfaceLibrary.Result.Consultation;
 using WingInterfaceLibrary.Result.Examine;
 using WingInterfaceLibrary.DTO.Record;
 using WingInterfaceLibrary.DTO.Consultation;
@@ -1784,7 +1780,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             return new Alsaren.vCloud.Common.FIS.AfterSales.Model.ProbeApplicationSettingInfo
             {
                 Probes = probes,
-                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfoDTO.MaxNumberForApplication,
+                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfoDTO.MaxNumberForApplicationOfUserDefine,
                 MaxNumberForApplication = probeApplicationSettingInfoDTO.MaxNumberForApplication,
                 ActiveProbe = probeApplicationSettingInfoDTO.ActiveProbe,
                 ActiveApplication = probeApplicationSettingInfoDTO.ActiveApplication
@@ -1854,7 +1850,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             return new WingInterfaceLibrary.DTO.RemoteParameters.ProbeApplicationSettingInfoDTO
             {
                 Probes = probes,
-                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfo.MaxNumberForApplication,
+                MaxNumberForApplicationOfUserDefine = probeApplicationSettingInfo.MaxNumberForApplicationOfUserDefine,
                 MaxNumberForApplication = probeApplicationSettingInfo.MaxNumberForApplication,
                 ActiveProbe = probeApplicationSettingInfo.ActiveProbe,
                 ActiveApplication = probeApplicationSettingInfo.ActiveApplication
@@ -1992,7 +1988,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             return new Alsaren.vCloud.Common.FIS.Consultation.ConsultationMemberNotificaiton(meetingMemberNotification.RoomId, consultationMemberInfos, terminalInfos);
         }
 
-        internal static ConsultationMemberInfo ConvertMeetingMemberInfoMessageToMeetingMemberInfo(MeetingMemberInfoMessage memberInfoMessage)
+        internal static ConsultationMemberInfo ConvertMeetingMemberInfoMessageToMeetingMemberInfo(this MeetingMemberInfoMessage memberInfoMessage)
         {
             if (memberInfoMessage == null)
             {
