@@ -1,5 +1,6 @@
 // Stands in for the enums of Alsaren.vCloud.Protocol.Infrastructures (the vCloud protocol library, not served by any registry).
-// Where files of two SDK versions spell one value differently, both names share one value.
+// Where files of two SDK versions spell one value differently, both names share one value. Enums with no members are only
+// carried through (no file names a member).
 namespace Alsaren.vCloud.Protocol.Infrastructures
 {
     public enum GenderType
@@ -19,5 +20,99 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
         ThirdVidSingle,
         ThirdVidMovie,
         RemoteNdi
+    }
+
+    public enum LoginSource
+    {
+        FIS,
+        Sonopost_robot,
+        UsW
+    }
+
+    public enum LoginType
+    {
+        TerminalAccount,
+        整体静脉诊断仪
+    }
+
+    public enum LoginStatus
+    {
+        OK,
+        Success = OK,
+        Successful = OK,
+        WrongAccount,
+        Wrong_Account = WrongAccount,
+        WrongPassword,
+        Wrong_Password = WrongPassword,
+        WrongRole,
+        Duplicated
+    }
+
+    public enum LogoffStatus
+    {
+        OK,
+        Success = OK,
+        Successful = OK,
+        WrongAccount,
+        Wrong_Account = WrongAccount,
+        WrongPassword,
+        Wrong_Password = WrongPassword
+    }
+
+    public enum ConsultationRoleType
+    {
+        主治医师
+    }
+
+    public enum StorageType
+    {
+        Local,
+        Azure,
+        Qiniu
+    }
+
+    public enum DetailType
+    {
+        Default,
+        None,
+        CONNECT,
+        DISCONNECT,
+        SyncTaskCanceledByCloud,
+        UserCancelledPrinterDriver
+    }
+
+    public enum RemoteMaintenanceType
+    {
+        CustomerRequired,
+        PrinterSetting,
+        ProbeApplication,
+        ProbeApplicationSetting,
+        SystemSetting,
+        RequestLog,
+        TerminalScreenShot,
+        PushPatchByName,
+        ExecuteApi,
+        UpdateMonitorRGB,
+        ApplyApi,
+        DevicePatch,
+        DevicePrinterSetting,
+        GetSystemSetting,
+        LogAnalysis
+    }
+
+    public enum DevicePatchType
+    {
+    }
+
+    public enum ClientOSType
+    {
+    }
+
+    public enum LogChannel
+    {
+    }
+
+    public enum DeviceLogCategory
+    {
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Common.Storage.Upload;
-using Alsaren.vCloud.Protocol.Messages.App.Accounts;
 
 namespace Alsaren.vCloud.Common.FIS.Teaching
 {

@@ -394,7 +394,7 @@ namespace Alsaren.vCloud.Common.FIS.Teaching
                                 StorageType = storageType,
                                 Config = config
                             };
-                            ObjectStorageInfo.NodeMapping.NodeMappingInilization(_terminalStorageInfo.StorageNodeItems);
+                            Storage.ObjectStorageInfo.NodeMapping.NodeMappingInilization(_terminalStorageInfo.StorageNodeItems);
                         }
                     }
                 }

@@ -621,14 +621,6 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         }
     }
 
-    public class OrganizationInfo
-    {
-        public string? Id { get; set; }
-        public string? Name { get; set; }
-        public IEnumerable<OrganizationInfo>? SuperiorHospitals { get; set; }
-        public IEnumerable<OrganizationInfo>? LowerHospitals { get; set; }
-    }
-
     public class DoctorInfo
     {
         public string? Id { get; set; }

@@ -16,7 +16,7 @@ using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Client.Share;
 using Alsaren.vCloud.Protocol.Messages.Terminal.Remedical;
 using Alsaren.vCloud.Protocol.Messages.Terminal.Remedical.TerminialReords;
-using static Alsaren.vCloud.Common.FIS.UploadStatus;
+using static Alsaren.vCloud.Common.FIS.Remedicals.UploadStatus;
 
 namespace Alsaren.vCloud.Common.FIS.Remedicals
 {
