@@ -81,7 +81,7 @@ namespace Alsaren.IUS.Common.Network.Leaf
             }
             catch (Exception e)
             {
-                Logger.WriteLineWarn($"{_name} can not connect: {e.Message}");
+                Logger.WriteLineWarn($"{_name} can not connect: {e.GetBaseException().Message}");
                 Close();
             }
         }
