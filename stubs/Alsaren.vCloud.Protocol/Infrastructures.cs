@@ -26,7 +26,11 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
     {
         FIS,
         Sonopost_robot,
-        UsW
+        UsW,
+        Agent,
+        Interaction,
+        Ios,
+        ThirdParty
     }
 
     public enum LoginType
