@@ -16,6 +16,7 @@ using Alsaren.vCloud.Protocol.Messages.Client.Account;
 using Alsaren.vCloud.Protocol.Messages.Client.Login;
 using Alsaren.vCloud.Protocol.Messages.Common;
 using Alsaren.vCloud.Protocol.Messages.Login;
+using ConsultationRoleType = Alsaren.vCloud.Protocol.Messages.Client.Account.ConsultationRoleType;
 
 namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
 {

@@ -1,58 +1,7 @@
-// Stands in for the consultation types of Alsaren.vCloud.Protocol (the vCloud protocol library, not served by any registry)
-// that DTOConverter and the consultation data classes use: enums of Infrastructures and the V1 meeting-member notification.
+// Stands in for the live messages of Alsaren.vCloud.Protocol (the vCloud protocol library, not served by any registry)
+// that DTOConverter and the consultation data classes use: the V1 meeting-member notification.
 using System.Collections.Generic;
 using Alsaren.vCloud.Protocol.Infrastructures;
-
-namespace Alsaren.vCloud.Protocol.Infrastructures
-{
-    public enum LoginSource
-    {
-        Agent,
-        Interaction,
-        ThirdParty,
-        Ios
-    }
-
-    public enum LiveProtocol
-    {
-        Rtmp,
-        Http
-    }
-
-    public enum LiveStates
-    {
-        Offline,
-        InLive
-    }
-
-    public enum LiveDataMode
-    {
-        SingleChannel,
-        MultipleChannel
-    }
-
-    public enum ClientMessageOperationType
-    {
-        Add,
-        Remove
-    }
-
-    public enum MeetingRoleType
-    {
-        Initiator,
-        Recipient,
-        Expert,
-        Administrator
-    }
-
-    public enum ConsultationState
-    {
-    }
-
-    public enum QualityType
-    {
-    }
-}
 
 namespace Alsaren.vCloud.Protocol.Messages.Client.LiveTalking
 {
