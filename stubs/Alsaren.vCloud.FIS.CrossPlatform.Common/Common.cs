@@ -5,7 +5,7 @@ using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
 
 namespace Alsaren.vCloud.FIS.CrossPlatform.Common
 {
-    public class CommonParameter
+    public partial class CommonParameter
     {
         public static CommonParameter Instance { get; } = new CommonParameter();
 
