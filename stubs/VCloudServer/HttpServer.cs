@@ -32,6 +32,9 @@ namespace VCloudServer
 
         public int Port { get; }
 
+        /// <summary>Whether storage takes an upload of this object name with this Authorization header.</summary>
+        public Func<string, string, bool> Authorize { get; set; }
+
         public string BaseUrl => $"http://127.0.0.1:{Port}";
 
         /// <summary>Every JSON-RPC call received, as "interface.method".</summary>
@@ -136,6 +139,11 @@ namespace VCloudServer
                 var bytes = File.ReadAllBytes(file);
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes);
+                return;
+            }
+            if (Authorize != null && !Authorize(name, context.Request.Headers["Authorization"]))
+            {
+                context.Response.StatusCode = 403;
                 return;
             }
             using var stream = File.Create(file);

@@ -1,36 +1,62 @@
 using System;
 using System.IO;
+using System.Linq;
+using Alsaren.IUS.Common.Network.Transfer;
 
 namespace VCloudServer
 {
     public static class Program
     {
         /// <summary>
-        /// dotnet run --project stubs/VCloudServer -- [--vstation-port N] [--data DIR]
+        /// dotnet run --project stubs/VCloudServer -- [--v1-port N] [--http-port N] [--vstation-port N] [--data DIR]
+        ///     [--account name:password:organization]...
+        /// Then lines on standard input: push &lt;terminal name&gt; &lt;notification type&gt; &lt;json&gt;
         /// </summary>
         public static int Main(string[] args)
         {
-            var vStationPort = 9097;
+            int v1Port = 9096, httpPort = 9098, vStationPort = 9097;
             var data = Path.Combine(Path.GetTempPath(), "VCloudServer");
+            var accounts = args.Where((a, i) => i > 0 && args[i - 1] == "--account").ToList();
             for (var i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
                 {
+                    case "--v1-port":
+                        v1Port = int.Parse(args[i + 1]);
+                        break;
+                    case "--http-port":
+                        httpPort = int.Parse(args[i + 1]);
+                        break;
                     case "--vstation-port":
                         vStationPort = int.Parse(args[i + 1]);
                         break;
                     case "--data":
                         data = args[i + 1];
                         break;
+                    case "--account":
+                        break;
                     default:
                         Console.Error.WriteLine($"unknown option {args[i]}");
                         return 2;
                 }
             }
-            using var server = new StandInServer(vStationPort, data);
-            Console.WriteLine($"vStation box on 127.0.0.1:{server.VStation.Port}, data in {server.DataFolder}; end with Ctrl+D");
-            while (Console.ReadLine() != null)
+            using var server = new StandInServer(data, v1Port, httpPort, vStationPort);
+            foreach (var account in accounts.Select(a => a.Split(':')))
             {
+                server.AddAccount(account[0], account[1], account.Length > 2 ? account[2] : null);
+            }
+            Console.WriteLine($"V1 on 127.0.0.1:{server.V1.Port}, HTTP on {server.Http.BaseUrl}, vStation box on 127.0.0.1:{server.VStation.Port}, " +
+                $"data in {server.DataFolder}; end with Ctrl+D");
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                var parts = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length < 3 || parts[0] != "push")
+                {
+                    Console.WriteLine("usage: push <terminal name> <notification type> <json>");
+                    continue;
+                }
+                Console.WriteLine(server.Push(parts[1], parts[2], parts.Length > 3 ? parts[3] : "{}") ? "pushed" : "not pushed");
             }
             return 0;
         }

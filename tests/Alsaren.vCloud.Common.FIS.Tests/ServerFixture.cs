@@ -15,7 +15,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
         public ServerFixture()
         {
             WorkFolder = Path.Combine(Path.GetTempPath(), "vCloudTests-" + Guid.NewGuid().ToString("N"));
-            Server = new StandInServer(0, Path.Combine(WorkFolder, "server"));
+            Server = new StandInServer(Path.Combine(WorkFolder, "server"));
         }
 
         public void Dispose()
