@@ -272,6 +272,7 @@ namespace Alsaren.vCloud.Common.FIS.Upgraders
                             if (cancelTokenSource != null && cancelTokenSource.IsCancellationRequested)
                             {
                                 FileHelper.DeleteFile(tempFile);
+                                leaf.Close();
                                 return;
                             }
                             var len = (int)fileStream.Length;
@@ -285,7 +286,7 @@ namespace Alsaren.vCloud.Common.FIS.Upgraders
                                 var token = leaf.ApplyToken();
                                 var message = leaf.Send(token, download, 10000);
                                 var result = BreakpointDownloadUpgradeFileDataResult.Convert(message);
-                                if (null != message)
+                                if (null != result)
                                 {
                                     // 保存到临时文件中
                                     BufferSaver.Save(result.FileData, fileStream);
@@ -307,6 +308,7 @@ namespace Alsaren.vCloud.Common.FIS.Upgraders
                             }
                         }
                     }
+                    leaf.Close();
                     File.Move(tempFile, packagePath);
                 }
                 
