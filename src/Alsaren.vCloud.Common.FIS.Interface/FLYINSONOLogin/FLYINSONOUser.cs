@@ -496,9 +496,9 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
             }
             finally
             {
+                Status = FLYINSONOUserLoginStatus.Logoff;
                 CloseLeaf();
                 _permissionFeatures?.Clear();
-                Status = FLYINSONOUserLoginStatus.Logoff;
             }
         }
 
