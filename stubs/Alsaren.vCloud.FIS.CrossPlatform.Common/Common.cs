@@ -16,7 +16,7 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common
         public bool IsFeatureReleased { get; set; }
     }
 
-    public class CrossPlatformHelper
+    public partial class CrossPlatformHelper
     {
         public static CrossPlatformHelper Instance { get; } = new CrossPlatformHelper();
 

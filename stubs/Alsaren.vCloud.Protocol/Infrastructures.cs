@@ -81,6 +81,28 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
         UserCancelledPrinterDriver
     }
 
+    public enum TaskType
+    {
+        UPLOAD
+    }
+
+    public enum TaskStatus
+    {
+        WaitingReturn,
+        Processing,
+        FINISH,
+        Completed = FINISH
+    }
+
+    public enum ProcessSource
+    {
+        FUMOS
+    }
+
+    public enum RemoteMaintenanceActionType
+    {
+    }
+
     public enum RemoteMaintenanceType
     {
         CustomerRequired,
@@ -108,6 +130,10 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
     {
     }
 
+    public enum AccountType
+    {
+    }
+
     public enum LogChannel
     {
     }
@@ -119,7 +145,11 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
     public enum LiveProtocol
     {
         Rtmp,
-        Http
+        RTMP = Rtmp,
+        Http,
+        Rtc,
+        RTC = Rtc,
+        TRTC = Rtc
     }
 
     public enum LiveStates
@@ -128,10 +158,15 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
         InLive
     }
 
+    /// <summary>How the channels travel: merged into one picture (Normal, Merge) or side by side (SideBySide, Separate).</summary>
     public enum LiveDataMode
     {
         SingleChannel,
-        MultipleChannel
+        MultipleChannel,
+        Normal,
+        Merge = Normal,
+        SideBySide,
+        Separate = SideBySide
     }
 
     public enum ClientMessageOperationType

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using Alsaren.vCloud.Common.FIS.Commons;
 using Alsaren.FIS.TRTCClient.Common.Enum;
 using Alsaren.IUS.Common.Log;
 using Alsaren.IUS.Common.Network.Leaf;

@@ -8,7 +8,6 @@ using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo;
-using Alsaren.vCloud.Protocol.Entities;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Client;
 using Alsaren.vCloud.Protocol.Messages.Client.Live;

@@ -1,7 +1,6 @@
 using System;
 using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Transfer;
-using Alsaren.vCloud.Protocol.Entities;
 using Alsaren.vCloud.Protocol.Infrastructures;
 
 namespace Alsaren.vCloud.Common.FIS.LiveVideos;

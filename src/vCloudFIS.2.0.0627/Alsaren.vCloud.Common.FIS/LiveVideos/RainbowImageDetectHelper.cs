@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using Alsaren.IUS.Common.Log;
-using WingInterfaceLibrary.Request.Terminal;
 using Alsaren.vCloud.Common.FIS.Helper;
 using SkiaSharp;
 using Alsaren.vCloud.Common.FIS.Remedicals;
-using WingInterfaceLibrary.DataTraffic;
 
 namespace Alsaren.vCloud.Common.FIS.LiveVideos
 {

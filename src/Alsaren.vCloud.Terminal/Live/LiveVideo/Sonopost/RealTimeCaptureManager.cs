@@ -5,7 +5,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Alsaren.IUS.Common.Log.Logger;
+using Alsaren.IUS.Common.Log;
 using Alsaren.IUS.Common.Utilities;
 using Alsaren.vCloud.Common.Vid2;
 using Alsaren.vCloud.Common.Vid2.Visuals;

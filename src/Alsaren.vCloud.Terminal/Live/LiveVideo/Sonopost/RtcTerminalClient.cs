@@ -1,5 +1,5 @@
 using System;
-using Alsaren.IUS.Common.Log.Logger;
+using Alsaren.IUS.Common.Log;
 using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Tcp;
 using Alsaren.IUS.Common.Network.Transfer;

@@ -1,0 +1,45 @@
+// Stands in for the hardware helpers of Alsaren.vCloud.FIS.CrossPlatform.Common (not served by any registry): the capture
+// resolutions of the (generated) capture devices and the capture-card driver set-up.
+using System.Collections.Generic;
+using Alsaren.FIS.TRTCClient.Common.Enum;
+using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo;
+
+namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Hardware
+{
+    public class CameraCaptureCapability
+    {
+        public int Width { get; }
+
+        public int Height { get; }
+
+        public CameraCaptureCapability(int width, int height)
+        {
+            Width = width;
+            Height = height;
+        }
+    }
+
+    public class DriverHelper
+    {
+        /// <summary>The capture cards whose drivers were set up.</summary>
+        public List<string> CaptureCards { get; private set; } = new List<string>();
+
+        public void InitializeCaptureCard(List<string> captureCards)
+        {
+            CaptureCards = new List<string>(captureCards ?? new List<string>());
+        }
+    }
+}
+
+namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Hardware.Cameras
+{
+    public class HardwareDetector
+    {
+        /// <summary>The largest capture size of the device not above the asked one; a generated device captures any size.</summary>
+        public CameraCaptureCapability GetMaxResolutionUnderTheSpecial(string deviceId, int width, int height, EnumPusherType pusherType,
+            EnumLiveChannelCategory category)
+        {
+            return new CameraCaptureCapability(width, height);
+        }
+    }
+}
