@@ -41,7 +41,7 @@ namespace VCloudServer
 
         public VStationBox VStation { get; }
 
-        public V1Server V1 { get; }
+        public V1Server V1 { get; private set; }
 
         public HttpServer Http { get; }
 
@@ -64,6 +64,19 @@ namespace VCloudServer
             Http = new HttpServer(httpPort == 0 ? FreePort() : httpPort, dataFolder);
             Http.Authorize = (name, authorization) => authorization == Authorization(name);
             V1 = new V1Server(v1Port);
+            AddTerminalHandlers();
+        }
+
+        /// <summary>Closes the V1 port and every V1 connection, as a server that goes away.</summary>
+        public void StopV1()
+        {
+            V1.Dispose();
+        }
+
+        /// <summary>Opens the V1 port again, as a server that comes back.</summary>
+        public void StartV1()
+        {
+            V1 = new V1Server(V1.Port);
             AddTerminalHandlers();
         }
 
