@@ -11,7 +11,7 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.SQLite
     {
         public string ExamId { get; }
 
-        public string ExamRecordId { get; }
+        public string ExamRecordId { get; set; }
 
         public string WorkOrderId { get; }
 

@@ -24,6 +24,26 @@ namespace WingInterfaceLibrary.DTO.Common
 
 namespace WingInterfaceLibrary.DTO.Record
 {
+    /// <summary>Where in the organ an image was taken (from the .vid's extended data).</summary>
+    public class ImageLocationDTO
+    {
+        public string Position { get; set; }
+
+        public string Quadrant { get; set; }
+
+        public string Group { get; set; }
+    }
+
+    /// <summary>An extra image file uploaded with a scan.</summary>
+    public class ImgItem
+    {
+        public string FileToken { get; set; }
+
+        public int ImgType { get; set; }
+
+        public long FileSize { get; set; }
+    }
+
     public class PatientInfoExt
     {
         public string PatientScanType { get; set; }
@@ -50,6 +70,7 @@ namespace WingInterfaceLibrary.DTO.Device
 {
     public class CacheDeviceDTO
     {
+        public string DeviceCode { get; set; }
     }
 
     public class DeviceExtendInfoDTO
@@ -252,6 +273,27 @@ namespace WingInterfaceLibrary.DTO.Package
 {
     public class PackagesDTO
     {
+        public string Code { get; set; }
+
+        public string Name { get; set; }
+
+        public string Version { get; set; }
+
+        public string UniquedCode { get; set; }
+
+        public string Description { get; set; }
+
+        public string FileUrl { get; set; }
+
+        public long FileSize { get; set; }
+
+        public string UploadUserCode { get; set; }
+
+        public string UploadUserName { get; set; }
+
+        public DateTime CreateTime { get; set; }
+
+        public DateTime UpdateTime { get; set; }
     }
 }
 
@@ -266,6 +308,17 @@ namespace WingInterfaceLibrary.DTO.Report
 {
     public class DeviceExamReportDTO
     {
+        public List<ReportPreviewDTO> ReportPreviewList { get; set; }
+
+        public string ShareUrl { get; set; }
+    }
+
+    /// <summary>One rendering of a report; FileToken holds its file URLs separated by ';'.</summary>
+    public class ReportPreviewDTO
+    {
+        public UploadFileTypeEnum FileType { get; set; }
+
+        public string FileToken { get; set; }
     }
 }
 
@@ -278,8 +331,14 @@ namespace WingInterfaceLibrary.DTO.ServerInfo
 
 namespace WingInterfaceLibrary.DTO.Storage
 {
+    /// <summary>Where and how to upload one file: HTTP PUT to StorageUrl with these headers.</summary>
     public class StorageServiceSettingDTO
     {
+        public string StorageUrl { get; set; }
+
+        public string ContentType { get; set; }
+
+        public string Authorization { get; set; }
     }
 }
 
@@ -288,5 +347,21 @@ namespace WingInterfaceLibrary.DTO.Education
     public class LiveHeartRateResult
     {
         public string LiveCode { get; set; }
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Measure
+{
+    /// <summary>The host's measurements of a scan, passed through to the server.</summary>
+    public class MeasuredResultsDTO
+    {
+    }
+}
+
+namespace WingInterfaceLibrary.DTO.Comment
+{
+    /// <summary>The host's comments on a scan image, passed through to the server.</summary>
+    public class ScanImageDTO
+    {
     }
 }

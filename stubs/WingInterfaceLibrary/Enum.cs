@@ -38,9 +38,123 @@ namespace WingInterfaceLibrary.Enum
         TransactionFinished
     }
 
+    /// <summary>An exam record's state on the server; a new record waits for its scan.</summary>
     public enum RecordStatusEnum
     {
-        WaitScan
+        Init,
+        WaitScan = Init,
+        InProgress,
+        Done,
+        Finish
+    }
+
+    public enum ExamStatusEnum
+    {
+        Init
+    }
+
+    public enum RemedicalFileDataTypeEnum
+    {
+        AlsarenVidSingle,
+        AlsarenVidMovie,
+        ThirdVidSingle,
+        ThirdVidMovie
+    }
+
+    public enum UploadFileTypeEnum
+    {
+        Report2d
+    }
+
+    public enum DiagnosisOrganEnum
+    {
+    }
+
+    public enum ReportTypeEnum
+    {
+    }
+
+    public enum UpgradePlatformEnum
+    {
+        Windows,
+        Linux,
+        Mac,
+        Android
+    }
+
+    public enum UpgradeSourceTypeEnum
+    {
+        U50,
+        Patch
+    }
+
+    public enum UpgradeTypeEnum
+    {
+        None
+    }
+
+    /// <summary>What a remote user asks of the device. Start/Refuse open a session (vCloudTerminalV2); Connect/Disconnect end it
+    /// (AfterSalesV2): distinct values, since both handlers read the same notification.</summary>
+    public enum ControlDeviceParameterEnum
+    {
+        Start,
+        Refuse,
+        Connect,
+        Disconnect,
+        ApplyProbeApplication,
+        ExecuteProbeApplication,
+        ExecuteApi,
+        RefreshProbeApplicationSetting,
+        ApplyProbeApplicationSetting,
+        ApplyProbeApplicationSettingAndExit,
+        ExitProbeApplicationSetting
+    }
+
+    public enum TransactionTypeEnum
+    {
+        AlsarenWorkOrder,
+        LiveConsultation,
+        AFTER_SALES
+    }
+
+    public enum PushDevicePatchEnum
+    {
+        PushPatchToDevice,
+        CancelPushPatchToDevice
+    }
+
+    public enum DevicePrinterEnum
+    {
+        GetInstalledPrinters,
+        SetDefautltPrinter,
+        UpdatePrinterConfiguration,
+        GetUninstalledPrinters,
+        RefreshUninstalledPrinters,
+        InstallPrinterDrive,
+        DeletePrinter,
+        InstallPrinterDriveProgress,
+        CancelledPrinterDriver
+    }
+
+    public enum DevicePrinterParameterEnum
+    {
+        Name,
+        PageSize,
+        PageOrientation,
+        IsNormalSearchType,
+        IP,
+        Port
+    }
+
+    public enum RemoteDeviceStateEnum
+    {
+        Passed,
+        NotPassed,
+        Failed,
+        CancelledByDevice,
+        CancelledByUser,
+        DownloadCompletedAndInstalling,
+        Abnormal
     }
 
     public enum PatientGenderEnum

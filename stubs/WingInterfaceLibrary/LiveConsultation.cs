@@ -1,7 +1,10 @@
 // Stands in for WingInterfaceLibrary.LiveConsultation (the vCloud V2 interface library, not served by any registry): the live
 // consultation requests, results and members, in the namespaces the SDK imports them from; members as the SDK's code uses them.
 using System.Collections.Generic;
+using WingInterfaceLibrary.DTO.Comment;
+using WingInterfaceLibrary.DTO.Measure;
 using WingInterfaceLibrary.Enum;
+using WingInterfaceLibrary.Request;
 
 namespace WingInterfaceLibrary.LiveConsultation
 {
@@ -148,8 +151,27 @@ namespace WingInterfaceLibrary.LiveConsultation
     {
     }
 
-    public class UploadConsultationDataRequest
+    public class UploadConsultationDataRequest : TokenRequest
     {
+        public string ConsultationCode { get; set; }
+
+        public string FileToken { get; set; }
+
+        public long FileSize { get; set; }
+
+        public string Application { get; set; }
+
+        public string ApplicationCategory { get; set; }
+
+        public RemedicalFileDataTypeEnum FileDataType { get; set; }
+
+        public string PreviewFileToken { get; set; }
+
+        public string CoverImageToken { get; set; }
+
+        public MeasuredResultsDTO MeasuredResult { get; set; }
+
+        public ScanImageDTO CommentResult { get; set; }
     }
 
     public class ChangeConsultationToDeviceNotification

@@ -1,10 +1,27 @@
 // Stands in for the notification classes of WingInterfaceLibrary (the vCloud V2 interface library, not served by any
 // registry): what the server pushes on the notification WebSocket, parsed by FISWebSocket with Newtonsoft.Json.
+using System;
+using System.Collections.Generic;
+using WingInterfaceLibrary.Enum;
+
 namespace WingInterfaceLibrary.Notifications
 {
+    public class DeviceControlledParameter
+    {
+        public string ParameterName { get; set; }
+
+        public string ParameterType { get; set; }
+
+        public string ParameterValue { get; set; }
+    }
+
     public class DeviceControlledParametersNotification
     {
-    }
+        public ControlDeviceParameterEnum ControlType { get; set; }
+
+        public string ControlUserCode { get; set; }
+
+        public List<DeviceControlledParameter> Parameters { get; set; }    }
 }
 
 namespace WingInterfaceLibrary.Notifications.Live
@@ -19,7 +36,15 @@ namespace WingInterfaceLibrary.Notifications.Live
 
     public class ConnectStatusToDeviceNotification
     {
-    }
+        public ControlDeviceParameterEnum ControlType { get; set; }
+
+        public TransactionTypeEnum TransactionType { get; set; }
+
+        public string ControlUserCode { get; set; }
+
+        public string ControlUserName { get; set; }
+
+        public LoginSource LoginSource { get; set; }    }
 
     public class StartLiveToDeviceNotification
     {
@@ -60,11 +85,21 @@ namespace WingInterfaceLibrary.Notifications.Remote
 {
     public class PushDevicePatchToDeviceNotification
     {
-    }
+        public PushDevicePatchEnum PushEnum { get; set; }
+
+        public string PatchCode { get; set; }
+
+        public string DeviceType { get; set; }
+
+        public string PatchName { get; set; }
+
+        public List<UploadFileInfo> DeviceFileInfoList { get; set; }    }
 
     public class GetRemoteLogToDeviceNotification
     {
-    }
+        public DateTime StartTime { get; set; }
+
+        public DateTime EndTime { get; set; }    }
 
     public class CancelLogDownloadNotification
     {
@@ -72,17 +107,50 @@ namespace WingInterfaceLibrary.Notifications.Remote
 
     public class DevicePrinterRequestNotification
     {
-    }
+        public DevicePrinterEnum SetPrinterEnum { get; set; }
+
+        public List<DevicePrinterParameter> Parameters { get; set; }
+
+        public DevicePrinterInfo DevicePrinter { get; set; }    }
 
     public class SendCommandToDeviceNotification
     {
-    }
+        public string ActionType { get; set; }
+
+        public string ResultCode { get; set; }    }
 
     public class RestartDeviceNotification
     {
     }
 
+    /// <summary>One part of a file the server offers for download.</summary>
+    public class UploadFileInfo
+    {
+        public string FileUrl { get; set; }
+
+        public int PartNum { get; set; }
+    }
+
+    public class DevicePrinterParameter
+    {
+        public DevicePrinterParameterEnum SetPrinterEnum { get; set; }
+
+        public string ParameterValue { get; set; }
+    }
+
+    /// <summary>The printer driver to install: its file parts and the printer models it serves.</summary>
+    public class DevicePrinterInfo
+    {
+        public string Name { get; set; }
+
+        public string DriveModelName { get; set; }
+
+        public List<string> PrinterModels { get; set; }
+
+        public List<UploadFileInfo> FileUploadInfoList { get; set; }
+    }
+
     public class ApplyProbeApplicationSettingNotification
     {
-    }
+        public ControlDeviceParameterEnum ControlType { get; set; }    }
 }

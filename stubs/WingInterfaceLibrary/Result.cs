@@ -10,6 +10,9 @@ namespace WingInterfaceLibrary.Result
 {
     public class PageResult<T>
     {
+        public List<T> PageData { get; set; }
+
+        public int TotalCount { get; set; }
     }
 }
 
@@ -42,6 +45,9 @@ namespace WingInterfaceLibrary.Result.Examine
 {
     public class CreateExaminfoResult
     {
+        public string ExamCode { get; set; }
+
+        public string PatientCode { get; set; }
     }
 
     public class QueryExamInfoResult
@@ -75,5 +81,12 @@ namespace WingInterfaceLibrary.Result.Upgrade
 {
     public class GetUpgradeInfoResult
     {
+        public string NewVersion { get; set; }
+
+        public UpgradeTypeEnum UpgradeType { get; set; }
+
+        public string UpgradeCDNUrl { get; set; }
+
+        public string UpgradeSourceUrl { get; set; }
     }
 }

@@ -6,7 +6,6 @@ using System.Linq;
 using WingInterfaceLibrary.Interface;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using WingInterfaceLibrary.DTO.Examine;
 using WingInterfaceLibrary.DTO.Storage;
 using WingInterfaceLibrary.Enum;
 using WingInterfaceLibrary.Request.Examine;

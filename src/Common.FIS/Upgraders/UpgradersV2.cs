@@ -2,7 +2,6 @@ using System;
 using WingInterfaceLibrary.Enum;
 using WingInterfaceLibrary.Interface;
 using WingInterfaceLibrary.Request.Upgrade;
-using WingInterfaceLibrary.Result.Package;
 using JsonRpcLite.Rpc;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Terminal.Remedical.TerminialLog;

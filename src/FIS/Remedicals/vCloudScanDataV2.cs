@@ -252,7 +252,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
             }
 
             string subFolder = string.Empty;
-            if (status == UploadStatus.Pending || status == UploadStatus.Waiting || status == UploadStatus.Uploading)
+            if (status == UploadStatus.Idle || status == UploadStatus.Waiting || status == UploadStatus.Uploading)
             {
                 subFolder = "Upload";
             }
@@ -277,7 +277,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                 throw new InvalidOperationException("File already deleted.");
             }
             string subFolder = string.Empty;
-            if (status == UploadStatus.Pending || status == UploadStatus.Waiting || status == UploadStatus.Uploading)
+            if (status == UploadStatus.Idle || status == UploadStatus.Waiting || status == UploadStatus.Uploading)
             {
                 subFolder = "Upload";
             }
@@ -297,7 +297,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                 throw new InvalidOperationException("File already deleted.");
             }
             string subFolder = string.Empty;
-            if (status == UploadStatus.Pending || status == UploadStatus.Waiting || status == UploadStatus.Uploading)
+            if (status == UploadStatus.Idle || status == UploadStatus.Waiting || status == UploadStatus.Uploading)
             {
                 subFolder = "Upload";
             }

@@ -20,7 +20,6 @@ using WingInterfaceLibrary.Request;
 using WingInterfaceLibrary.ResearchEdition;
 using WingInterfaceLibrary.Request.Examine;
 using WingInterfaceLibrary.Result.Examine;
-using WingInterfaceLibrary.Request.Record;
 using WingInterfaceLibrary.DTO.Measure;
 using WingInterfaceLibrary.DTO.Comment;
 using WingInterfaceLibrary.Request.Report;
@@ -314,8 +313,8 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                 var scanDataId = Guid.NewGuid().ToString("N").ToUpper();
                 return new vCloudScanDataV2(patientId, record, scanDataId, filePath, dataType, description, patientInfo,
                     status, _remedicalService, _storageService, _deviceService, _token, UpdateExamRecordCache,
-                    measuredResults: measuredResults, commentResults: commentResults, isSreenShotVersion, isConsultationData: isConsultationData, projectCode: projectCode,
-                    imageItems: imageItems, updateExamRecordCacheForResearch: UpdateExamRecordCacheForResearch);
+                    measuredResults: measuredResults, commentResults: commentResults, isSreenShotVersion, canRecreateExamRecord: isSreenShotVersion, isConsultationData: isConsultationData, projectCode: projectCode,
+                    imageList: imageItems, updateExamRecordCacheForResearch: UpdateExamRecordCacheForResearch);
             }
             catch (Exception e)
             {
@@ -334,8 +333,8 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                 var record = new vCloudExamRecord(string.Empty, examId, workOrderId);
                 return new vCloudScanDataV2(patientId, record, scanDataId, filePath, dataType, description, patientInfo,
                     status, _remedicalService, _storageService, _deviceService, _token, UpdateExamRecordCache,
-                    measuredResults: measuredResults, commentResults: commentResults, isWithoutExamRecordId: isSreenShotVersion,
-                    isSreenShotVersion: isSreenShotVersion, projectCode: projectCode,imageItems: imageItems, updateExamRecordCacheForResearch: UpdateExamRecordCacheForResearch);
+                    measuredResults: measuredResults, commentResults: commentResults, canRecreateExamRecord: isSreenShotVersion,
+                    isScreenShotVersion: isSreenShotVersion, isConsultationData: false, projectCode: projectCode,imageList: imageItems, updateExamRecordCacheForResearch: UpdateExamRecordCacheForResearch);
             }
             catch (Exception e)
             {
@@ -978,7 +977,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                 return report;
             }, (_, exist) =>
             {
-                report.StatusChanged -= OnReportDataStatusChanged;
+                exist.StatusChanged -= OnReportDataStatusChanged;
                 return report;
             });
             report.StatusChanged += OnReportDataStatusChanged;

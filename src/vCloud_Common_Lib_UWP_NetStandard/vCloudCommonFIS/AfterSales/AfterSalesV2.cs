@@ -29,6 +29,7 @@ using WingInterfaceLibrary.Request.Remote;
 using WingInterfaceLibrary.Request.Storage;
 using JsonRpcLite.Rpc;
 using Alsaren.vCloud.Common.FIS.Notification;
+using LoginSource = WingInterfaceLibrary.Enum.LoginSource;
 
 namespace Alsaren.vCloud.Common.FIS.AfterSales
 {
@@ -1476,7 +1477,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                                         LogFileToken = processReslut.FileToken,
                                         RemoteDeviceState = RemoteDeviceStateEnum.CancelledByUser
                                     };
-                                    _isPushPatchCancelledByDevice = true;
+                                    _isGetLogCancelledByDevice = true;
                                     if (!JsonRpcHelper.ResponseRemoteLog(_deviceService, logRequest))
                                     {
                                         Logger.WriteLineError("AfterSalesV2 ResponseRemoteLog Failed");
@@ -1490,7 +1491,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                                             Token = _token,
                                             UserCode = _master?.UserId
                                         };
-                                    _isPushPatchCancelledByDevice = true;
+                                    _isGetLogCancelledByDevice = true;
                                     if (!JsonRpcHelper.DeviceCancelLogDownload(_deviceService,
                                         deivceCancelLogDownloadRequest))
                                     {
@@ -1531,7 +1532,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                             else
                             {
                                 //处理服务器主动取消，或者其他异常
-                                if (_isPushPatchCancelledByClient || _isPushPatchCancelledByDevice)
+                                if (_isGetLogCancelledByClient || _isGetLogCancelledByDevice)
                                 {
                                     return;
                                 }
