@@ -1,7 +1,7 @@
-// Stands in for Alsaren.vCloud.Report (the report library, not served by any registry): a report document as the host saves it
-// (one plain JSON layout: {"Id","Template":{"Blocks":[{"Elements":[{"Id","Tag":{"Id","Name"}}]}]},"ElementValues":[{"Key":tag,
-// "Value":value}],"MeasureElementValues":[{"Key":tag,"Value":[{"Key":measure tag,"Value":text value}]}]}), its reader and the
-// Newtonsoft.Json converters the SDK serializes its parts with.
+// Stands in for Alsaren.vCloud.Report (the report library, not served by any registry): a report document as the host saves it,
+// its reader and the Newtonsoft.Json converters the SDK serializes its parts with. One plain JSON layout: {"Id","Template":
+// {"Blocks":[{"Elements":[{"Id","Tag":{"Id","Name"}}]}]},"ElementValues":[{"Key":<tag>,"Value":<value>}],"MeasureElementValues":
+// [{"Key":<tag>,"Value":[{"Key":<measure tag>,"Value":<value>}]}]}, a value being {"Type":"TextElementValue","Text":"..."}.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -21,7 +21,8 @@ namespace WingInterfaceLibrary.Notifications
 
         public string ControlUserCode { get; set; }
 
-        public List<DeviceControlledParameter> Parameters { get; set; }    }
+        public List<DeviceControlledParameter> Parameters { get; set; }
+    }
 }
 
 namespace WingInterfaceLibrary.Notifications.Live
@@ -44,7 +45,8 @@ namespace WingInterfaceLibrary.Notifications.Live
 
         public string ControlUserName { get; set; }
 
-        public LoginSource LoginSource { get; set; }    }
+        public LoginSource LoginSource { get; set; }
+    }
 
     public class StartLiveToDeviceNotification
     {
@@ -93,13 +95,15 @@ namespace WingInterfaceLibrary.Notifications.Remote
 
         public string PatchName { get; set; }
 
-        public List<UploadFileInfo> DeviceFileInfoList { get; set; }    }
+        public List<UploadFileInfo> DeviceFileInfoList { get; set; }
+    }
 
     public class GetRemoteLogToDeviceNotification
     {
         public DateTime StartTime { get; set; }
 
-        public DateTime EndTime { get; set; }    }
+        public DateTime EndTime { get; set; }
+    }
 
     public class CancelLogDownloadNotification
     {
@@ -111,13 +115,15 @@ namespace WingInterfaceLibrary.Notifications.Remote
 
         public List<DevicePrinterParameter> Parameters { get; set; }
 
-        public DevicePrinterInfo DevicePrinter { get; set; }    }
+        public DevicePrinterInfo DevicePrinter { get; set; }
+    }
 
     public class SendCommandToDeviceNotification
     {
         public string ActionType { get; set; }
 
-        public string ResultCode { get; set; }    }
+        public string ResultCode { get; set; }
+    }
 
     public class RestartDeviceNotification
     {
@@ -152,5 +158,6 @@ namespace WingInterfaceLibrary.Notifications.Remote
 
     public class ApplyProbeApplicationSettingNotification
     {
-        public ControlDeviceParameterEnum ControlType { get; set; }    }
+        public ControlDeviceParameterEnum ControlType { get; set; }
+    }
 }
