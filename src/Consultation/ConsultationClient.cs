@@ -102,7 +102,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             }
         }
 
-        private void OnRemoteUserLeaveRoomArrived(object sender, FIS.CrossPlatform.Common.Consultation.RemoteUserLeaveRoomArgs e)
+        private void OnRemoteUserLeaveRoomArrived(object sender, Alsaren.vCloud.FIS.CrossPlatform.Common.Consultation.RemoteUserLeaveRoomArgs e)
         {
             Logger.WriteLineInfo($"OnRemoteUserLeaveRoomArrived Arrived,UserId:{e.UserId},Reason:{e.Reason}");
 
@@ -113,7 +113,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                 {
                     if (member.Id == FLYINSONOUser?.AccountId)
                     {
-                        if (member.RoleType == ConsultationRoleType.Chairman || member.RoleType == ConsultationRoleType.Recipient)
+                        if (member.RoleType == ConsultationRoleType.Initiator || member.RoleType == ConsultationRoleType.Recipient)
                         {
                             DestroyMeeting();
                             OnDisconnected(ConsultationDisconnectedType.SelfClientOffline);
@@ -124,7 +124,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
                     if (member.Id != FLYINSONOUser?.AccountId)
                     {
-                        if (member.RoleType == ConsultationRoleType.Chairman || member.RoleType == ConsultationRoleType.Recipient)
+                        if (member.RoleType == ConsultationRoleType.Initiator || member.RoleType == ConsultationRoleType.Recipient)
                         {
                             DestroyMeeting();
                             OnDisconnected(ConsultationDisconnectedType.HangupByOther);
@@ -385,7 +385,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                 member.State = LiveStates.Waiting;
                 member.OperationType = ClientMessageOperationType.Hangup;
 
-                if (ConsultationInfo.ChatRole == ConsultationRoleType.Chairman)
+                if (ConsultationInfo.ChatRole == ChatRole.Initiator)
                 {
                     if (this.ConsultationInfo.ConsultationMemberInfos.Count() <= 2)
                     {

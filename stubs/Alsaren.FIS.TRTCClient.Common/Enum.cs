@@ -4,6 +4,8 @@ namespace Alsaren.FIS.TRTCClient.Common.Enum
     /// <summary>A live channel of the terminal (the server names a channel by its member name).</summary>
     public enum EnumLiveChannelCategory
     {
-        Main
+        Main,
+        UltraVision,
+        ConsultationPerson
     }
 }

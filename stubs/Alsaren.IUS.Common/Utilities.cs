@@ -1,5 +1,6 @@
 // Stands in for Alsaren.IUS.Common.Utilities (not served by any registry): ids, the hash the SDK and the vStation box share,
-// the DES of the QR-login fields, file and folder helpers, the background FIFO worker, and saving received file data.
+// the DES of the QR-login fields, file and folder helpers, the host's language, the background FIFO worker, and saving
+// received file data.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -56,6 +57,13 @@ namespace Alsaren.IUS.Common.Utilities
                 File.Delete(path);
             }
         }
+    }
+
+    /// <summary>The host's translator: CurrentLanguage is the name of the language the host shows ("Chinese", "English",
+    /// "Portuguese", "Romanian"), set by the host; null until it does.</summary>
+    public static class TranslateHelper
+    {
+        public static string CurrentLanguage { get; set; }
     }
 }
 

@@ -41,5 +41,11 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Hardware.Cameras
         {
             return new CameraCaptureCapability(width, height);
         }
+
+        /// <summary>Stops the host's camera preview so that a consultation can take the camera. The generated devices are
+        /// never previewed through the detector: nothing to stop.</summary>
+        public void StopCameraPreview()
+        {
+        }
     }
 }

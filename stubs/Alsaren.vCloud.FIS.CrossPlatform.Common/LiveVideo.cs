@@ -198,14 +198,16 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
             $"[{Category}:{Id},{Name},{Width}*{Height},{FrameRate}fps,{Bitrate},{IsEnable},{IsAvailable},{Brand},{ModelId}]";
     }
 
-    /// <summary>A frame in a managed buffer.</summary>
+    /// <summary>A frame in a managed buffer (4 bytes a pixel); ImageData: the platform's picture of it, if it made one.</summary>
     public class CPVideoFrameData
     {
-        public int Width { get; }
+        public int Width { get; set; }
 
-        public int Height { get; }
+        public int Height { get; set; }
 
-        public byte[] Data { get; }
+        public byte[] Data { get; set; }
+
+        public object ImageData { get; set; }
 
         public CPVideoFrameData(int width, int height, byte[] data)
         {

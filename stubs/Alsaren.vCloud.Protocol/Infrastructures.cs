@@ -152,10 +152,38 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
         TRTC = Rtc
     }
 
+    /// <summary>The states of the files of several SDK versions, each in its own words; Meeting (the recipient's word),
+    /// Consultation (the client base's) and InConsultation (the facade's) are one state, so are Undefined and Unknown.</summary>
     public enum LiveStates
     {
         Offline,
-        InLive
+        InLive,
+        Idle,
+        Meeting,
+        Consultation = Meeting,
+        InConsultation = Meeting,
+        Broadcasting,
+        Closed,
+        Left,
+        Waiting,
+        Unknown,
+        Undefined = Unknown,
+        Hangup,
+        SelfClientOffline,
+        CancelledByInitiator,
+        Accepting,
+        Receiving,
+        Connecting,
+        Initialized,
+        Busy,
+        Error,
+        Cancelled,
+        Eject,
+        Stream,
+        OnlineCanRequestConsultation,
+        WaitForDoctorConsultationRequestResponse,
+        BeConnected,
+        ParametersError
     }
 
     /// <summary>How the channels travel: merged into one picture (Normal, Merge) or side by side (SideBySide, Separate).</summary>
@@ -166,13 +194,17 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
         Normal,
         Merge = Normal,
         SideBySide,
-        Separate = SideBySide
+        Separate = SideBySide,
+        RtcStreamPuller
     }
 
+    /// <summary>Remove (the clients' word) and Delete (the video providers') are one operation.</summary>
     public enum ClientMessageOperationType
     {
         Add,
-        Remove
+        Remove,
+        Delete = Remove,
+        Hangup
     }
 
     public enum MeetingRoleType
@@ -185,6 +217,50 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
 
     public enum ConsultationState
     {
+        WaitForReceiving,
+        Rejected,
+        Transferred,
+        Started,
+        WaitForReportUpload
+    }
+
+    public enum FeatureSource
+    {
+        Consultation
+    }
+
+    /// <summary>Why the sorted expert list is empty; Unknow: it is not (use the list).</summary>
+    public enum NoExpertCause
+    {
+        Unknow,
+        OnlineExpertDoctorIsNull,
+        ExpertDoctorDeficiencyOfTime,
+        ExpertOfflineOrDeficiencyOfTime
+    }
+
+    public enum LanguageType
+    {
+        Unknown,
+        ZhCn,
+        EnUs,
+        PtBr,
+        RoRo
+    }
+
+    /// <summary>What the appointment list is filtered by (AppointmentsFilterMessage.ConvertToFilterMessage reads it).</summary>
+    public interface IConsultationRecordFilter
+    {
+        System.DateTime StartDateTime { get; }
+
+        System.DateTime EndDateTime { get; }
+
+        System.Collections.Generic.IReadOnlyList<string> SuperiorHospitalIds { get; }
+
+        System.Collections.Generic.IReadOnlyList<string> LowerHospitalIds { get; }
+
+        string Keyword { get; }
+
+        bool? IsCreateTime { get; }
     }
 
     public enum QualityType

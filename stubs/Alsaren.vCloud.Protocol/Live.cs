@@ -1,20 +1,22 @@
 // Stands in for the live messages of Alsaren.vCloud.Protocol (the vCloud protocol library, not served by any registry)
 // that DTOConverter and the consultation data classes use: the V1 meeting-member notification.
 using System.Collections.Generic;
+using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.vCloud.Protocol.Infrastructures;
 
 namespace Alsaren.vCloud.Protocol.Messages.Client.LiveTalking
 {
     public enum LiveTalkingMode
     {
-        PcPush256
+        PcPush256,
+        SingleChannel
     }
 }
 
 namespace Alsaren.vCloud.Protocol.Messages.Live
 {
     /// <summary>Members and live terminals that joined or left a meeting room.</summary>
-    public class MeetingMemberNotification
+    public class MeetingMemberNotification : Message<MeetingMemberNotification>
     {
         public string RoomId { get; set; }
 

@@ -1,5 +1,3 @@
-using WingInterfaceLibrary.DTO.LiveConsultation;
-
 namespace Alsaren.vCloud.Common.FIS.Consultation
 {
     public class FlutterLiveConsultationInfo

@@ -1,5 +1,3 @@
-using WingInterfaceLibrary.DTO.Business;
-
 namespace Alsaren.vCloud.Common.FIS.Consultation
 {
     public class StartOnlyForRtmpPushingDTO

@@ -7,12 +7,9 @@ using Alsaren.IUS.Common.Args;
 using Alsaren.IUS.Common.Log;
 using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.vCloud.Common.FIS.FLYINSONOLogin;
-using Alsaren.vCloud.Common.FIS.FLYINSONOLogin.Report;
 using Alsaren.vCloud.FIS.CrossPlatform.Common;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo;
-using Alsaren.vCloud.Protocol.Constants;
-using Alsaren.vCloud.Protocol.Enumerations;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Live;
 
@@ -542,11 +539,5 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         {
             return ConsultationIntiator.RejectEmergencyConsultation();
         }
-    }
-
-    public class ConsultationSubscriberInfo
-    {
-        public string Id { get; set; }
-        public string RoomId { get; set; }
     }
 }

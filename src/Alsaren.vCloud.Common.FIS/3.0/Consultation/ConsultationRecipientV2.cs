@@ -620,22 +620,4 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             };
         }
     }
-
-    public class ConsultationRecordFilter : IConsultationRecordFilter
-    {
-        public DateTime StartDateTime { get; set; }
-        public DateTime EndDateTime { get; set; }
-        public IReadOnlyList<string> SuperiorHospitalIds => SuperiorHospitals.Select(x => x.Id).ToList();
-        public IReadOnlyList<string> LowerHospitalIds => LowerHospitals.Select(x => x.Id).ToList();
-        public List<OrganizationInfo> SuperiorHospitals { get; set; }
-        public List<OrganizationInfo> LowerHospitals { get; set; }
-        public string? Keyword { get; set; }
-        public bool? IsCreateTime { get; set; }
-
-        public ConsultationRecordFilter()
-        {
-            SuperiorHospitals = new List<OrganizationInfo>();
-            LowerHospitals = new List<OrganizationInfo>();
-        }
-    }
 }

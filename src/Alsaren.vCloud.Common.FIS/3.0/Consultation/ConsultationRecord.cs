@@ -3,6 +3,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
     using Alsaren.vCloud.Protocol.Infrastructures;
     using System;
     using System.Collections.Generic;
+    using System.Linq;
 
     public class OrganizationInfo
     {
@@ -46,5 +47,23 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         public QualityType QualityType { get; set; }
         public IList<string>? ImageTokens { get; set; }
         public string? PatientUniqueKey { get; set; }
+    }
+
+    public class ConsultationRecordFilter : IConsultationRecordFilter
+    {
+        public DateTime StartDateTime { get; set; }
+        public DateTime EndDateTime { get; set; }
+        public IReadOnlyList<string> SuperiorHospitalIds => SuperiorHospitals.Select(x => x.Id).ToList();
+        public IReadOnlyList<string> LowerHospitalIds => LowerHospitals.Select(x => x.Id).ToList();
+        public List<OrganizationInfo> SuperiorHospitals { get; set; }
+        public List<OrganizationInfo> LowerHospitals { get; set; }
+        public string? Keyword { get; set; }
+        public bool? IsCreateTime { get; set; }
+
+        public ConsultationRecordFilter()
+        {
+            SuperiorHospitals = new List<OrganizationInfo>();
+            LowerHospitals = new List<OrganizationInfo>();
+        }
     }
 }
