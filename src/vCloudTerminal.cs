@@ -48,7 +48,7 @@ namespace Alsaren.vCloud.Common.FIS
                 {
                     _status = value;
 
-                    CommonParameter.Instance.DeviceStatus = _status;
+                    CommonParameter.Instance.DeviceStatus = _status.ToDeviceStatus();
 
                     OnStatusChanged();
                 }

@@ -12,6 +12,9 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common
         /// <summary>Whether the host is a Sonopost device (set by the host).</summary>
         public bool IsSonopost { get; set; }
 
+        /// <summary>Where the device stands in logging on to the server (set by the terminal).</summary>
+        public EnumDeviceStatus DeviceStatus { get; set; }
+
         /// <summary>Whether the terminal has released its features.</summary>
         public bool IsFeatureReleased { get; set; }
     }
@@ -37,6 +40,16 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
         Android,
         MacOS,
         Linux
+    }
+
+    public enum EnumDeviceStatus
+    {
+        WaitForStart,
+        Connecting,
+        Connected,
+        FaildStop,
+        Logouting,
+        LogOut
     }
 }
 

@@ -7,6 +7,14 @@ using Alsaren.vCloud.Protocol.Infrastructures;
 
 namespace Alsaren.vCloud.Protocol.Messages.Client.AfterSales
 {
+    /// <summary>An after-sales engineer connected to the terminal.</summary>
+    public class ConnectNotification : Message<ConnectNotification>
+    {
+        public string UserId { get; set; }
+
+        public string UserName { get; set; }
+    }
+
     /// <summary>The after-sales engineer left the terminal.</summary>
     public class DisconnectNotification : Message<DisconnectNotification>
     {

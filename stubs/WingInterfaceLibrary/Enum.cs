@@ -171,6 +171,11 @@ namespace WingInterfaceLibrary.Enum
         Female
     }
 
+    /// <summary>The host's platform, handed on in the V2 connect request.</summary>
+    public enum Platform
+    {
+    }
+
     public enum LoginSource
     {
         Agent,

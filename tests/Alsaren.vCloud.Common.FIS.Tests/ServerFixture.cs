@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using VCloudServer;
 using Xunit;
 
@@ -16,6 +18,41 @@ namespace Alsaren.vCloud.Common.FIS.Tests
         {
             WorkFolder = Path.Combine(Path.GetTempPath(), "vCloudTests-" + Guid.NewGuid().ToString("N"));
             Server = new StandInServer(Path.Combine(WorkFolder, "server"));
+            vCloudTerminalInitializer.Initialize();
+        }
+
+        /// <summary>What the host gives the V1 builder, pointing at the stand-in server.</summary>
+        public ConnectionInfo V1ConnectionInfo(string name, string password, string organization = null, bool isUserDefined = false,
+            params TerminalFeatureType[] features)
+        {
+            return new ConnectionInfo
+            {
+                ServerUrl = Server.V1Url,
+                Account = new AccountInfo { Name = name, Password = password, IsUserDefined = isUserDefined },
+                Organization = organization,
+                DeviceMode = "US-1",
+                SerialNumber = "SN-" + name,
+                SoftwareVersion = "1.0.0",
+                FISFolder = Path.Combine(WorkFolder, "fis-" + name),
+                EnabledFeatures = features,
+                USScreenWidth = 640,
+                USScreenHeight = 480
+            };
+        }
+
+        /// <summary>Polls until the condition holds or the seconds run out.</summary>
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
         }
 
         public void Dispose()

@@ -112,7 +112,7 @@ namespace Alsaren.vCloud.Common.FIS
                 if (_status != value)
                 {
                     _status = value;
-                    CommonParameter.Instance.DeviceStatus = _status;
+                    CommonParameter.Instance.DeviceStatus = _status.ToDeviceStatus();
                     OnStatusChanged();
                 }
             }

@@ -13,7 +13,6 @@ using Alsaren.vCloud.FIS.CrossPlatform.Common.Helper;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Report;
 using Alsaren.vCloud.Protocol.Messages.Terminal.Remedical.TerminalDatas;
-using AlsarenVid;
 
 namespace Alsaren.vCloud.Common.FIS.Remedicals
 {

@@ -8,7 +8,6 @@ using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Common.Storage;
 using Alsaren.vCloud.Common.Storage.Upload;
 using Alsaren.vCloud.FIS.CrossPlatform.Common;
-using Alsaren.vCloud.FIS.CrossPlatform.Common.Extensions;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Helper;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Terminal.Teaching;

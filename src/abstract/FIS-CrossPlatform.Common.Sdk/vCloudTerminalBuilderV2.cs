@@ -12,7 +12,6 @@ using JsonRpcLite.Network;
 using JsonRpcLite.Rpc;
 using Newtonsoft.Json;
 using Alsaren.vCloud.Common.FIS.Helper;
-using Alsaren.vCloud.Common.FIS.Protocol;
 using WingInterfaceLibrary.DTO.ServerInfo;
 using WingInterfaceLibrary.Enumerator;
 using WingInterfaceLibrary.Interface;
