@@ -64,8 +64,29 @@ namespace VCloudServer
             Http = new HttpServer(httpPort == 0 ? FreePort() : httpPort, dataFolder);
             Http.Authorize = (name, authorization) => authorization == Authorization(name);
             V1 = new V1Server(v1Port);
-            AddTerminalHandlers();
+            AddV1Handlers();
         }
+
+        /// <summary>The answers of the V1 port, one partial method an area (each in its own file).</summary>
+        private void AddV1Handlers()
+        {
+            AddTerminalHandlers();
+            AddRemedicalHandlers();
+            AddLiveHandlers();
+            AddAfterSalesHandlers();
+            AddUpgradeLogTeachingHandlers();
+            AddConsultationHandlers();
+        }
+
+        partial void AddRemedicalHandlers();
+
+        partial void AddLiveHandlers();
+
+        partial void AddAfterSalesHandlers();
+
+        partial void AddUpgradeLogTeachingHandlers();
+
+        partial void AddConsultationHandlers();
 
         /// <summary>Closes the V1 port and every V1 connection, as a server that goes away.</summary>
         public void StopV1()
@@ -77,7 +98,7 @@ namespace VCloudServer
         public void StartV1()
         {
             V1 = new V1Server(V1.Port);
-            AddTerminalHandlers();
+            AddV1Handlers();
         }
 
         public string V1Url => $"127.0.0.1:{V1.Port}";
