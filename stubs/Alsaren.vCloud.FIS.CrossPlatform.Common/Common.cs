@@ -36,7 +36,8 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
         IOS,
         Android,
         MacOS,
-        Linux
+        Linux,
+        Native
     }
 }
 

@@ -37,9 +37,15 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
         InvalidParameter
     }
 
+    /// <summary>The source of a channel: the terminal's screen or a camera, numbered as the server's VideoDeviceSourceTypeEnum
+    /// (the device report carries it).</summary>
     public enum EnumVideoDeviceSourceType
     {
-        Camera
+        Desktop,
+        MainScreenAndCamera = Desktop,
+        Peripheral,
+        SingleCamera = Peripheral,
+        Camera = Peripheral
     }
 }
 
@@ -65,7 +71,7 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
     }
 
     /// <summary>The device a pusher captures and the size it pushes.</summary>
-    public class CPVideoDeviceOutputInfo
+    public class CPVideoDeviceOutputInfo : ICloneable
     {
         public string VideoDeviceId { get; set; }
 
@@ -78,6 +84,11 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
         public int OutputHeight { get; set; }
 
         public EnumLiveChannelCategory Category { get; set; }
+
+        public object Clone() => MemberwiseClone();
+
+        public override string ToString() =>
+            $"[{Category}:{VideoDeviceId},{IdForServer},{VideoDeviceSourceType},{OutputWidth}*{OutputHeight}]";
     }
 }
 

@@ -15,18 +15,30 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
         Rtc
     }
 
-    /// <summary>Where the pushed data comes from.</summary>
+    /// <summary>Where the pushed data comes from (V1); how the channels travel (V2): merged by the server (MergedChannel,
+    /// ServerMerge) or each on its own (MultiChannel, DoubleVideo).</summary>
     public enum EnumLiveDataMode
     {
         Normal,
         CaptureData,
-        LocalFile
+        LocalFile,
+        MergedChannel,
+        ServerMerge = MergedChannel,
+        MultiChannel,
+        DoubleVideo = MultiChannel
     }
 
+    /// <summary>V2: a merged live of one direction at 1280x720 (OneDirectional, Delay) or of two (TwoDirectional, Speed);
+    /// channels apart: NoMerge, Separate.</summary>
     public enum EnumMergeType
     {
         NoMerge,
-        PreviewMerge
+        Separate = NoMerge,
+        PreviewMerge,
+        OneDirectional,
+        Delay = OneDirectional,
+        TwoDirectional,
+        Speed = TwoDirectional
     }
 
     public enum EnumLiveStates
@@ -79,6 +91,9 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
 
 namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 {
+    /// <summary>The V2 pushers are registered as RTC/RTMP Merge, Multi, Single and MergeFrontUS and looked up as the pure-merge,
+    /// multi-channel and double-video pushers (with more than one channel the double-video pusher merges: the US-front merge;
+    /// with one, the single).</summary>
     public enum EnumPusherType
     {
         Sonopost_Rtmp_Local_Merge,
@@ -92,7 +107,23 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
         H264RtcPusherWithLocalFile,
         H264RtmpPusherWithVideo,
         H264RtmpPusherWithOriginalData,
-        H264RtmpPusherWithLocalFile
+        H264RtmpPusherWithLocalFile,
+        RTCMerge,
+        RtcPureMergePusher = RTCMerge,
+        RTCMulti,
+        RtcMultiChannelPusher = RTCMulti,
+        RTCSingle,
+        RtcDoubleVideoPusher1 = RTCSingle,
+        RTCMergeFrontUS,
+        RtcDoubleVideoPusher = RTCMergeFrontUS,
+        RTMPMerge,
+        RtmpPureMergePusher = RTMPMerge,
+        RTMPMulti,
+        RtmpMultiChannelPusher = RTMPMulti,
+        RTMPSingle,
+        RtmpDoubleVideoPusher1 = RTMPSingle,
+        RTMPMergeFrontUS,
+        RtmpDoubleVideoPusher = RTMPMergeFrontUS
     }
 
     /// <summary>The mode and the resolution on the command line of the multi-process pushers.</summary>
@@ -330,8 +361,11 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
     /// <summary>What a Sonopost pusher needs besides the devices.</summary>
     public interface IExtendedData
     {
-        /// <summary>"host:port" of the live service that the push heart-rate keeper talks to.</summary>
-        string HeartRateCode { get; }
+        /// <summary>"host:port" of the live service that the push heart-rate keeper talks to (V1); the live or consultation
+        /// code (V2).</summary>
+        string HeartRateCode { get; set; }
+
+        EnumMergeType MergeType { get; }
     }
 
     public abstract class ExtendedData : IExtendedData

@@ -160,11 +160,16 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
     public class CapturerCreator
     {
-        /// <summary>The capturer delivers frames of the output size.</summary>
+        /// <summary>The capturer delivers frames of the output size; the main channel's also go to the real-time capture.</summary>
         public ICapturer CreateCapturer(string deviceId, int width, int height, int frameRate, EnumLiveChannelCategory category,
             int outputWidth, int outputHeight)
         {
-            return new Capturer(deviceId, outputWidth, outputHeight, frameRate);
+            var capturer = new Capturer(deviceId, outputWidth, outputHeight, frameRate);
+            if (category == EnumLiveChannelCategory.Main)
+            {
+                capturer.ImageFrameReceived += LiveVideoStatusChecker.Instance.OnMainChannelFrame;
+            }
+            return capturer;
         }
     }
 

@@ -153,17 +153,26 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
     }
 
     /// <summary>The states of the files of several SDK versions, each in its own words; Meeting (the recipient's word),
-    /// Consultation (the client base's) and InConsultation (the facade's) are one state, so are Undefined and Unknown.</summary>
+    /// Consultation (the client base's) and InConsultation (the facade's) are one state, so are Undefined and Unknown. V2:
+    /// LiveTalking, SpeakingConsultation and PLAYING are Meeting; NONE and Free are Idle; END is Closed; Living is InLive;
+    /// Preparing, AcceptConsultationRequest and BUFFERING are one.</summary>
     public enum LiveStates
     {
         Offline,
         InLive,
+        Living = InLive,
         Idle,
+        NONE = Idle,
+        Free = Idle,
         Meeting,
         Consultation = Meeting,
         InConsultation = Meeting,
+        LiveTalking = Meeting,
+        SpeakingConsultation = Meeting,
+        PLAYING = Meeting,
         Broadcasting,
         Closed,
+        END = Closed,
         Left,
         Waiting,
         Unknown,
@@ -183,7 +192,14 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
         OnlineCanRequestConsultation,
         WaitForDoctorConsultationRequestResponse,
         BeConnected,
-        ParametersError
+        ParametersError,
+        Preparing,
+        AcceptConsultationRequest = Preparing,
+        BUFFERING = Preparing,
+        STOPPED,
+        OK,
+        Inviting,
+        ListeningConsultation
     }
 
     /// <summary>How the channels travel: merged into one picture (Normal, Merge) or side by side (SideBySide, Separate).</summary>

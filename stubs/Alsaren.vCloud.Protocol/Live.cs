@@ -9,7 +9,9 @@ namespace Alsaren.vCloud.Protocol.Messages.Client.LiveTalking
     public enum LiveTalkingMode
     {
         PcPush256,
-        SingleChannel
+        SingleChannel,
+        TwoWay,
+        VideoBroadcast
     }
 }
 

@@ -56,6 +56,10 @@ namespace WingInterfaceLibrary.DTO.Consultation
 {
     public class ConsultationDetailDTO
     {
+        public string DeviceCode { get; set; }
+
+        public string ConsultationCode { get; set; }
+
         public string PatientCode { get; set; }
 
         public DateTime CreateTime { get; set; }
@@ -75,10 +79,16 @@ namespace WingInterfaceLibrary.DTO.Device
 
     public class DeviceExtendInfoDTO
     {
+        public string DeviceModel { get; set; }
     }
 
     public class BrandModelOutputConfigDTO
     {
+        public bool IsSelect { get; set; }
+
+        public int VideoWidth { get; set; }
+
+        public int VideoHeight { get; set; }
     }
 
     public class VideoDeviceDTO
@@ -301,6 +311,9 @@ namespace WingInterfaceLibrary.DTO.User
 {
     public class UserDTO
     {
+        public string DisplayName { get; set; }
+
+        public string UserCode { get; set; }
     }
 }
 

@@ -30,12 +30,18 @@ namespace WingInterfaceLibrary.Enum
         AnimalType
     }
 
+    /// <summary>Also the live protocol of the server's config: VRTCMode (RTC; WebRTC, where a mic can change during the push),
+    /// HPVCMode (not supported by the SDK) or RTMPMode.</summary>
     public enum TransactionStatusEnum
     {
         TransactionInit,
         TransactionSuccess,
         TransactionFailed,
-        TransactionFinished
+        TransactionFinished,
+        VRTCMode,
+        WebRTC = VRTCMode,
+        HPVCMode,
+        RTMPMode
     }
 
     /// <summary>An exam record's state on the server; a new record waits for its scan.</summary>
@@ -186,10 +192,19 @@ namespace WingInterfaceLibrary.Enum
         LiveTerminal
     }
 
+    /// <summary>The terminal's own picture (the US screen: TerminalCamera, Desktop) or an external camera.</summary>
     public enum VideoDeviceSourceTypeEnum
     {
         TerminalCamera,
+        Desktop = TerminalCamera,
         ExternalCamera
+    }
+
+    public enum DeviceLiveStateEnum
+    {
+        Pushing,
+        Offlined,
+        Closeing
     }
 
     public class NotificationEnum

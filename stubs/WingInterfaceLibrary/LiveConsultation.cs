@@ -1,14 +1,16 @@
 // Stands in for WingInterfaceLibrary.LiveConsultation (the vCloud V2 interface library, not served by any registry): the live
 // consultation requests, results and members, in the namespaces the SDK imports them from; members as the SDK's code uses them.
 using System.Collections.Generic;
+using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
 using WingInterfaceLibrary.DTO.Comment;
 using WingInterfaceLibrary.DTO.Measure;
 using WingInterfaceLibrary.Enum;
+using WingInterfaceLibrary.LiveConsultation.Consultation;
 using WingInterfaceLibrary.Request;
 
 namespace WingInterfaceLibrary.LiveConsultation
 {
-    public class LiveConsultationHeartRateRequest
+    public class LiveConsultationHeartRateRequest : TokenRequest
     {
         public string ConsultationCode { get; set; }
     }
@@ -18,24 +20,35 @@ namespace WingInterfaceLibrary.LiveConsultation
         public string ConsultationCode { get; set; }
     }
 
-    public class InitiateLiveConsultationRequest
+    public class InitiateLiveConsultationRequest : TokenRequest
     {
+        public string ConsultationCode { get; set; }
+
+        public bool CheckOnly { get; set; }
     }
 
-    public class AcceptLiveConsultationRequest
+    public class AcceptLiveConsultationRequest : TokenRequest
     {
+        public string ConsultationCode { get; set; }
+
+        public bool CheckOnly { get; set; }
     }
 
-    public class JoinLiveConsultationRequest
+    public class JoinLiveConsultationRequest : TokenRequest
     {
+        public string ConsultationCode { get; set; }
+
+        public bool CheckOnly { get; set; }
     }
 
-    public class LeaveLiveConsultationRequest
+    public class LeaveLiveConsultationRequest : TokenRequest
     {
+        public string ConsultationCode { get; set; }
     }
 
     public class LeaveLiveConsultationResult
     {
+        public string ConsultationCode { get; set; }
     }
 
     public class InitiateLiveConsultationResult
@@ -70,6 +83,8 @@ namespace WingInterfaceLibrary.LiveConsultation
         public string UserSign { get; set; }
 
         public List<LiveConsultationMember> MemberLiveDatas { get; set; }
+
+        public List<InteractiveBoardDataDTO> InteractiveBoardDatas { get; set; }
     }
 
     public class JoinLiveConsultationResult
@@ -87,6 +102,8 @@ namespace WingInterfaceLibrary.LiveConsultation
         public string UserSign { get; set; }
 
         public List<LiveConsultationMember> MemberLiveDatas { get; set; }
+
+        public List<InteractiveBoardDataDTO> InteractiveBoardDatas { get; set; }
     }
 
     public class LiveConsultationMember
@@ -128,6 +145,12 @@ namespace WingInterfaceLibrary.LiveConsultation
     {
         public string VideoDeviceId { get; set; }
 
+        public string VideoDeviceSign { get; set; }
+
+        public int Width { get; set; }
+
+        public int Height { get; set; }
+
         public VideoDeviceSourceTypeEnum VideoDeviceSourceType { get; set; }
 
         public int OutputWidth { get; set; }
@@ -143,12 +166,31 @@ namespace WingInterfaceLibrary.LiveConsultation
         public LiveData LiveData { get; set; }
     }
 
-    public class ReportVideoDeviceInfoRequest
+    /// <summary>A device the terminal can push (its source kind as the SDK's live video names it, numbered as
+    /// VideoDeviceSourceTypeEnum).</summary>
+    public class VideoDeviceInfo
     {
+        public string VideoDeviceId { get; set; }
+
+        public int Width { get; set; }
+
+        public int Height { get; set; }
+
+        public EnumVideoDeviceSourceType VideoDeviceSourceType { get; set; }
+    }
+
+    public class ReportVideoDeviceInfoRequest : TokenRequest
+    {
+        public List<VideoDeviceInfo> VideoDeviceInfos { get; set; }
+
+        public bool LiveOpened { get; set; }
     }
 
     public class ReportVideoDeviceInfoResult
     {
+        public bool Success { get; set; }
+
+        public List<VideoDeviceOutputInfo> VideoDeviceOutputInfos { get; set; }
     }
 
     public class UploadConsultationDataRequest : TokenRequest
@@ -176,13 +218,17 @@ namespace WingInterfaceLibrary.LiveConsultation
 
     public class ChangeConsultationToDeviceNotification
     {
+        public string ConsultationCode { get; set; }
     }
 }
 
 namespace WingInterfaceLibrary.LiveConsultation.Consultation
 {
-    public class FindConsultationDetailRequest
+    public class FindConsultationDetailRequest : TokenRequest
     {
+        public string ConsultationCode { get; set; }
+
+        public bool IsShowOriginal { get; set; }
     }
 
     public class InteractiveBoardDataDTO

@@ -2,7 +2,9 @@
 // registry): what the server pushes on the notification WebSocket, parsed by FISWebSocket with Newtonsoft.Json.
 using System;
 using System.Collections.Generic;
+using WingInterfaceLibrary.DTO.Device;
 using WingInterfaceLibrary.Enum;
+using WingInterfaceLibrary.LiveConsultation;
 
 namespace WingInterfaceLibrary.Notifications
 {
@@ -50,6 +52,17 @@ namespace WingInterfaceLibrary.Notifications.Live
 
     public class StartLiveToDeviceNotification
     {
+        public List<VideoDeviceOutputInfo> VideoDeviceOutputList { get; set; }
+
+        public bool MergedChannel { get; set; }
+
+        public int MergedVideoOutputWidth { get; set; }
+
+        public int MergedVideoOutputHeight { get; set; }
+
+        public int AppId { get; set; }
+
+        public int RoomNo { get; set; }
     }
 
     public class CloseLiveToDeviceNotification
@@ -58,6 +71,9 @@ namespace WingInterfaceLibrary.Notifications.Live
 
     public class ModifyDeviceMergedVideoSizeNotification
     {
+        public bool MergedChannel { get; set; }
+
+        public List<VideoDeviceDTO> VideoDeviceInfos { get; set; }
     }
 }
 
@@ -65,10 +81,14 @@ namespace WingInterfaceLibrary.Notifications.Consultation
 {
     public class StartConsolutionHeartRateToDeviceNotification
     {
+        public string LiveRoomCode { get; set; }
+
+        public int IntervalSeconds { get; set; }
     }
 
     public class CloseConsolutionHeartRateToDeviceNotification
     {
+        public string LiveRoomCode { get; set; }
     }
 }
 
@@ -76,10 +96,14 @@ namespace WingInterfaceLibrary.Notifications.Education
 {
     public class StartEducationHeartRateToDeviceNotification
     {
+        public string LiveRoomCode { get; set; }
+
+        public int IntervalSeconds { get; set; }
     }
 
     public class CloseCourseHeartRateToDeviceNotification
     {
+        public string LiveRoomCode { get; set; }
     }
 }
 

@@ -31,26 +31,45 @@ namespace WingInterfaceLibrary.Request.Device
 
     public class CreateLiveRoomInfoRequest
     {
+        public string DeviceModel { get; set; }
+
+        public string DeviceType { get; set; }
+
+        public string DeviceUniqueCode { get; set; }
+
+        public string SoftwareVersion { get; set; }
     }
 
-    public class ReportLiveStateRequest
+    public class ReportLiveStateRequest : TokenRequest
+    {
+        public int RoomNo { get; set; }
+
+        public DeviceLiveStateEnum LiveState { get; set; }
+
+        public string Message { get; set; }
+    }
+
+    public class GetBrandsRequest : TokenRequest
     {
     }
 
-    public class GetBrandsRequest
+    public class GetModelsRequest : TokenRequest
     {
+        public string Brand { get; set; }
     }
 
-    public class GetModelsRequest
+    public class SyncBrandModelOutputConfigRequest : TokenRequest
     {
+        public string Brand { get; set; }
+
+        public string Model { get; set; }
+
+        public string ShortCode { get; set; }
     }
 
-    public class SyncBrandModelOutputConfigRequest
+    public class GetDeviceRequest : TokenRequest
     {
-    }
-
-    public class GetDeviceRequest
-    {
+        public string DeviceCode { get; set; }
     }
 
     public class UploadDevicePrinterRequest : TokenRequest
@@ -323,14 +342,14 @@ namespace WingInterfaceLibrary.Request.User
         public string IpAddress { get; set; }
     }
 
-    public class GetUserInfoRequest
+    public class GetUserInfoRequest : TokenRequest
     {
     }
 }
 
 namespace WingInterfaceLibrary.Request.Education
 {
-    public class LiveHeartRateRequest
+    public class LiveHeartRateRequest : TokenRequest
     {
         public string LiveCode { get; set; }
     }

@@ -27,6 +27,11 @@ namespace WingInterfaceLibrary.Result.Device
 
     public class CreateLiveRoomInfoResult
     {
+        public int AppId { get; set; }
+
+        public string UserCode { get; set; }
+
+        public string UserSign { get; set; }
     }
 }
 
@@ -38,6 +43,7 @@ namespace WingInterfaceLibrary.Result.Languge
 
     public class ServerSettingResult
     {
+        public int LiveConsultationRateSeconds { get; set; }
     }
 }
 

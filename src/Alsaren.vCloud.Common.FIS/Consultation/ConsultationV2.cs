@@ -4,21 +4,15 @@ using JsonRpcLite.Rpc;
 using Alsaren.IUS.Common.Log;
 using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.FIS.CrossPlatform.Common;
-using Alsaren.vCloud.FIS.CrossPlatform.Common.Command;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo;
-using WingInterfaceLibrary.DTO.Business;
 using WingInterfaceLibrary.DTO.Device;
-using Alsaren.vCloud.Protocol.Interfaces;
 using System.Collections.Generic;
 using Timer = System.Timers.Timer;
 using Alsaren.vCloud.Report;
 using WingInterfaceLibrary.LiveConsultation;
 using WingInterfaceLibrary.Interface;
-using WingInterfaceLibrary.DTO.IncrementalUpdateMessage;
-using Alsaren.vCloud.Protocol.Feature;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using WingInterfaceLibrary.DTO.LiveConsultation;
 using Newtonsoft.Json;
 
 namespace Alsaren.vCloud.Common.FIS.Consultation

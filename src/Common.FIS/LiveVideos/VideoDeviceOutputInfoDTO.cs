@@ -20,5 +20,13 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         public int VideoBitrate { get; set; }
 
         public int MinVideoBitrate { get; set; }
+
+        /// <summary>
+        /// 比较参数是否变化时使用
+        /// </summary>
+        public override string ToString()
+        {
+            return $"{VideoDeviceId},{VideoDeviceSourceType},{OutputWidth}*{OutputHeight},{VideoFps},{VideoBitrate},{MinVideoBitrate}";
+        }
     }
 }

@@ -8,7 +8,6 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
     using Alsaren.IUS.Common.Log;
     using WingInterfaceLibrary.LiveConsultation;
     using WingInterfaceLibrary.Request.Device;
-    using WingInterfaceLibrary.Net.Packet;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -127,7 +126,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             catch (Exception startWebConsultationException)
             {
                 Alsaren.IUS.Common.Log.Logger.WriteLineError($"Exception happened when StartWebConsultation {startWebConsultationException}");
-                Hangup(isByCode: true);
+                Hangup(true);
                 return new ResultInfoDTO()
                 {
                     IsSuccess = false,
@@ -315,7 +314,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             catch (Exception startLiveConsultationError)
             {
                 Alsaren.IUS.Common.Log.Logger.WriteLineError($"Exception happened when accept Consultation{startLiveConsultationError}");
-                Hangup(isByCode: false);
+                Hangup(false);
                 return new ResultInfoDTO()
                 {
                     IsSuccess = false,
@@ -397,7 +396,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             catch (Exception startOnlyForRtmpPushingError)
             {
                 Alsaren.IUS.Common.Log.Logger.WriteLineError($"Exception happened when only rtmp pushing:{startOnlyForRtmpPushingError}");
-                Hangup(isByCode: false);
+                Hangup(false);
                 return new ResultInfoDTO()
                 {
                     IsSuccess = false,

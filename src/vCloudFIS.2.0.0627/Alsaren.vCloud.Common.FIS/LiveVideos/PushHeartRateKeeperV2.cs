@@ -10,7 +10,6 @@ using Alsaren.IUS.Common.Network;
 using Alsaren.vCloud.Common.FIS.LiveVideos;
 using Alsaren.vCloud.Common.FIS.Helper;
 using WingInterfaceLibrary.Request.Education;
-using WingInterfaceLibrary.Response.Education;
 using WingInterfaceLibrary.LiveConsultation;
 using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
