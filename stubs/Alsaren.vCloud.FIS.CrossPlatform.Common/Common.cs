@@ -39,7 +39,8 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
         IOS,
         Android,
         MacOS,
-        Linux
+        Linux,
+        Native
     }
 
     public enum EnumDeviceStatus
