@@ -105,7 +105,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         /// <param name="liveEventArgs">直播状态</param>
         public void LiveStateChanged(LiveEventArgs liveEventArgs)
         {
-            _liveVideoPusher?.LiveStateChanged(liveEventArgs);
+            _liveVideoPusher?.LiveStateChanged(liveEventArgs, _currentPushType);
         }
 
         /// <summary>

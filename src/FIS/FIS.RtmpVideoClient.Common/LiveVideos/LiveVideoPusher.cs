@@ -63,7 +63,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             _pusherCreations.TryAdd(type, pusher);
         }
 
-        public void LiveStateChanged(LiveEventArgs e)
+        public void LiveStateChanged(LiveEventArgs e, EnumPusherType? pusherType = null)
         {
             try
             {
@@ -75,7 +75,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
 
                 if (e.IsLive)
                 {
-                    _currentPushType = ConvertToPusherType(e);
+                    _currentPushType = pusherType ?? ConvertToPusherType(e);
                     Logger.WriteLineInfo(string.Format("Current Push Type:{0}", _currentPushType));
                     InitPusher(_currentPushType);
                     StartPusher(e.ExtendedData);
