@@ -131,6 +131,7 @@ namespace VCloudServer
         public void Dispose()
         {
             V1.Dispose();
+            LiveService?.Dispose();
             Http.Dispose();
             VStation.Dispose();
         }
