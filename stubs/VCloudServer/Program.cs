@@ -47,6 +47,7 @@ namespace VCloudServer
             }
             Console.WriteLine($"V1 on 127.0.0.1:{server.V1.Port}, HTTP on {server.Http.BaseUrl}, vStation box on 127.0.0.1:{server.VStation.Port}, " +
                 $"data in {server.DataFolder}; end with Ctrl+D");
+            Console.WriteLine($"live service (push heart rate) on {server.LiveServiceUrl}");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

@@ -75,7 +75,7 @@ namespace VCloudServer
                 {
                     var account = Accounts.Values.FirstOrDefault(a => a.Id == request.RoomId);
                     var live = account == null ? null : LiveOf(account.Name);
-                    session.Account = request.RoomId;
+                    session.Account = request.RoomId; // the connection carries this terminal's heart rate
                     if (live?.RoomId > 0)
                     {
                         live.HeartRates++;
