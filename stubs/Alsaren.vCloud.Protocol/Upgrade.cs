@@ -21,9 +21,11 @@ namespace Alsaren.vCloud.Protocol.Messages.Upgrade
         U50
     }
 
+    /// <summary>None: no newer package; Normal: a newer one to offer.</summary>
     public enum UpgradeTypeEnum
     {
-        None
+        None,
+        Normal
     }
 
     public class GetUpgradeVersionRequest : ClientRequestMessage<GetUpgradeVersionRequest>
