@@ -1,7 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Alsaren.vCloud.Common.FIS;
+using Alsaren.vCloud.Common.FIS.AfterSales;
+using Alsaren.vCloud.Common.FIS.LiveVideos;
+using Alsaren.vCloud.Common.FIS.Upgraders;
+using Alsaren.vCloud.Protocol.Messages.Upgrade;
 
 namespace Example
 {
@@ -42,8 +47,68 @@ namespace Example
                 return 1;
             }
             Console.WriteLine($"organization: {terminal.GetOrganizationName()}");
+            UseAfterSales(terminal.GetFeature<IAfterSales>(TerminalFeatureType.AfterSales), folder);
+            UseUpgrade(terminal.GetFeature<IUpgraders>(TerminalFeatureType.Upgrade), folder, connectionInfo.SoftwareVersion);
+            UseLiveVideo(terminal.GetFeature<ILiveVideo>(TerminalFeatureType.LiveVideo));
             terminal.Disconnect();
             return 0;
+        }
+
+        /// <summary>Uploads a small log file for the after-sales engineer and reads it back.</summary>
+        private static void UseAfterSales(IAfterSales afterSales, string folder)
+        {
+            if (afterSales == null)
+            {
+                return;
+            }
+            var log = Path.Combine(folder, "aftersales.log");
+            File.WriteAllText(log, $"example log {DateTime.Now:O}");
+            var token = afterSales.UploadFile(log);
+            Console.WriteLine($"after-sales upload: {token}");
+            afterSales.GetFile(token, log + ".back");
+            Console.WriteLine($"after-sales file back: {File.ReadAllText(log + ".back")}");
+        }
+
+        /// <summary>Asks for a newer FIS package and downloads it when there is one.</summary>
+        private static void UseUpgrade(IUpgraders upgraders, string folder, string version)
+        {
+            if (upgraders == null)
+            {
+                return;
+            }
+            var upgrade = upgraders.IsHasNewPackage(UpgradePlatform.Windows, UpgradeType.FIS, version);
+            Console.WriteLine(upgrade.UpgradeUrl == "" ? $"upgrade: nothing newer than {version}" : $"upgrade: a newer package at {upgrade.UpgradeUrl}");
+            if (upgrade.UpgradeUrl != "")
+            {
+                var package = Path.Combine(folder, "upgrade.pkg");
+                upgraders.DownloadPackage(package, upgrade, p => Console.WriteLine($"upgrade: {p:P0}"));
+                Console.WriteLine($"upgrade: {new FileInfo(package).Length} bytes in {package}");
+            }
+        }
+
+        /// <summary>Switches the live on and waits for the server (e.g. its console's push lines) to start and close a live.</summary>
+        private static void UseLiveVideo(ILiveVideo live)
+        {
+            if (live == null)
+            {
+                return;
+            }
+            var frames = 0;
+            var stopped = new ManualResetEventSlim();
+            live.PreviewCameraCaptured += (s, e) => frames++;
+            live.LiveNotification += (s, e) =>
+            {
+                Console.WriteLine(e.IsLive ? $"live: pushing {e.Width}x{e.Height}" : "live: stopped");
+                if (!e.IsLive)
+                {
+                    stopped.Set();
+                }
+            };
+            live.ChangeCameraSettings(true, "camera0", "mic0", true, true, false);
+            Console.WriteLine($"live speed test: {live.StartSpeedTest()}");
+            Console.WriteLine("live: waiting up to 30 s for the server to start and close a live");
+            stopped.Wait(TimeSpan.FromSeconds(30));
+            Console.WriteLine($"live: camera preview frames: {frames}");
         }
     }
 }
