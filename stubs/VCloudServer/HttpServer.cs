@@ -110,6 +110,7 @@ namespace VCloudServer
                 if (path.StartsWith("storage/"))
                 {
                     Storage(context, Path.GetFileName(Uri.UnescapeDataString(path.Substring(8))));
+                    context.Response.Close();
                     return;
                 }
                 using var reader = new StreamReader(context.Request.InputStream);
