@@ -33,7 +33,8 @@ namespace VCloudServer
         {
             V1.Handle<AddRecordRequest>((session, request) =>
             {
-                if (LoggedOn(request)?.Id != request.TerminalId)
+                var account = LoggedOn(request);
+                if (account == null || account.Id != request.TerminalId)
                 {
                     return Result(false);
                 }
