@@ -5,7 +5,9 @@ using System.Threading;
 using Alsaren.vCloud.Common.FIS;
 using Alsaren.vCloud.Common.FIS.AfterSales;
 using Alsaren.vCloud.Common.FIS.LiveVideos;
+using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Common.FIS.Upgraders;
+using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Upgrade;
 
 namespace Example
@@ -47,11 +49,36 @@ namespace Example
                 return 1;
             }
             Console.WriteLine($"organization: {terminal.GetOrganizationName()}");
+            UseRemedical(terminal.GetFeature<IRemedical>(TerminalFeatureType.Remedical), folder);
             UseAfterSales(terminal.GetFeature<IAfterSales>(TerminalFeatureType.AfterSales), folder);
             UseUpgrade(terminal.GetFeature<IUpgraders>(TerminalFeatureType.Upgrade), folder, connectionInfo.SoftwareVersion);
             UseLiveVideo(terminal.GetFeature<ILiveVideo>(TerminalFeatureType.LiveVideo));
             terminal.Disconnect();
             return 0;
+        }
+
+        /// <summary>Uploads a small scan file to an exam of a patient.</summary>
+        private static void UseRemedical(IRemedical remedical, string folder)
+        {
+            if (remedical == null)
+            {
+                return;
+            }
+            var vid = Path.Combine(folder, "example.vid");
+            File.WriteAllText(vid, "example scan");
+            var done = new ManualResetEventSlim();
+            remedical.ScanDataChanged += (s, e) =>
+            {
+                Console.WriteLine($"scan data {e.ChangeType}: {e.ScanData.Status}");
+                if (e.ChangeType == ScanDataChangeType.Removed || e.ScanData.Status == UploadStatus.Fail)
+                {
+                    done.Set();
+                }
+            };
+            var patient = new PatientScanInfo { PatientId = "EX-P1", FirstName = "Example" };
+            var data = remedical.CreateScanData($"EX-E{DateTime.Now.Ticks}", "EX-W1", vid, VidType.Scan, "Example", patient, UploadStatus.Idle);
+            remedical.UploadScanData(data);
+            Console.WriteLine(done.Wait(30000) ? $"scan data sent to exam record {data.ExamRecordId}" : "scan data: upload timed out");
         }
 
         /// <summary>Uploads a small log file for the after-sales engineer and reads it back.</summary>
