@@ -9,6 +9,8 @@ namespace WingInterfaceLibrary.DTO
 {
     public class EchoResult
     {
+        /// <summary>0 when the server is well.</summary>
+        public int Code { get; set; }
     }
 }
 
@@ -75,6 +77,10 @@ namespace WingInterfaceLibrary.DTO.Device
     public class CacheDeviceDTO
     {
         public string DeviceCode { get; set; }
+
+        public bool IsEncryptedShow { get; set; }
+
+        public string OrganizationCode { get; set; }
     }
 
     public class DeviceExtendInfoDTO
@@ -276,6 +282,7 @@ namespace WingInterfaceLibrary.DTO.Organization
 {
     public class OrganizationDTO
     {
+        public string OrganizationName { get; set; }
     }
 }
 
@@ -339,6 +346,8 @@ namespace WingInterfaceLibrary.DTO.ServerInfo
 {
     public class ServerInfoDTO
     {
+        /// <summary>host[:port]</summary>
+        public string Host { get; set; }
     }
 }
 

@@ -23,10 +23,40 @@ namespace WingInterfaceLibrary.Request.Device
 {
     public class ConnectRequest
     {
+        public string DeviceUniqueCode { get; set; }
+
+        public string Password { get; set; }
+
+        public string DeviceModel { get; set; }
+
+        public string DeviceType { get; set; }
+
+        public string SoftwareVersion { get; set; }
+
+        public string SystemVersion { get; set; }
+
+        public string CPUModel { get; set; }
+
+        public string SystemLanguage { get; set; }
+
+        public string Description { get; set; }
+
+        public string Name { get; set; }
+
+        public string OrganizationCode { get; set; }
+
+        public string DepartmentCode { get; set; }
+
+        public LoginSource LoginSource { get; set; }
+
+        public Platform Platform { get; set; }
+
+        public string InstallVersion { get; set; }
     }
 
-    public class SetDeviceIsEncryptedShowRequest
+    public class SetDeviceIsEncryptedShowRequest : TokenRequest
     {
+        public bool IsEncryptedShow { get; set; }
     }
 
     public class CreateLiveRoomInfoRequest
@@ -331,8 +361,9 @@ namespace WingInterfaceLibrary.Request.Upgrade
 
 namespace WingInterfaceLibrary.Request.User
 {
-    public class GetOrganizationByCodeRequest
+    public class GetOrganizationByCodeRequest : TokenRequest
     {
+        public string OrganizationCode { get; set; }
     }
 
     public class GetPackageByUniquedCodeRequest

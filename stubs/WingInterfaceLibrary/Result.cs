@@ -39,6 +39,34 @@ namespace WingInterfaceLibrary.Result.Languge
 {
     public class DeviceServerSettingResult
     {
+        public bool IsUploadThumbnail { get; set; }
+
+        public OrganizationPatientTypeEnum PatientType { get; set; }
+
+        public int HeartRateSeconds { get; set; }
+
+        /// <summary>The notification WebSocket's URL: {0} is the token, {1} a number.</summary>
+        public string NotificationUrl { get; set; }
+
+        public bool MergedChannel { get; set; }
+
+        public int LiveConsultationRateSeconds { get; set; }
+
+        public int MergedVideoOutputHeight { get; set; }
+
+        public int MergedVideoOutputWidth { get; set; }
+
+        public bool IsSelfRtcService { get; set; }
+
+        public int RemoteControlHeartRateSeconds { get; set; }
+
+        public string LiveProtocol { get; set; }
+
+        public TransactionStatusEnum LiveProtocolType { get; set; }
+
+        public string FISWebUrl { get; set; }
+
+        public IDictionary<string, string> ServerConfigList { get; set; }
     }
 
     public class ServerSettingResult

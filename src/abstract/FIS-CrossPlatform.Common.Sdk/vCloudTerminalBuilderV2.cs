@@ -13,7 +13,6 @@ using JsonRpcLite.Rpc;
 using Newtonsoft.Json;
 using Alsaren.vCloud.Common.FIS.Helper;
 using WingInterfaceLibrary.DTO.ServerInfo;
-using WingInterfaceLibrary.Enumerator;
 using WingInterfaceLibrary.Interface;
 using WingInterfaceLibrary.Request.FastestServer;
 
