@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using WingInterfaceLibrary.Enum;
 
 namespace VCloudServer
 {
@@ -67,17 +68,38 @@ namespace VCloudServer
 
         public bool IsNotificationConnected(string token) => _sockets.ContainsKey(token);
 
-        /// <summary>Sends a notification (its JSON, as a binary frame) to the terminal whose token opened the WebSocket.</summary>
-        public void Push(string token, object notification)
+        /// <summary>Sends a notification to the terminal whose token opened the WebSocket, as a binary frame of the flat JSON
+        /// object FISWebSocket reads: the notification's fields plus NotificationType (its number). False when no socket is open.</summary>
+        public bool Push(string token, NotificationEnum.NotificationTypeEnum type, object notification)
         {
-            if (_sockets.TryGetValue(token, out var socket))
+            if (!_sockets.TryGetValue(token, out var socket))
             {
-                var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(notification, notification.GetType()));
-                lock (socket)
-                {
-                    socket.SendAsync(bytes, WebSocketMessageType.Binary, true, CancellationToken.None).GetAwaiter().GetResult();
-                }
+                return false;
             }
+            var json = JsonSerializer.SerializeToNode(notification, notification.GetType()).AsObject();
+            json["NotificationType"] = (int)type;
+            lock (socket)
+            {
+                socket.SendAsync(Encoding.UTF8.GetBytes(json.ToJsonString()), WebSocketMessageType.Binary, true, CancellationToken.None).GetAwaiter().GetResult();
+            }
+            return true;
+        }
+
+        /// <summary>Closes the port and the notification sockets, as a server that goes away; the answers stay registered.</summary>
+        public void Stop()
+        {
+            foreach (var socket in _sockets.Values)
+            {
+                socket.Abort();
+            }
+            _listener.Stop();
+        }
+
+        /// <summary>Opens the port again, as a server that comes back.</summary>
+        public void Start()
+        {
+            _listener.Start();
+            Task.Run(ServeAsync);
         }
 
         private async Task ServeAsync()

@@ -57,7 +57,8 @@ namespace VCloudServer
                     Console.WriteLine("usage: push <terminal name> <notification type> <json>");
                     continue;
                 }
-                Console.WriteLine(server.Push(parts[1], parts[2], parts.Length > 3 ? parts[3] : "{}") ? "pushed" : "not pushed");
+                var json = parts.Length > 3 ? parts[3] : "{}";
+                Console.WriteLine(server.Push(parts[1], parts[2], json) || server.PushV2(parts[1], parts[2], json) ? "pushed" : "not pushed");
             }
             return 0;
         }

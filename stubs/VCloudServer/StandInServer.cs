@@ -65,6 +65,7 @@ namespace VCloudServer
             Http.Authorize = (name, authorization) => authorization == Authorization(name);
             V1 = new V1Server(v1Port);
             AddV1Handlers();
+            AddV2Handlers();
         }
 
         /// <summary>The answers of the V1 port, one partial method an area (each in its own file).</summary>
@@ -99,6 +100,18 @@ namespace VCloudServer
         {
             V1 = new V1Server(V1.Port);
             AddV1Handlers();
+        }
+
+        /// <summary>Closes the HTTP port (JSON-RPC, storage, notifications), as a server that goes away; its answers stay.</summary>
+        public void StopHttp()
+        {
+            Http.Stop();
+        }
+
+        /// <summary>Opens the HTTP port again, as a server that comes back.</summary>
+        public void StartHttp()
+        {
+            Http.Start();
         }
 
         public string V1Url => $"127.0.0.1:{V1.Port}";

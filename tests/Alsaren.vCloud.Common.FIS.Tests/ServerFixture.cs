@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Alsaren.vCloud.FIS.CrossPlatform.Common;
 using VCloudServer;
 using Xunit;
 
@@ -38,6 +39,17 @@ namespace Alsaren.vCloud.Common.FIS.Tests
                 USScreenWidth = 640,
                 USScreenHeight = 480
             };
+        }
+
+        /// <summary>What the host gives the V2 builder (a user-defined password, a device type), pointing at the stand-in server's
+        /// HTTP port; the host also sets its machine id.</summary>
+        public ConnectionInfo V2ConnectionInfo(string name, string password, params TerminalFeatureType[] features)
+        {
+            CommonParameter.Instance.MachineId = "SN-" + name;
+            var connectionInfo = V1ConnectionInfo(name, password, null, true, features);
+            connectionInfo.ServerUrl = $"127.0.0.1:{Server.Http.Port}";
+            connectionInfo.DeviceType = "US";
+            return connectionInfo;
         }
 
         /// <summary>Polls until the condition holds or the seconds run out.</summary>
