@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Alsaren.vCloud.Common.FIS;
+using Alsaren.vCloud.FIS.CrossPlatform.Common;
 
 namespace Example
 {
@@ -32,6 +33,24 @@ namespace Example
                 USScreenWidth = 640,
                 USScreenHeight = 480
             };
+
+            if (args[0] == "v2")
+            {
+                connectionInfo.Account.IsUserDefined = true;
+                connectionInfo.DeviceType = "US";
+                CommonParameter.Instance.MachineId = connectionInfo.SerialNumber;
+                var terminalV2 = new vCloudTerminalBuilderV2().Connect(connectionInfo, false, false, "", "");
+                terminalV2.StatusChanged += (s, e) => Console.WriteLine($"status: {terminalV2.Status}");
+                Console.WriteLine($"status: {terminalV2.Status}, device code: {terminalV2.DeviceCode}, unique id: {terminalV2.UniqueId}");
+                if (terminalV2.Status != TerminalStatus.Logon)
+                {
+                    terminalV2.Dispose();
+                    return 1;
+                }
+                Console.WriteLine($"organization: {terminalV2.GetOrganizationName()}");
+                terminalV2.Disconnect();
+                return 0;
+            }
 
             vCloudTerminalInitializer.Initialize();
             var terminal = new vCloudTerminalBuilder().Connect(connectionInfo);
