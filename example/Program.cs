@@ -9,6 +9,7 @@ using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Common.FIS.Upgraders;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Upgrade;
+using Alsaren.vCloud.FIS.CrossPlatform.Common;
 
 namespace Example
 {
@@ -39,6 +40,24 @@ namespace Example
                 USScreenWidth = 640,
                 USScreenHeight = 480
             };
+
+            if (args[0] == "v2")
+            {
+                connectionInfo.Account.IsUserDefined = true;
+                connectionInfo.DeviceType = "US";
+                CommonParameter.Instance.MachineId = connectionInfo.SerialNumber;
+                var terminalV2 = new vCloudTerminalBuilderV2().Connect(connectionInfo, false, false, "", "");
+                terminalV2.StatusChanged += (s, e) => Console.WriteLine($"status: {terminalV2.Status}");
+                Console.WriteLine($"status: {terminalV2.Status}, device code: {terminalV2.DeviceCode}, unique id: {terminalV2.UniqueId}");
+                if (terminalV2.Status != TerminalStatus.Logon)
+                {
+                    terminalV2.Dispose();
+                    return 1;
+                }
+                Console.WriteLine($"organization: {terminalV2.GetOrganizationName()}");
+                terminalV2.Disconnect();
+                return 0;
+            }
 
             vCloudTerminalInitializer.Initialize();
             var terminal = new vCloudTerminalBuilder().Connect(connectionInfo);
