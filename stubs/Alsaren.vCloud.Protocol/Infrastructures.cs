@@ -153,7 +153,8 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
     }
 
     /// <summary>The states of the files of several SDK versions, each in its own words; Meeting (the recipient's word),
-    /// Consultation (the client base's) and InConsultation (the facade's) are one state, so are Undefined and Unknown.</summary>
+    /// Consultation (the client base's) and InConsultation (the facade's) are one state, so are Undefined and Unknown, and so
+    /// are Initialized (the meeting results' word) and Stream (the consultation video's: the room is up, its streams flow).</summary>
     public enum LiveStates
     {
         Offline,
@@ -175,11 +176,11 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
         Receiving,
         Connecting,
         Initialized,
+        Stream = Initialized,
         Busy,
         Error,
         Cancelled,
         Eject,
-        Stream,
         OnlineCanRequestConsultation,
         WaitForDoctorConsultationRequestResponse,
         BeConnected,
