@@ -10,7 +10,8 @@ namespace VCloudServer
         /// <summary>
         /// dotnet run --project stubs/VCloudServer -- [--v1-port N] [--http-port N] [--vstation-port N] [--data DIR]
         ///     [--account name:password:organization]...
-        /// Then lines on standard input: push &lt;terminal name&gt; &lt;notification type&gt; &lt;json&gt;
+        /// Then lines on standard input: push &lt;terminal name&gt; &lt;notification type&gt; &lt;json&gt;, or a consultation line
+        /// (StandInServer.Consult)
         /// </summary>
         public static int Main(string[] args)
         {
@@ -53,7 +54,7 @@ namespace VCloudServer
                 var parts = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length < 3 || parts[0] != "push")
                 {
-                    Console.WriteLine("usage: push <terminal name> <notification type> <json>");
+                    Console.WriteLine(server.Consult(line) ?? "usage: push <terminal name> <notification type> <json>");
                     continue;
                 }
                 Console.WriteLine(server.Push(parts[1], parts[2], parts.Length > 3 ? parts[3] : "{}") ? "pushed" : "not pushed");

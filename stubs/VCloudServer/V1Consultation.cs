@@ -98,7 +98,8 @@ namespace VCloudServer
         {
             var hospital = Hospitals.GetOrAdd(name, n => new HospitalInfoMessage
             {
-                Id = Guid.NewGuid().ToString("N"), Name = n, SuperiorHospitals = new List<OrganizationMessage>(), LowerHospitals = new List<OrganizationMessage>()
+                Id = Guid.NewGuid().ToString("N"), Name = n, SuperiorHospitals = new List<OrganizationMessage>(),
+                LowerHospitals = new List<OrganizationMessage>()
             });
             if (superior != null)
             {
@@ -189,6 +190,46 @@ namespace VCloudServer
             }
         }
 
+        /// <summary>The console's consultation lines (null for another line): doctor &lt;name&gt; &lt;password&gt; &lt;hospital&gt;
+        /// [&lt;superior hospital&gt;] (on line, may consult); meeting &lt;initiator&gt; &lt;terminal&gt; rtc|rtmp &lt;recipient&gt;...;
+        /// answer &lt;doctor&gt; yes|no; board &lt;doctor&gt; [&lt;json&gt;]; emergency &lt;expert&gt; &lt;doctor&gt;;
+        /// answer-emergency &lt;expert&gt; yes|no; scan &lt;qr code&gt; &lt;doctor&gt;.</summary>
+        public string Consult(string line)
+        {
+            var p = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            try
+            {
+                switch (p.FirstOrDefault())
+                {
+                    case "doctor":
+                        Hospital(p[3], p.Length > 4 ? p[4] : null);
+                        AddDoctor(p[1], p[2], p[3], "RemoteDiagnosis").Online = true;
+                        return "added";
+                    case "meeting":
+                        return "room " + StartMeeting(p[1], p[2], p[3] == "rtmp" ? LiveProtocol.Rtmp : LiveProtocol.Rtc, p.Skip(4).ToArray()).RoomId;
+                    case "answer":
+                        AnswerMeeting(p[1], p[2] == "yes");
+                        return "answered";
+                    case "board":
+                        Board(p[1], p.Length > 2 ? string.Join(' ', p.Skip(2)) : null);
+                        return "drawn";
+                    case "emergency":
+                        return "emergency " + RequestEmergency(p[1], p[2]);
+                    case "answer-emergency":
+                        AnswerEmergency(p[1], p[2] == "yes");
+                        return "answered";
+                    case "scan":
+                        return ScanQRCode(p[1], p[2]) ? "scanned" : "no such doctor or connection";
+                }
+                return null;
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is KeyNotFoundException || e is InvalidOperationException
+                || e is FormatException)
+            {
+                return "not done: " + e.Message;
+            }
+        }
+
         partial void AddConsultationHandlers()
         {
             V1.Handle<ClientLoginRequest2>((session, request) => DoctorLogon(session, request.Name, request.Password));
@@ -225,7 +266,8 @@ namespace VCloudServer
                 var filter = request.Filter;
                 return Caller(request) == null ? Result(false) : new FindNewAppointmentsResult6
                 {
-                    AppointmentsMessages = Appointments.Values.Where(a => (a.DoctorInfo.Id == request.UserId || a.ExpertInfo?.Id == request.UserId) && (filter == null
+                    AppointmentsMessages = Appointments.Values.Where(a => (a.DoctorInfo.Id == request.UserId || a.ExpertInfo?.Id == request.UserId)
+                            && (filter == null
                             || Between(filter.IsCreateTime == true ? a.CreateTime : a.AppointmentTime, filter.StartDateTime, filter.EndDateTime)
                             && (string.IsNullOrEmpty(filter.Keyword) || a.PatientInfo.Name?.Contains(filter.Keyword) == true)))
                         .OrderByDescending(a => a.CreateTime).Skip(request.PageIndex * request.PageSize).Take(request.PageSize).ToList()
@@ -256,10 +298,10 @@ namespace VCloudServer
                 {
                     return Result(false);
                 }
-                Fill(appointment, request.Name, request.Gender, request.Age, request.Birthday, request.ContactInfo, request.History, request.PrimaryDiagnosis,
-                    request.HospitalId, request.ExpertId, request.AppointDate, request.InspectionItems, request.DeviceModel, request.ScanDoctor);
                 appointment.PatientInfo.ID = request.PatientId;
                 appointment.TerminalInfo.Id = request.TerminalId;
+                Fill(appointment, request.Name, request.Gender, request.Age, request.Birthday, request.ContactInfo, request.History, request.PrimaryDiagnosis,
+                    request.HospitalId, request.ExpertId, request.AppointDate, request.InspectionItems, request.DeviceModel, request.ScanDoctor);
                 if (appointment.State == ConsultationState.Rejected)
                 {
                     appointment.State = ConsultationState.WaitForReceiving;
@@ -323,11 +365,13 @@ namespace VCloudServer
             });
             V1.Handle<AcceptMeetingRequest>((session, request) => new AcceptMeetingResult
             {
-                State = Meetings.TryGetValue(request.RoomId ?? "", out var meeting) && Join(meeting, request.RecipientId) ? LiveStates.Initialized : LiveStates.Closed
+                State = Meetings.TryGetValue(request.RoomId ?? "", out var meeting) && Join(meeting, request.RecipientId)
+                    ? LiveStates.Initialized : LiveStates.Closed
             });
             V1.Handle<RejectMeetingRequest>((session, request) => new MeetingResult
             {
-                State = Meetings.TryGetValue(request.RoomId ?? "", out var meeting) && Reject(meeting, request.RecipientId) ? LiveStates.Idle : LiveStates.Closed
+                State = Meetings.TryGetValue(request.RoomId ?? "", out var meeting) && Reject(meeting, request.RecipientId)
+                    ? LiveStates.Idle : LiveStates.Closed
             });
             V1.Handle<ExitMeetingRequest>((session, request) =>
             {
@@ -370,8 +414,10 @@ namespace VCloudServer
             V1.Handle<FindSortedExpertsRequest2>((session, request) =>
             {
                 var asker = Caller(request);
-                var experts = Doctors.Values.Where(d => asker != null && asker.Hospital.SuperiorHospitals.Any(h => h.OrganizationId == d.Hospital.Id)).ToList();
-                var free = experts.Where(d => d.Online && !Meetings.Values.Any(m => m.Members.Any(x => x.Id == d.Account.Id))).OrderBy(d => d.Account.Name).ToList();
+                var experts = Doctors.Values.Where(d => asker != null && asker.Hospital.SuperiorHospitals.Any(h => h.OrganizationId == d.Hospital.Id))
+                    .ToList();
+                var free = experts.Where(d => d.Online && !Meetings.Values.Any(m => m.Members.Any(x => x.Id == d.Account.Id)))
+                    .OrderBy(d => d.Account.Name).ToList();
                 return new FindSortedExpertsResult2
                 {
                     NoExpertCause = free.Count > 0 || experts.Count == 0 ? NoExpertCause.Unknow
@@ -390,7 +436,10 @@ namespace VCloudServer
                 {
                     return new CreateAndStartEmergencyConsultationResult();
                 }
-                var emergency = new Emergency { Asker = asker, Asked = expert, TerminalId = Accounts.Values.FirstOrDefault(a => a.UniqueId == request.EquCode)?.Id };
+                var emergency = new Emergency
+                {
+                    Asker = asker, Asked = expert, TerminalId = Accounts.Values.FirstOrDefault(a => a.UniqueId == request.EquCode)?.Id
+                };
                 Emergencies[emergency.Id] = emergency;
                 PushTo(expert.Account.Id, new EmergencyConsultationRequestNotification
                 {
@@ -469,7 +518,8 @@ namespace VCloudServer
             appointment.CentralHospitalId = hospitalId;
             appointment.CentralHospitalName = Hospitals.Values.FirstOrDefault(h => h.Id == hospitalId)?.Name;
             appointment.ExpertInfo = DoctorMessage(DoctorById(expertId));
-            (appointment.AppointmentTime, appointment.CheckPoint, appointment.DeviceModel, appointment.ScanDoctor) = (appointDate, checkPoint, deviceModel, scanDoctor);
+            (appointment.AppointmentTime, appointment.CheckPoint, appointment.DeviceModel, appointment.ScanDoctor) =
+                (appointDate, checkPoint, deviceModel, scanDoctor);
             appointment.TerminalInfo.Name = Accounts.Values.FirstOrDefault(a => a.Id == appointment.TerminalInfo.Id)?.Name;
             appointment.TerminalInfo.Model = deviceModel;
         }
@@ -492,7 +542,8 @@ namespace VCloudServer
             meeting.Terminal = new LiveTerminalMessage
             {
                 Id = terminalId, RoomId = meeting.RoomId, IntegerRoomId = meeting.IntegerRoomId, TerminalIntegerRoomId = meeting.IntegerRoomId,
-                LiveProtocol = protocol, TerminalLiveEnabled = true, CameraLiveEnabled = true, TerminalUrl = Rtmp(terminalId), CameraUrl = Rtmp(terminalId + "/camera"),
+                LiveProtocol = protocol, TerminalLiveEnabled = true, CameraLiveEnabled = true, TerminalUrl = Rtmp(terminalId),
+                CameraUrl = Rtmp(terminalId + "/camera"),
                 State = Accounts.Values.Any(a => a.Id == terminalId && a.SessionId != null) ? LiveStates.Stream : LiveStates.Offline
             };
             meeting.Members.Add(Member(meeting, initiator, MeetingRoleType.Initiator, LiveStates.Stream));
@@ -586,7 +637,10 @@ namespace VCloudServer
             {
                 return false;
             }
-            PushTo(emergency.Asker.Account.Id, new RejectEmergencyConsultationNotification { Reason = "Rejected", ConsultationId = id, ExpertId = emergency.Asked.Account.Id });
+            PushTo(emergency.Asker.Account.Id, new RejectEmergencyConsultationNotification
+            {
+                Reason = "Rejected", ConsultationId = id, ExpertId = emergency.Asked.Account.Id
+            });
             return true;
         }
 
