@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Alsaren.vCloud.Common.FIS;
 using Alsaren.vCloud.Common.FIS.AfterSales;
+using Alsaren.vCloud.Common.FIS.Consultation;
 using Alsaren.vCloud.Common.FIS.LiveVideos;
 using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Common.FIS.Upgraders;
@@ -72,6 +73,7 @@ namespace Example
             UseAfterSales(terminal.GetFeature<IAfterSales>(TerminalFeatureType.AfterSales), folder);
             UseUpgrade(terminal.GetFeature<IUpgraders>(TerminalFeatureType.Upgrade), folder, connectionInfo.SoftwareVersion);
             UseLiveVideo(terminal.GetFeature<ILiveVideo>(TerminalFeatureType.LiveVideo));
+            UseConsultation(terminal.GetFeature<IConsultation>(TerminalFeatureType.Consultation));
             terminal.Disconnect();
             return 0;
         }
@@ -98,6 +100,25 @@ namespace Example
             var data = remedical.CreateScanData($"EX-E{DateTime.Now.Ticks}", "EX-W1", vid, VidType.Scan, "Example", patient, UploadStatus.Idle);
             remedical.UploadScanData(data);
             Console.WriteLine(done.Wait(30000) ? $"scan data sent to exam record {data.ExamRecordId}" : "scan data: upload timed out");
+        }
+
+        /// <summary>Logs on the doctor given as EXAMPLE_DOCTOR=name:password, lists the experts and records, logs off.</summary>
+        private static void UseConsultation(IConsultation consultation)
+        {
+            var doctor = Environment.GetEnvironmentVariable("EXAMPLE_DOCTOR")?.Split(':');
+            if (consultation == null || doctor?.Length != 2)
+            {
+                return;
+            }
+            consultation.UserStatusChanged += (s, e) => Console.WriteLine($"doctor {e.AccountName}: {e.Status}");
+            consultation.Login(doctor[0], doctor[1], false);
+            var hospital = consultation.GetHospitalInfo();
+            var superior = hospital?.SuperiorHospitals?.FirstOrDefault();
+            Console.WriteLine($"hospital: {hospital?.Name}, experts at {superior?.Name}: " +
+                string.Join(", ", consultation.GetExperts(superior?.Id).Select(x => x.Name)));
+            Console.WriteLine($"consultation records listed: {consultation.GetConsultationRecordList(0, 10, null)}");
+            consultation.LogOff();
+            Console.WriteLine($"QR code to log on with: {consultation.GetQRCodeInfoForScanLogin()}");
         }
 
         /// <summary>Uploads a small log file for the after-sales engineer and reads it back.</summary>
