@@ -159,13 +159,21 @@ namespace Alsaren.vCloud.Common.FIS.Tests
         [Fact]
         public void ListsBrandsModelsAndTheirResolutionAndTestsTheSpeed()
         {
+            // The server's brands are shared with the V1 tests: this one is taken away again.
             _fixture.Server.AddRecommendedResolution("BrandV2", "M1", 1280, 720);
             _fixture.Server.AddRecommendedResolution("BrandV2", "M2", 1920, 1080);
             var (terminal, video) = Connect("v2-live-brands");
-            Assert.Contains("BrandV2", video.GetBrandList());
-            Assert.Equal(new[] { "M1", "M2" }, video.GetModelList("BrandV2"));
-            var resolution = video.GetRecommandResolution("BrandV2", "M2");
-            Assert.Equal(("BrandV2", "M2", 1920, 1080), (resolution.Brand, resolution.Model, resolution.Width, resolution.Height));
+            try
+            {
+                Assert.Contains("BrandV2", video.GetBrandList());
+                Assert.Equal(new[] { "M1", "M2" }, video.GetModelList("BrandV2"));
+                var resolution = video.GetRecommandResolution("BrandV2", "M2");
+                Assert.Equal(("BrandV2", "M2", 1920, 1080), (resolution.Brand, resolution.Model, resolution.Width, resolution.Height));
+            }
+            finally
+            {
+                _fixture.Server.PushLiveConfigs.RemoveAll(c => c.Brand == "BrandV2");
+            }
             Assert.True(video.StartSpeedTest());
             Assert.Contains(_fixture.Server.Http.Calls, c => c.Method == "IDeviceService.CreateLiveRoomInfoAsync" && c.Params.Contains("SN-v2-live-brands"));
             terminal.Disconnect();
