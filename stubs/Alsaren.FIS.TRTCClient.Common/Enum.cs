@@ -7,6 +7,7 @@ namespace Alsaren.FIS.TRTCClient.Common.Enum
     {
         Main,
         Big = Main,
+        RootCam = Main,
         UltraVision,
         ConsultationPerson,
         camera = ConsultationPerson,

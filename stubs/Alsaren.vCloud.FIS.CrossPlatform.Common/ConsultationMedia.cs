@@ -45,7 +45,8 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
         MainScreenAndCamera = Desktop,
         Peripheral,
         SingleCamera = Peripheral,
-        Camera = Peripheral
+        Camera = Peripheral,
+        Camer = Peripheral
     }
 }
 

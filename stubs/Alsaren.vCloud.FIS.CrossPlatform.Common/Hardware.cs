@@ -2,7 +2,17 @@
 // resolutions of the (generated) capture devices and the capture-card driver set-up.
 using System.Collections.Generic;
 using Alsaren.FIS.TRTCClient.Common.Enum;
+using Alsaren.vCloud.FIS.CrossPlatform.Common.Enum;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo;
+
+namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
+{
+    public enum EnumHardwareType
+    {
+        VideoCapture,
+        Camera
+    }
+}
 
 namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Hardware
 {
@@ -17,6 +27,16 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Hardware
             Width = width;
             Height = height;
         }
+    }
+
+    /// <summary>A capture device and the sizes it captures.</summary>
+    public class HardwareInfo
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public List<CameraCaptureCapability> Capabilities { get; set; }
     }
 
     public class DriverHelper
@@ -40,6 +60,19 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Hardware.Cameras
             EnumLiveChannelCategory category)
         {
             return new CameraCaptureCapability(width, height);
+        }
+
+        /// <summary>The generated device of the kind (a capture card or a camera), with the common capture sizes.</summary>
+        public List<HardwareInfo> GetHardwareList(EnumHardwareType type)
+        {
+            return new List<HardwareInfo>
+            {
+                new HardwareInfo
+                {
+                    Id = type.ToString(), Name = type.ToString(),
+                    Capabilities = new List<CameraCaptureCapability> { new CameraCaptureCapability(640, 480), new CameraCaptureCapability(1280, 720) }
+                }
+            };
         }
 
         /// <summary>Stops the host's camera preview so that a consultation can take the camera. The generated devices are

@@ -196,6 +196,12 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
     public class CPTestLivePushConfiguration : CPPushConfiguration
     {
         public static CPTestLivePushConfiguration Instance { get; } = new CPTestLivePushConfiguration();
+
+        /// <summary>A test push pushes data (the self-test never sets it).</summary>
+        private CPTestLivePushConfiguration()
+        {
+            ShouldPushData = true;
+        }
     }
 
     /// <summary>A capture device (camera or capture card) and the channel it feeds.</summary>
@@ -347,8 +353,9 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
         public int MinBitrate { get; }
 
-        public RtcUserInfo(EnumLiveChannelCategory category, string userId, string userSign, int width, int height, int frameRate,
-            int bitrate, int minBitrate) : base(category, width, height)
+        /// <summary>Without a frame rate the channel is captured at 15 fps, as the stand-in capturers do; no bitrates: 0.</summary>
+        public RtcUserInfo(EnumLiveChannelCategory category, string userId, string userSign, int width, int height, int frameRate = 15,
+            int bitrate = 0, int minBitrate = 0) : base(category, width, height)
         {
             UserId = userId;
             UserSign = userSign;

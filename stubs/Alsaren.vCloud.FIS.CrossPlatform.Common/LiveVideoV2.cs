@@ -41,6 +41,12 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Enum
         Education,
         LiveCode = Education
     }
+
+    /// <summary>The V2 channel state under the name the self-test reads (one value with DeviceLiveStateEnum's).</summary>
+    public static class EnumDeviceLiveState
+    {
+        public const DeviceLiveStateEnum Pushing = DeviceLiveStateEnum.Pushing;
+    }
 }
 
 namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo.Interface

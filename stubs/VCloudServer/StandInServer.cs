@@ -77,6 +77,7 @@ namespace VCloudServer
             AddAfterSalesHandlers();
             AddUpgradeLogTeachingHandlers();
             AddConsultationHandlers();
+            AddHostHelperHandlers();
         }
 
         partial void AddRemedicalHandlers();

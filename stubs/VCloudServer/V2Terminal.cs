@@ -46,6 +46,7 @@ namespace VCloudServer
             AddV2LiveHandlers();
             AddV2AfterSalesHandlers();
             AddV2ConsultationHandlers();
+            AddV2HostHelperHandlers();
         }
 
         partial void AddV2RemedicalHandlers();

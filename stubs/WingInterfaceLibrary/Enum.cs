@@ -40,7 +40,9 @@ namespace WingInterfaceLibrary.Enum
         TransactionFinished,
         VRTCMode,
         WebRTC = VRTCMode,
+        RTC = VRTCMode,
         HPVCMode,
+        VRTC = HPVCMode,
         RTMPMode
     }
 

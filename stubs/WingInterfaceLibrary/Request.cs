@@ -311,6 +311,7 @@ namespace WingInterfaceLibrary.Request.Storage
 
     public class CheckStorageRequest
     {
+        public string FileName { get; set; }
     }
 }
 

@@ -32,6 +32,12 @@ namespace WingInterfaceLibrary.Result.Device
         public string UserCode { get; set; }
 
         public string UserSign { get; set; }
+
+        public TransactionStatusEnum LiveProtocol { get; set; }
+
+        public int RoomNo { get; set; }
+
+        public LiveConsultation.LiveData LiveData { get; set; }
     }
 }
 

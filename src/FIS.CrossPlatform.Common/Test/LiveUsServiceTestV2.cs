@@ -12,7 +12,6 @@ using Alsaren.vCloud.FIS.CrossPlatform.Common.Hardware;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo.Interface;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using WingInterfaceLibrary.Domain.Live;
 using WingInterfaceLibrary.Enum;
 using WingInterfaceLibrary.Interface;
 using WingInterfaceLibrary.Request.Device;

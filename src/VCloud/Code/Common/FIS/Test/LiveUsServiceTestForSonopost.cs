@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using Alsaren.FIS.TRTCClient.Common;
 using Alsaren.FIS.TRTCClient.Common.Enum;
-using Alsaren.FIS.TRTCClient.Common.Model;
 using Alsaren.IUS.Common.Log;
 using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Transfer;
