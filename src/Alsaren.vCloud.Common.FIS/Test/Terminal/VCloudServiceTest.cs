@@ -135,6 +135,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 ((VCloudServerConnectionTest)_cloudServerConnectionTest).Close();
             else
                 ((VCloudServerConnectionTestV2)_cloudServerConnectionTest).Close();
+            _cloudServerConnectionTest.Status = VCloudTestItemStatus.None;
 
             Logger.WriteLineInfo("vCloudServiceTest - Skip current vCloud server test item");
 
