@@ -75,12 +75,6 @@ namespace VCloudServer
                 }).ToList();
             });
             // No token: a device that tests its speed is known by its unique code.
-            Http.Rpc<CreateLiveRoomInfoRequest>(nameof(IDeviceService), "CreateLiveRoomInfoAsync", request =>
-            {
-                var user = "speedtest_" + request.DeviceUniqueCode;
-                return string.IsNullOrEmpty(request.DeviceUniqueCode) ? throw new RpcError(-32602, "no device")
-                    : new CreateLiveRoomInfoResult { AppId = LiveAppId, UserCode = user, UserSign = LiveSign(user) };
-            });
             Http.Rpc<LiveConsultationHeartRateRequest>(nameof(ILiveConsultationService), "HeartRateAsync", request =>
                 new LiveConsultationHeartRateResult { ConsultationCode = PushHeartRate(request.Token, request.ConsultationCode) });
             Http.Rpc<LiveHeartRateRequest>(nameof(IEducationService), "HeartRateAsync", request =>
