@@ -393,7 +393,11 @@ namespace WingInterfaceLibrary.ResearchEdition
         public string Keyword { get; set; }
     }
 
+    /// <summary>A research project a device may take part in (its code is the projectCode of scan data and reports).</summary>
     public class ResearchProjectBaseDTO
     {
+        public string ProjectCode { get; set; }
+
+        public string ProjectName { get; set; }
     }
 }
