@@ -148,7 +148,7 @@ namespace VCloudServer
             Http.Rpc<QueryExamListRequest>(nameof(IRemedicalService), "QueryExamListAsync", request =>
             {
                 var account = V2Account(request.Token);
-                var exams = V2Exams.Values.Where(e => e.Device == account.Name && e.Status.ToString() == request.ExamStatus.ToString()
+                var exams = V2Exams.Values.Where(e => e.Device == account.Name && (int)e.Status == (int)request.ExamStatus
                     && e.CreateTime >= request.StartTime.ToUniversalTime() && e.CreateTime <= request.EndTime.ToUniversalTime()).OrderBy(e => e.CreateTime).ToList();
                 return new PageResult<QueryExamInfoResult>
                 {
