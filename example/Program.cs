@@ -9,8 +9,10 @@ using Alsaren.vCloud.Common.FIS.LiveVideos;
 using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Common.FIS.Upgraders;
 using Alsaren.vCloud.Protocol.Infrastructures;
+using Alsaren.vCloud.Common.Vid2;
 using Alsaren.vCloud.Protocol.Messages.Upgrade;
 using Alsaren.vCloud.FIS.CrossPlatform.Common;
+using SkiaSharp;
 
 namespace Example
 {
@@ -56,6 +58,8 @@ namespace Example
                     return 1;
                 }
                 Console.WriteLine($"organization: {terminalV2.GetOrganizationName()}");
+                UseRemedicalV2(terminalV2.GetFeature<IRemedicalV2>(TerminalFeatureType.Remedical), folder);
+                UseLiveVideoV2(terminalV2.GetFeature<ILiveVideoV2>(TerminalFeatureType.LiveVideo));
                 terminalV2.Disconnect();
                 return 0;
             }
@@ -76,6 +80,54 @@ namespace Example
             UseConsultation(terminal.GetFeature<IConsultation>(TerminalFeatureType.Consultation));
             terminal.Disconnect();
             return 0;
+        }
+
+        /// <summary>Uploads a one-frame scan (a .vid written through Vid2) to a new V2 exam of a patient.</summary>
+        private static void UseRemedicalV2(IRemedicalV2 remedical, string folder)
+        {
+            if (remedical == null)
+            {
+                return;
+            }
+            var vid = Path.Combine(folder, "example-v2.vid");
+            using (var image = new AlsarenImageData(vid, OperationMode.CreateMode))
+            using (var frame = new SKBitmap(160, 120))
+            {
+                image.AddProbe(new AlsarenProbe("L10", AlsarenProbeType.Sampling, new AlsarenApplication("Carotid", "1", "Vascular", "2", false), 30));
+                image.AddImage(new AlsarenImage(0, 160, 120, frame.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray()));
+            }
+            var done = new ManualResetEventSlim();
+            remedical.ScanDataChanged += (s, e) =>
+            {
+                Console.WriteLine($"scan data {e.ChangeType}: {e.ScanData.Status}");
+                if (e.ChangeType == ScanDataChangeType.Removed || e.ScanData.Status == UploadStatus.Fail)
+                {
+                    done.Set();
+                }
+            };
+            var patient = new PatientScanInfo { PatientId = "EX-P1", FirstName = "Example" };
+            var data = remedical.CreateScanData(patient.PatientId, $"EX-E{DateTime.Now.Ticks}", "EX-W1", vid, VidType.Scan, "Example", patient, UploadStatus.Idle);
+            remedical.UploadScanData(data);
+            Console.WriteLine(done.Wait(30000) ? $"scan data sent to exam {data.ExamRecordId}" : "scan data: upload timed out");
+        }
+
+        /// <summary>Reports the US screen and a camera to the server and previews the camera; the server may now start a push.</summary>
+        private static void UseLiveVideoV2(ILiveVideoV2 live)
+        {
+            if (live == null)
+            {
+                return;
+            }
+            var preview = new ManualResetEventSlim();
+            live.LiveNotification += (s, e) => Console.WriteLine(e.IsLive ? $"live: pushing {e.Width}x{e.Height}" : "live: stopped");
+            live.CameraPreviewImageSizeChanged += (s, e) =>
+            {
+                Console.WriteLine($"live: camera preview {e.Width}x{e.Height}");
+                preview.Set();
+            };
+            live.ChangeCameraSettings(true, "camera0", "mic0", true, true, false);
+            Console.WriteLine($"live: brands [{string.Join(", ", live.GetBrandList())}], speed test {live.StartSpeedTest()}");
+            preview.Wait(5000);
         }
 
         /// <summary>Uploads a small scan file to an exam of a patient.</summary>
