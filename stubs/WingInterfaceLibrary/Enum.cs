@@ -94,9 +94,11 @@ namespace WingInterfaceLibrary.Enum
         Patch
     }
 
+    /// <summary>What the server offers; the SDK reads only None (nothing to upgrade).</summary>
     public enum UpgradeTypeEnum
     {
-        None
+        None,
+        Normal
     }
 
     /// <summary>What a remote user asks of the device. Start/Refuse open a session (vCloudTerminalV2); Connect/Disconnect end it
