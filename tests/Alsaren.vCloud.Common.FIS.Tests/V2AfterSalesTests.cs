@@ -137,6 +137,16 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             _afterSales.ProcessChanged += (s, e) => process = e;
             _afterSales.FISSDKPatchDownloadFinished += (s, e) => patched = true;
             _afterSales.RestartEventForSonopost += (s, e) => restarted = true;
+            (int, RemoteDeviceStateEnum, string) Log()
+            {
+                var r = Last<RemoteLogResponseRequest>();
+                return (r.Rate, r.RemoteDeviceState, r.LogFileToken);
+            }
+            (int, RemoteDeviceStateEnum, string) Patch()
+            {
+                var r = Last<UploadDeviceDownloadPatchProgressToUserRequest>();
+                return (r.Progress, r.RemoteDeviceState, r.PatchCode);
+            }
 
             Assert.Equal("ProbeApplication eng Gain=5", Raise(Type.SetDeviceControlledParameters, new DeviceControlledParametersNotification
             {
@@ -188,15 +198,14 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             File.WriteAllText(log, "log lines");
             var token = _afterSales.UploadFile(log);
             _afterSales.SendMessage(new ProcessReslut { RunTaskStatus = TaskStatus.Processing, Percent = 0.5 });
-            Assert.Equal((50, RemoteDeviceStateEnum.DownloadCompletedAndInstalling), (Last<RemoteLogResponseRequest>().Rate, Last<RemoteLogResponseRequest>().RemoteDeviceState));
+            Assert.Equal((50, RemoteDeviceStateEnum.DownloadCompletedAndInstalling, (string)null), Log());
             Push(Type.CancelLogDownload, new CancelLogDownloadNotification());
             Assert.True(ServerFixture.WaitFor(() => process?.Status == ProgressStatus.Canceled, 10));
             _afterSales.SendMessage(new ProcessReslut { Detail = DetailType.UserCancelledPrinterDriver, FileToken = token });
-            Assert.Equal((RemoteDeviceStateEnum.CancelledByUser, token), (Last<RemoteLogResponseRequest>().RemoteDeviceState, Last<RemoteLogResponseRequest>().LogFileToken));
+            Assert.Equal((0, RemoteDeviceStateEnum.CancelledByUser, token), Log());
             Raise(Type.GetRemoteLogToDevice, getLog);
             _afterSales.SendMessage(new ProcessReslut { RunTaskStatus = TaskStatus.Completed, FileToken = token });
-            Assert.Equal((100, RemoteDeviceStateEnum.Passed, token), (Last<RemoteLogResponseRequest>().Rate, Last<RemoteLogResponseRequest>().RemoteDeviceState,
-                Last<RemoteLogResponseRequest>().LogFileToken));
+            Assert.Equal((100, RemoteDeviceStateEnum.Passed, token), Log());
             Assert.Equal("log lines", System.Text.Encoding.UTF8.GetString(_fixture.Server.Http.ReadStorage(token.Substring(token.LastIndexOf('/') + 1))));
 
             var patch = Write(Path.Combine(_fixture.Server.DataFolder, "storage", "v2-sdk-patch.zip"), 2000);
@@ -210,10 +219,9 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(unpacked));
             _afterSales.GetFile(Arg("FileToken"), unpacked);
             _afterSales.SendMessage(new ProcessReslut { RunTaskStatus = TaskStatus.Processing, Percent = 0.4 });
-            var progress = Last<UploadDeviceDownloadPatchProgressToUserRequest>();
-            Assert.Equal((40, RemoteDeviceStateEnum.DownloadCompletedAndInstalling, "P1"), (progress.Progress, progress.RemoteDeviceState, progress.PatchCode));
+            Assert.Equal((40, RemoteDeviceStateEnum.DownloadCompletedAndInstalling, "P1"), Patch());
             _afterSales.SendMessage(new ProcessReslut { RunTaskStatus = TaskStatus.Completed, FileToken = Path.GetDirectoryName(unpacked) });
-            Assert.Equal((100, RemoteDeviceStateEnum.Passed), (Last<UploadDeviceDownloadPatchProgressToUserRequest>().Progress, Last<UploadDeviceDownloadPatchProgressToUserRequest>().RemoteDeviceState));
+            Assert.Equal((100, RemoteDeviceStateEnum.Passed, "P1"), Patch());
             Assert.True(patched);
             Assert.Equal(patch, File.ReadAllBytes(Path.Combine(_fixture.WorkFolder, "fis-" + _name, "FISPackage", "sdk.dll")));
 
