@@ -142,14 +142,16 @@ namespace Alsaren.vCloud.Protocol.Infrastructures
     {
     }
 
+    /// <summary>Http is the V2 consultation's word (DTOConverter) for the server's protocols other than RTMP, which its video
+    /// provider carries over RTC.</summary>
     public enum LiveProtocol
     {
         Rtmp,
         RTMP = Rtmp,
-        Http,
         Rtc,
         RTC = Rtc,
-        TRTC = Rtc
+        TRTC = Rtc,
+        Http = Rtc
     }
 
     /// <summary>The states of the files of several SDK versions, each in its own words; Meeting (the recipient's word),
