@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
 using Alsaren.vCloud.Common.FIS.Consultation;
+using Alsaren.vCloud.Common.FIS.Remedicals;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using VCloudServer;
 using WingInterfaceLibrary.Enum;
@@ -99,6 +101,97 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             Assert.True(consultation.StartLiveConsultationFromFlutter(Request(c2, invite: true), "cam-D", "mic-D", "spk-D").IsSuccess);
             Assert.True(ServerFixture.WaitFor(() => local > 0 && c2.HeartRates.Count == 1, 10));
             terminal.Disconnect();
+        }
+
+        [Fact]
+        public void TakesTheOtherCallsOfTheHostPage()
+        {
+            var server = _fixture.Server;
+            server.ConsultationProtocol = TransactionStatusEnum.TransactionFinished;
+            server.LiveConsultationRateSeconds = 1;
+            var (terminal, consultation, token) = Open("v2c-dev5", "v2c-docE");
+            var c1 = server.AddConsultation("v2c-dev5", "Patient Four", "v2c-docE");
+            var c2 = server.AddConsultation("v2c-dev5", "Patient Five", "v2c-docE");
+            int disconnects = 0, arrived = 0;
+            string web = null;
+            ChangeLiveConsultationrResult changed = null;
+            InteractiveBoardInfo board = null;
+            List<string> muted = null;
+            vCloudExamInfo patient = null;
+            var members = new List<ConsultationMemberInfo>();
+            var remote = new Dictionary<string, int>();
+            consultation.ConsultationRequestArrived += (s, e) => arrived++;
+            consultation.ConsultationDisconnected += (s, e) => disconnects++;
+            consultation.StartWebConsultationEvent += (s, e) => web = e;
+            consultation.ChangeLiveConsultationEvent += (s, e) => changed = e;
+            consultation.ConsultationMemberChangedNotificationArrived += (s, e) => members.AddRange(e.Members);
+            consultation.InteractiveBoardInfoArrived += (s, e) => board = e;
+            consultation.MuteVideoUserListNotifyArrived += (s, e) => muted = e;
+            consultation.SwitchToLocalPatientEvent += (s, e) => patient = e;
+            consultation.ConsultationRemoteVideoFrameArrived += (s, e) => { lock (remote) { remote[e.ConsultationMemberInfo.Id] = 1 + remote.GetValueOrDefault(e.ConsultationMemberInfo.Id); } };
+
+            // Pushing only: no live on the server, no events.
+            var push = new StartOnlyForRtmpPushingDTO { Token = token, ConsultationCode = c1.Code, RtmpPushingUrl = "rtmp://127.0.0.1/web/push-E" };
+            Assert.True(consultation.StartLiveConsultationFromFlutter(push, "cam-E", "mic-E").IsSuccess);
+            Assert.True(consultation.CheckLiveConsultationState());
+            Assert.Empty(c1.InLive);
+            Assert.True(consultation.HangupLiveConsultationFromFlutter(true).IsSuccess);
+            Assert.False(consultation.CheckLiveConsultationState());
+
+            // The page shows the consultation itself (second view), then closes it.
+            var info = new FlutterLiveConsultationInfo { IsStartLiveConsultation = true, LiveConsultationFlutterUrl = "http://127.0.0.1/page", ConsulationId = c1.Code };
+            Assert.True(consultation.SendFlutterLiveConsultationInfo(info).IsSuccess);
+            Assert.Equal("http://127.0.0.1/page", web);
+            Assert.True(consultation.CheckLiveConsultationState());
+            Assert.Equal(852, consultation.StartLiveConsultationFromFlutter(Request(c1, invite: true), "cam-E", "mic-E", "spk-E").ErrorCode);
+            Assert.True(consultation.SendFlutterLiveConsultationInfo(new FlutterLiveConsultationInfo()).IsSuccess);
+            Assert.Equal(2, disconnects);
+            Assert.False(consultation.CheckLiveConsultationState());
+
+            // In a live: a member comes (its video plays) and goes (its video is released).
+            Assert.Equal(0, arrived);
+            Assert.True(consultation.StartLiveConsultationFromFlutter(Request(c1, invite: true), "cam-E", "mic-E", "spk-E").IsSuccess);
+            var me = server.Accounts["v2c-docE"].Id;
+            var other = new ConsultationMemberInfo { Id = "web-doctor", Name = "Web", OperationType = ClientMessageOperationType.Add, PullRtmpUrl = "rtmp://127.0.0.1/web/pull" };
+            Assert.True(consultation.LiveConsultationMemberChangedFromFlutter(new ConsultationMemberChangeDTO { ConsultationCode = c1.Code, MemberInfo = other }).IsSuccess);
+            Assert.True(ServerFixture.WaitFor(() => { lock (remote) { return remote.ContainsKey("web-doctor"); } }, 10));
+            other = new ConsultationMemberInfo { Id = "web-doctor", OperationType = ClientMessageOperationType.Remove };
+            Assert.True(consultation.LiveConsultationMemberChangedFromFlutter(new ConsultationMemberChangeDTO { ConsultationCode = c1.Code, MemberInfo = other }).IsSuccess);
+            Assert.Equal(new[] { ClientMessageOperationType.Add, ClientMessageOperationType.Remove }, members.Select(m => m.OperationType));
+            lock (remote)
+            {
+                remote.Clear();
+            }
+            Assert.False(ServerFixture.WaitFor(() => { lock (remote) { return remote.Count > 0; } }, 1));
+
+            Assert.True(consultation.SwitchVideoPlayFromFlutter(me, false).IsSuccess);
+            Assert.Equal(new[] { me }, muted);
+            Assert.True(consultation.SwitchVideoPlayFromFlutter(me, true).IsSuccess);
+            Assert.Empty(muted);
+            var stroke = new WhiteBoardDataDTO { UserId = "web-doctor", LineId = "1", Color = "255", Points = "0010002050005000", IsClear = "false" };
+            Assert.True(consultation.ReceiveWhiteBoardDataFromFlutter(stroke).IsSuccess);
+            Assert.Contains("400", board.JsonData);
+            Assert.True(consultation.ReceiveWhiteBoardDataFromFlutter(new WhiteBoardDataDTO { UserId = "web-doctor", IsClear = "true" }).IsSuccess);
+            Assert.Equal(string.Empty, board.JsonData);
+
+            // The doctors go on to the next patient: the heart rate follows, a new member is told.
+            server.MoveLive(c1, c2);
+            var newcomer = new ConsultationMemberInfo { Id = "web-doctor-2", Name = "Web 2" };
+            var change = new ChangeLiveConsultationRequestDTO { ConsultationCode = c2.Code, Token = token, Members = new List<ConsultationMemberInfo> { new ConsultationMemberInfo { Id = me }, newcomer } };
+            Assert.True(consultation.ChangeLiveConsultationFromFlutter(change).IsSuccess);
+            Assert.Equal("Patient Five", changed.PatientInfo.PatientScanInfo.LastName);
+            Assert.Equal("web-doctor-2", members.Last().Id);
+            Assert.True(ServerFixture.WaitFor(() => c2.HeartRates.Count == 1, 10));
+            Assert.Equal(2, disconnects);
+
+            var local = new SwitchToLocalPatientRequestDTO { ConsultationCode = c2.Code, Token = token };
+            Assert.True(consultation.SwitchToLocalPatientFromFlutter(local).IsSuccess);
+            Assert.Equal("Patient Five", patient.PatientScanInfo.LastName);
+            Assert.True(consultation.UpdatePatientPairInfo(new PatientPairInfo("local-5", patient.ExamPairInfo.PatientIdInServer)));
+            Assert.True(consultation.SwitchToLocalPatientFromFlutter(local).IsSuccess);
+            Assert.Equal("local-5", patient.ExamPairInfo.PatientIdInUSMachine);
+            terminal.Disconnect();
+            Assert.Empty(c2.InLive);
         }
     }
 }
