@@ -10,7 +10,8 @@ namespace VCloudServer
         /// <summary>
         /// dotnet run --project stubs/VCloudServer -- [--v1-port N] [--http-port N] [--vstation-port N] [--data DIR]
         ///     [--account name:password:organization]...
-        /// Then lines on standard input: push &lt;terminal name&gt; &lt;notification type&gt; &lt;json&gt;
+        /// Then lines on standard input: push &lt;terminal name&gt; &lt;notification type&gt; &lt;json&gt;, or for a V2 consultation
+        /// doctor &lt;account&gt; (prints a doctor token) and consultation &lt;device&gt; &lt;initiator&gt; &lt;patient&gt; (prints its code).
         /// </summary>
         public static int Main(string[] args)
         {
@@ -52,6 +53,16 @@ namespace VCloudServer
             while ((line = Console.ReadLine()) != null)
             {
                 var parts = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length > 1 && parts[0] == "doctor" && server.Accounts.ContainsKey(parts[1]))
+                {
+                    Console.WriteLine($"token {server.DoctorToken(parts[1])}");
+                    continue;
+                }
+                if (parts.Length > 3 && parts[0] == "consultation")
+                {
+                    Console.WriteLine($"code {server.AddConsultation(parts[1], parts[3], parts[2]).Code}");
+                    continue;
+                }
                 if (parts.Length < 3 || parts[0] != "push")
                 {
                     Console.WriteLine("usage: push <terminal name> <notification type> <json>");
