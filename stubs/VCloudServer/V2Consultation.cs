@@ -167,6 +167,7 @@ namespace VCloudServer
                     InitiatorCode = doctor.Id, UserSign = LiveSign(doctor.Id), MemberLiveDatas = LiveMembers(consultation)
                 };
             });
+            // Accept and join answer the same fields (JoinLiveConsultationResult reads the same JSON).
             Func<Account, V2Consultation, AcceptLiveConsultationResult> entered = (doctor, consultation) => new AcceptLiveConsultationResult
             {
                 ConsultationCode = consultation.Code, RoomNo = consultation.RoomNo, AppId = LiveAppId, LiveProtocol = ConsultationProtocol,
@@ -178,7 +179,6 @@ namespace VCloudServer
                 var (doctor, consultation) = EnterLive(request.Token, request.ConsultationCode, (d, c) => c.Experts.Contains(d.Name));
                 return entered(doctor, consultation);
             });
-            // The same answer in a join's words (one JSON).
             Http.Rpc<JoinLiveConsultationRequest>(nameof(ILiveConsultationService), "JoinInLiveConsultationAsync", request =>
             {
                 var (doctor, consultation) = EnterLive(request.Token, request.ConsultationCode, (d, c) => d.Name == c.Initiator || c.Experts.Contains(d.Name));
