@@ -60,6 +60,7 @@ namespace Example
                 Console.WriteLine($"organization: {terminalV2.GetOrganizationName()}");
                 UseRemedicalV2(terminalV2.GetFeature<IRemedicalV2>(TerminalFeatureType.Remedical), folder);
                 UseLiveVideoV2(terminalV2.GetFeature<ILiveVideoV2>(TerminalFeatureType.LiveVideo));
+                UseUpgradeV2(terminalV2.GetFeature<IUpgradersV2>(TerminalFeatureType.Upgrade), folder, connectionInfo.SoftwareVersion);
                 terminalV2.Disconnect();
                 return 0;
             }
@@ -109,6 +110,23 @@ namespace Example
             var data = remedical.CreateScanData(patient.PatientId, $"EX-E{DateTime.Now.Ticks}", "EX-W1", vid, VidType.Scan, "Example", patient, UploadStatus.Idle);
             remedical.UploadScanData(data);
             Console.WriteLine(done.Wait(30000) ? $"scan data sent to exam {data.ExamRecordId}" : "scan data: upload timed out");
+        }
+
+        /// <summary>Asks the V2 server for a newer FIS package and downloads it when there is one.</summary>
+        private static void UseUpgradeV2(IUpgradersV2 upgraders, string folder, string version)
+        {
+            if (upgraders == null)
+            {
+                return;
+            }
+            var upgrade = upgraders.IsHasNewPackage(UpgradePlatform.Windows, UpgradeType.FIS, version);
+            Console.WriteLine(upgrade.UpgradeUrl == "" ? $"upgrade: nothing newer than {version}" : $"upgrade: a newer package at {upgrade.UpgradeUrl}");
+            if (upgrade.UpgradeUrl != "")
+            {
+                var package = Path.Combine(folder, "upgrade-v2.pkg");
+                upgraders.DownloadPackage(package, upgrade, p => Console.WriteLine($"upgrade: {p:P0}"));
+                Console.WriteLine($"upgrade: {new FileInfo(package).Length} bytes in {package}");
+            }
         }
 
         /// <summary>Reports the US screen and a camera to the server and previews the camera; the server may now start a push.</summary>
