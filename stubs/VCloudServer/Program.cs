@@ -1,3 +1,4 @@
+// The console program of the stand-in vCloud server (see StandInServer.cs): starts it on 127.0.0.1 and reads push lines.
 using System;
 using System.IO;
 using System.Linq;
