@@ -60,7 +60,12 @@ namespace Example
                 Console.WriteLine($"organization: {terminalV2.GetOrganizationName()}");
                 UseRemedicalV2(terminalV2.GetFeature<IRemedicalV2>(TerminalFeatureType.Remedical), folder);
                 UseLiveVideoV2(terminalV2.GetFeature<ILiveVideoV2>(TerminalFeatureType.LiveVideo));
-                UseUpgradeV2(terminalV2.GetFeature<IUpgradersV2>(TerminalFeatureType.Upgrade), folder, connectionInfo.SoftwareVersion);
+                var upgradersV2 = terminalV2.GetFeature<IUpgradersV2>(TerminalFeatureType.Upgrade);
+                if (upgradersV2 != null)
+                {
+                    UseUpgrade(v => upgradersV2.IsHasNewPackage(UpgradePlatform.Windows, UpgradeType.FIS, v),
+                        (path, info, progress) => upgradersV2.DownloadPackage(path, info, progress), Path.Combine(folder, "upgrade-v2.pkg"), connectionInfo.SoftwareVersion);
+                }
                 terminalV2.Disconnect();
                 return 0;
             }
@@ -76,7 +81,12 @@ namespace Example
             Console.WriteLine($"organization: {terminal.GetOrganizationName()}");
             UseRemedical(terminal.GetFeature<IRemedical>(TerminalFeatureType.Remedical), folder);
             UseAfterSales(terminal.GetFeature<IAfterSales>(TerminalFeatureType.AfterSales), folder);
-            UseUpgrade(terminal.GetFeature<IUpgraders>(TerminalFeatureType.Upgrade), folder, connectionInfo.SoftwareVersion);
+            var upgraders = terminal.GetFeature<IUpgraders>(TerminalFeatureType.Upgrade);
+            if (upgraders != null)
+            {
+                UseUpgrade(v => upgraders.IsHasNewPackage(UpgradePlatform.Windows, UpgradeType.FIS, v),
+                    (path, info, progress) => upgraders.DownloadPackage(path, info, progress), Path.Combine(folder, "upgrade.pkg"), connectionInfo.SoftwareVersion);
+            }
             UseLiveVideo(terminal.GetFeature<ILiveVideo>(TerminalFeatureType.LiveVideo));
             UseConsultation(terminal.GetFeature<IConsultation>(TerminalFeatureType.Consultation));
             terminal.Disconnect();
@@ -97,36 +107,11 @@ namespace Example
                 image.AddProbe(new AlsarenProbe("L10", AlsarenProbeType.Sampling, new AlsarenApplication("Carotid", "1", "Vascular", "2", false), 30));
                 image.AddImage(new AlsarenImage(0, 160, 120, frame.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray()));
             }
-            var done = new ManualResetEventSlim();
-            remedical.ScanDataChanged += (s, e) =>
-            {
-                Console.WriteLine($"scan data {e.ChangeType}: {e.ScanData.Status}");
-                if (e.ChangeType == ScanDataChangeType.Removed || e.ScanData.Status == UploadStatus.Fail)
-                {
-                    done.Set();
-                }
-            };
+            var done = WatchScanData(handler => remedical.ScanDataChanged += handler);
             var patient = new PatientScanInfo { PatientId = "EX-P1", FirstName = "Example" };
             var data = remedical.CreateScanData(patient.PatientId, $"EX-E{DateTime.Now.Ticks}", "EX-W1", vid, VidType.Scan, "Example", patient, UploadStatus.Idle);
             remedical.UploadScanData(data);
             Console.WriteLine(done.Wait(30000) ? $"scan data sent to exam {data.ExamRecordId}" : "scan data: upload timed out");
-        }
-
-        /// <summary>Asks the V2 server for a newer FIS package and downloads it when there is one.</summary>
-        private static void UseUpgradeV2(IUpgradersV2 upgraders, string folder, string version)
-        {
-            if (upgraders == null)
-            {
-                return;
-            }
-            var upgrade = upgraders.IsHasNewPackage(UpgradePlatform.Windows, UpgradeType.FIS, version);
-            Console.WriteLine(upgrade.UpgradeUrl == "" ? $"upgrade: nothing newer than {version}" : $"upgrade: a newer package at {upgrade.UpgradeUrl}");
-            if (upgrade.UpgradeUrl != "")
-            {
-                var package = Path.Combine(folder, "upgrade-v2.pkg");
-                upgraders.DownloadPackage(package, upgrade, p => Console.WriteLine($"upgrade: {p:P0}"));
-                Console.WriteLine($"upgrade: {new FileInfo(package).Length} bytes in {package}");
-            }
         }
 
         /// <summary>Reports the US screen and a camera to the server and previews the camera; the server may now start a push.</summary>
@@ -157,15 +142,7 @@ namespace Example
             }
             var vid = Path.Combine(folder, "example.vid");
             File.WriteAllText(vid, "example scan");
-            var done = new ManualResetEventSlim();
-            remedical.ScanDataChanged += (s, e) =>
-            {
-                Console.WriteLine($"scan data {e.ChangeType}: {e.ScanData.Status}");
-                if (e.ChangeType == ScanDataChangeType.Removed || e.ScanData.Status == UploadStatus.Fail)
-                {
-                    done.Set();
-                }
-            };
+            var done = WatchScanData(handler => remedical.ScanDataChanged += handler);
             var patient = new PatientScanInfo { PatientId = "EX-P1", FirstName = "Example" };
             var data = remedical.CreateScanData($"EX-E{DateTime.Now.Ticks}", "EX-W1", vid, VidType.Scan, "Example", patient, UploadStatus.Idle);
             remedical.UploadScanData(data);
@@ -206,19 +183,30 @@ namespace Example
             Console.WriteLine($"after-sales file back: {File.ReadAllText(log + ".back")}");
         }
 
-        /// <summary>Asks for a newer FIS package and downloads it when there is one.</summary>
-        private static void UseUpgrade(IUpgraders upgraders, string folder, string version)
+        /// <summary>Prints each change of a scan data; the event is set when it is removed or its upload failed.</summary>
+        private static ManualResetEventSlim WatchScanData(Action<EventHandler<ScanDataChangedEventArgs>> subscribe)
         {
-            if (upgraders == null)
+            var done = new ManualResetEventSlim();
+            subscribe((s, e) =>
             {
-                return;
-            }
-            var upgrade = upgraders.IsHasNewPackage(UpgradePlatform.Windows, UpgradeType.FIS, version);
+                Console.WriteLine($"scan data {e.ChangeType}: {e.ScanData.Status}");
+                if (e.ChangeType == ScanDataChangeType.Removed || e.ScanData.Status == UploadStatus.Fail)
+                {
+                    done.Set();
+                }
+            });
+            return done;
+        }
+
+        /// <summary>Asks for a newer FIS package (V1 or V2 upgraders) and downloads it to the package path when there is one.</summary>
+        private static void UseUpgrade(Func<string, UpgradeInfo> isHasNewPackage, Action<string, UpgradeInfo, Action<double>> download,
+            string package, string version)
+        {
+            var upgrade = isHasNewPackage(version);
             Console.WriteLine(upgrade.UpgradeUrl == "" ? $"upgrade: nothing newer than {version}" : $"upgrade: a newer package at {upgrade.UpgradeUrl}");
             if (upgrade.UpgradeUrl != "")
             {
-                var package = Path.Combine(folder, "upgrade.pkg");
-                upgraders.DownloadPackage(package, upgrade, p => Console.WriteLine($"upgrade: {p:P0}"));
+                download(package, upgrade, p => Console.WriteLine($"upgrade: {p:P0}"));
                 Console.WriteLine($"upgrade: {new FileInfo(package).Length} bytes in {package}");
             }
         }
