@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Alsaren.FIS.TRTCClient.Common.Enum;
 using Alsaren.FIS.TRTCClient.Common.Models;
 using Alsaren.vCloud.FIS.CrossPlatform.Common.Consultation;
@@ -280,12 +281,19 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
                     }
                     var category = user.Category;
                     var capturer = new Capturer(device.VideoDeviceId, user.Width, user.Height, (user as RtcUserInfo)?.FrameRate ?? 15);
-                    capturer.ImageFrameReceived += (s, e) => OnFramePushed(category, e);
+                    capturer.ImageFrameReceived += (s, e) =>
+                    {
+                        // A device reports its channel once it has entered its room: with its first pushed frame.
+                        if (((Capturer)s).FrameCount == 1)
+                        {
+                            Task.Run(() => ChannelStateChanged?.Invoke(this, new ChannelStateEventArgsV2(category, DeviceLiveStateEnum.Pushing)));
+                        }
+                        OnFramePushed(category, e);
+                    };
                     capturer.ImageFrameReceived += category == EnumLiveChannelCategory.Main ? LiveVideoStatusChecker.Instance.OnMainChannelFrame
                         : ScanCameraCacheHelper.Instance.OnCameraFrame;
                     _channels[category] = capturer;
                     capturer.StartCapture();
-                    ChannelStateChanged?.Invoke(this, new ChannelStateEventArgsV2(category, DeviceLiveStateEnum.Pushing));
                 }
                 return _channels.Count > 0;
             }

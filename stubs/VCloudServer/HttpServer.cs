@@ -54,7 +54,10 @@ namespace VCloudServer
         /// <summary>Answers the method of an interface: the handler gets the request (params[0]) and returns the result.</summary>
         public void Rpc<TRequest>(string interfaceName, string method, Func<TRequest, object> handler)
         {
-            _methods[interfaceName + "." + method] = p => handler(p.ValueKind == JsonValueKind.Undefined ? default : p.Deserialize<TRequest>());
+            if (!_methods.TryAdd(interfaceName + "." + method, p => handler(p.ValueKind == JsonValueKind.Undefined ? default : p.Deserialize<TRequest>())))
+            {
+                throw new InvalidOperationException($"{interfaceName}.{method} has an answer already");
+            }
         }
 
         /// <summary>The URL under which storage keeps a file of this name.</summary>

@@ -195,6 +195,11 @@ namespace VCloudServer
             });
             Http.Rpc<LiveConsultationHeartRateRequest>(nameof(ILiveConsultationService), "HeartRateAsync", request =>
             {
+                if (request.Token == null || !DoctorTokens.ContainsKey(request.Token))
+                {
+                    // A pushing device's heart rate (V2Live.cs).
+                    return new LiveConsultationHeartRateResult { ConsultationCode = PushHeartRate(request.Token, request.ConsultationCode) };
+                }
                 var (doctor, consultation) = (Doctor(request.Token), Consultation(request.ConsultationCode));
                 lock (consultation)
                 {

@@ -26,6 +26,9 @@ namespace VCloudServer
 
         public ConcurrentQueue<DeviceLiveStateEnum> States { get; } = new ConcurrentQueue<DeviceLiveStateEnum>();
 
+        /// <summary>The push heart rates counted by consultation or course code.</summary>
+        public ConcurrentDictionary<string, int> HeartRates { get; } = new ConcurrentDictionary<string, int>();
+
         /// <summary>The room of the running live, 0 when none.</summary>
         public int RoomNo { get; set; }
     }
@@ -74,9 +77,6 @@ namespace VCloudServer
                     IsSelect = m.Model == request.Model, VideoWidth = m.RecommendWidth, VideoHeight = m.RecommendHeight
                 }).ToList();
             });
-            // No token: a device that tests its speed is known by its unique code.
-            Http.Rpc<LiveConsultationHeartRateRequest>(nameof(ILiveConsultationService), "HeartRateAsync", request =>
-                new LiveConsultationHeartRateResult { ConsultationCode = PushHeartRate(request.Token, request.ConsultationCode) });
             Http.Rpc<LiveHeartRateRequest>(nameof(IEducationService), "HeartRateAsync", request =>
                 new LiveHeartRateResult { LiveCode = PushHeartRate(request.Token, request.LiveCode) });
         }
@@ -87,7 +87,13 @@ namespace VCloudServer
         /// <summary>A push heart rate keeps its code alive while the device pushes; else the consultation is gone (833).</summary>
         private string PushHeartRate(string token, string code)
         {
-            return LiveV2Of(V2Account(token).Name).States.LastOrDefault() == DeviceLiveStateEnum.Pushing ? code : throw new RpcError(833, "not living");
+            var live = LiveV2Of(V2Account(token).Name);
+            if (live.States.LastOrDefault() != DeviceLiveStateEnum.Pushing)
+            {
+                throw new RpcError(833, "not living");
+            }
+            live.HeartRates.AddOrUpdate(code, 1, (_, n) => n + 1);
+            return code;
         }
 
         /// <summary>Opens a room and starts the device's push on the devices it reported, or on the named ones (by the id it

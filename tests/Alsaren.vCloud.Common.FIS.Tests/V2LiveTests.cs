@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using Alsaren.FIS.TRTCClient.Common.Enum;
 using Alsaren.vCloud.Common.FIS.LiveVideos;
 using Alsaren.vCloud.Common.Vid2;
@@ -13,6 +14,8 @@ using WingInterfaceLibrary.LiveConsultation;
 using WingInterfaceLibrary.Notifications.Consultation;
 using WingInterfaceLibrary.Notifications.Education;
 using WingInterfaceLibrary.Notifications.Live;
+using WingInterfaceLibrary.Request.Device;
+using VCloudServer;
 using Xunit;
 using static WingInterfaceLibrary.Enum.NotificationEnum;
 
@@ -40,9 +43,9 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             return ServerFixture.WaitFor(() => _fixture.Server.PushV2(name, type, notification), 10);
         }
 
-        private bool HeartRateSent(string method, string code)
+        private bool HeartRatesCounted(LiveDeviceV2 live, string code, int count)
         {
-            return ServerFixture.WaitFor(() => _fixture.Server.Http.Calls.Any(c => c.Method == method && c.Params.Contains($"\"{code}\"")), 10);
+            return ServerFixture.WaitFor(() => live.HeartRates.GetValueOrDefault(code) >= count, 10);
         }
 
         [Fact]
@@ -131,17 +134,22 @@ namespace Alsaren.vCloud.Common.FIS.Tests
                 video.ChangeCameraSettings(true, "cam1", "mic1", false, true, false);
                 Assert.True(ServerFixture.WaitFor(() => _fixture.Server.StartLiveV2(name, true), 10));
                 Assert.True(ServerFixture.WaitFor(() => live.States.Contains(DeviceLiveStateEnum.Pushing) && cameraFrames > 2, 10));
+                var pushing = _fixture.Server.Http.Calls.Where(c => c.Method == "IDeviceService.ReportLiveStateAsync")
+                    .Select(c => JsonSerializer.Deserialize<ReportLiveStateRequest>(c.Params))
+                    .First(r => r.Token == _fixture.Server.V2Tokens[name] && r.LiveState == DeviceLiveStateEnum.Pushing);
+                Assert.Equal(live.RoomNo, pushing.RoomNo);
 
                 Assert.True(Push(name, NotificationTypeEnum.RpcStartConsolutionHeartRateToDevice,
                     new StartConsolutionHeartRateToDeviceNotification { LiveRoomCode = "c-1", IntervalSeconds = 1 }));
-                Assert.True(HeartRateSent("ILiveConsultationService.HeartRateAsync", "c-1"));
+                Assert.True(HeartRatesCounted(live, "c-1", 2));
+                Assert.True(LiveVideoStatusChecker.Instance.IsConsultationLiving);
                 Assert.True(Push(name, NotificationTypeEnum.RpcChangeConsultation, new ChangeConsultationToDeviceNotification { ConsultationCode = "c-2" }));
-                Assert.True(HeartRateSent("ILiveConsultationService.HeartRateAsync", "c-2"));
+                Assert.True(HeartRatesCounted(live, "c-2", 1));
                 Assert.True(Push(name, NotificationTypeEnum.RpcCloseConsolutionHeartRateToDevice, new CloseConsolutionHeartRateToDeviceNotification { LiveRoomCode = "c-2" }));
                 // The course's keeper starts only once the consultation's has stopped.
                 Assert.True(Push(name, NotificationTypeEnum.RpcStartEducationHeartRateToDevice,
                     new StartEducationHeartRateToDeviceNotification { LiveRoomCode = "e-1", IntervalSeconds = 1 }));
-                Assert.True(HeartRateSent("IEducationService.HeartRateAsync", "e-1"));
+                Assert.True(HeartRatesCounted(live, "e-1", 1));
                 Assert.True(Push(name, NotificationTypeEnum.RpcCloseCourseHeartRateToDevice, new CloseCourseHeartRateToDeviceNotification { LiveRoomCode = "e-1" }));
                 Assert.True(ServerFixture.WaitFor(() => !LiveVideoStatusChecker.Instance.IsEducationLiving, 10));
 
