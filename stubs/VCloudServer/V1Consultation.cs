@@ -57,6 +57,9 @@ namespace VCloudServer
         public LiveTerminalMessage Terminal { get; set; }
 
         public List<MeetingMemberInfoMessage> Members { get; } = new List<MeetingMemberInfoMessage>();
+
+        /// <summary>The heart beats its members sent to the live service.</summary>
+        public int HeartRates { get; set; }
     }
 
     /// <summary>An emergency consultation that Asker asked of Asked, about the terminal the asker works at (if known).</summary>
@@ -255,8 +258,8 @@ namespace VCloudServer
             AddAppointmentHandlers();
             AddMeetingHandlers();
             AddEmergencyHandlers();
-            // The stand-in has no live service apart from this port: no url, so the video keeps no link to one.
-            V1.Handle<GetLiveServiceUrlRequest>((session, request) => new GetLiveServiceUrlResult());
+            // The live service takes the heart beats of a meeting's members.
+            V1.Handle<GetLiveServiceUrlRequest>((session, request) => new GetLiveServiceUrlResult { Url = LiveServiceUrl });
         }
 
         private void AddAppointmentHandlers()
@@ -347,7 +350,7 @@ namespace VCloudServer
                 return new StartMeetingResult
                 {
                     State = LiveStates.Initialized, ConsultationId = meeting.ConsultationId, RoomId = meeting.RoomId, AppId = RtcAppId,
-                    IntegerRoomId = meeting.IntegerRoomId, LiveProtocol = meeting.LiveProtocol, Members = meeting.Members.Take(1).ToList(),
+                    IntegerRoomId = meeting.IntegerRoomId, LiveProtocol = meeting.LiveProtocol, Members = meeting.Members.ToList(),
                     LiveTerminals = new List<LiveTerminalMessage> { meeting.Terminal }
                 };
             });

@@ -1,6 +1,7 @@
 // The stand-in server's live answers to the V1 terminal (normal and Sonopost devices): live switches, protocol, camera and
 // channel settings, recommended resolutions, room signs, live states; the live service, a second V1 port that takes the push
-// heart rate; and the notifications that start, close and reconfigure a terminal's push.
+// heart rate and the consultation meetings' members' heart beats; and the notifications that start, close and reconfigure a
+// terminal's push.
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,6 +74,12 @@ namespace VCloudServer
                 LiveService = new V1Server(0);
                 LiveService.Handle<LiveHeartRateRequest>((session, request) =>
                 {
+                    // A member's heart beat in a consultation meeting (RoomId the meeting's room), while the meeting is open.
+                    if (Meetings.TryGetValue(request.RoomId ?? "", out var meeting) && meeting.Members.Any(m => m.Id == request.SubscriberId))
+                    {
+                        meeting.HeartRates++;
+                        return Result(true);
+                    }
                     var account = Accounts.Values.FirstOrDefault(a => a.Id == request.RoomId);
                     var live = account == null ? null : LiveOf(account.Name);
                     session.Account = request.RoomId; // the connection carries this terminal's heart rate

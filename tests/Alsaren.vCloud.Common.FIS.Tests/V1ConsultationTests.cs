@@ -171,11 +171,25 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             Assert.Equal(LiveStates.WaitForDoctorConsultationRequestResponse, consultation.RequestConsultation(expert, "cam", "mic", "spk"));
             Assert.Equal(LiveStates.Cancelled, consultation.CancelConsultationRequest(false));
             Assert.Empty(Meetings("c-req"));
+            // Refused: the initiator learns it and stops waiting; no video.
             consultation.RequestConsultation(expert, "cam", "mic", "spk");
+            Server.AnswerMeeting("c-req-expert", false);
+            Assert.True(ServerFixture.WaitFor(() => rejected == 1
+                && consultation.GetCurrentConsultationLiveStates() != LiveStates.WaitForDoctorConsultationRequestResponse, 10));
+            Assert.Equal(0, local);
+            consultation.CancelConsultationRequest(false);
+            // Taken, over RTMP: the video and the members' heart beat to the live service run while the meeting is open.
+            Server.MeetingProtocol = LiveProtocol.Rtmp;
+            consultation.RequestConsultation(expert, "cam", "mic", "spk");
+            var meeting = Meetings("c-req").Single();
             Server.AnswerMeeting("c-req-expert", true);
-            Assert.True(ServerFixture.WaitFor(() => joined == 1 && local > 0, 10));
+            Assert.True(ServerFixture.WaitFor(() => joined == 1 && local > 0 && meeting.HeartRates > 0, 15));
             Assert.Equal(ConsultationState.Started, Server.Appointments[record.Id].State);
             Assert.Equal(LiveStates.Closed, consultation.HangupConsultation());
+            Server.MeetingProtocol = LiveProtocol.Rtc;
+            var beats = meeting.HeartRates;
+            Thread.Sleep(4000);
+            Assert.Equal(beats, meeting.HeartRates);
             Assert.Equal(ConsultationState.WaitForReportUpload, Server.Appointments[record.Id].State);
 
             // The expert asks for an emergency consultation, turned down and then taken.
@@ -193,7 +207,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             // The doctor asks the expert for one: rejected, withdrawn, taken.
             Assert.Equal(EnumEmergencyConsultationResult.OK, consultation.RequestEmergencyConsultation("cam", "mic", "spk"));
             Server.AnswerEmergency("c-req-expert", false);
-            Assert.True(ServerFixture.WaitFor(() => rejected == 1, 10));
+            Assert.True(ServerFixture.WaitFor(() => rejected == 2, 10));
             Assert.Equal(EnumEmergencyConsultationResult.OK, consultation.RequestEmergencyConsultation("cam", "mic", "spk"));
             Assert.Equal(LiveStates.Cancelled, consultation.CancelEmergencyConsultation());
             Assert.DoesNotContain(Server.Emergencies.Values, e => e.Asker.Account.Name == "c-req");
