@@ -71,6 +71,21 @@ namespace Alsaren.vCloud.Common.FIS.Tests
         }
 
         [Fact]
+        public void ResumesAPackageFromThePartAlreadyDownloaded()
+        {
+            var bytes = Package("upgrades/Windows/FIS/3.0.0/setup.bin", 150000);
+            File.WriteAllBytes(Local("resumed.bin"), bytes[..70000]);
+            var terminal = Connect("v1-resume", TerminalFeatureType.Upgrade);
+            var upgraders = terminal.GetFeature<IUpgraders>(TerminalFeatureType.Upgrade);
+            var package = upgraders.GetUpgradeVersion(UpgradePlatform.Windows, UpgradeType.FIS);
+            upgraders.ResumeDownloadPackage(package.Url, Local("resumed.bin"), UpgradePlatform.Windows, UpgradeType.FIS);
+            Assert.Equal(bytes, File.ReadAllBytes(Local("resumed.bin")));
+            var asked = _fixture.Server.V1.Received.OfType<BreakpointDownloadUpgradeFileDataRequest>().First(r => r.Platform == UpgradePlatform.Windows);
+            Assert.Equal(70000, asked.FilePosition);
+            terminal.Disconnect();
+        }
+
+        [Fact]
         public void FindsAMachinePackageAndForcesAPatch()
         {
             var package = Package("packages/US-7/3.0.2/machine.pkg", 5000);

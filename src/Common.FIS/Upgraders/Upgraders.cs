@@ -96,7 +96,34 @@ namespace Alsaren.vCloud.Common.FIS.Upgraders
 
         public void ResumeDownloadPackage(string url, string packagePath, UpgradePlatform platform, UpgradeType upgradeType)
         {
-
+            var tcpCreator = new TcpCreator(url);
+            var leaf = new ClientLeaf(new LeafIdContext(), LeafMode.Sequence, tcpCreator);
+            try
+            {
+                // 从已有的部分继续下载
+                using (var fileStream = File.Open(packagePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    while (true)
+                    {
+                        using (var download = MessagePool.GetMessage<BreakpointDownloadUpgradeFileDataRequest>())
+                        {
+                            download.Platform = platform;
+                            download.Type = upgradeType;
+                            download.FilePosition = (int)fileStream.Length;
+                            var result = BreakpointDownloadUpgradeFileDataResult.Convert(leaf.Send(leaf.ApplyToken(), download, 10000));
+                            if (null == result)
+                                return;
+                            BufferSaver.Save(result.FileData, fileStream);
+                            if (fileStream.Length >= result.FileSize)
+                                return;
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                leaf.Close();
+            }
         }
 
         public UpgradePackageInfo GetUltrasoundMachineLatestPackageInfo(string uniqueCode)
