@@ -4,6 +4,6 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
     {
         Preparing = 0,
         Prepared = 1,
-        Stoped = 2,
+        Stoped = Preparing,
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Alsaren.vCloud.FIS.CrossPlatform.Common;
 using VCloudServer;
@@ -65,6 +67,18 @@ namespace Alsaren.vCloud.Common.FIS.Tests
                 Thread.Sleep(50);
             }
             return true;
+        }
+
+        /// <summary>True when the preview (each frame's first byte, the stand-in capture's frame number) stopped while a push
+        /// started and runs again on one capture: after the frames seen before, its numbers start anew and then go up one by one.</summary>
+        public static bool PreviewRestarted(ConcurrentQueue<byte> preview, int previewed)
+        {
+            if (!WaitFor(() => preview.Skip(previewed).Any(f => f < preview.ElementAt(previewed - 1)) && preview.Count > previewed + 10, 10))
+            {
+                return false;
+            }
+            var last = preview.TakeLast(5).ToArray();
+            return last.SequenceEqual(Enumerable.Range(last[0], 5).Select(f => (byte)f));
         }
 
         public void Dispose()

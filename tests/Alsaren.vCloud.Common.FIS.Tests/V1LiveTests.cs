@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Linq;
 using Alsaren.FIS.TRTCClient.Common.Enum;
 using Alsaren.vCloud.Common.FIS.LiveVideos;
@@ -77,14 +78,18 @@ namespace Alsaren.vCloud.Common.FIS.Tests
 
                 ImageSize size = null;
                 video.CameraPreviewImageSizeChanged += (s, e) => size = e;
+                var preview = new ConcurrentQueue<byte>();
+                video.PreviewCameraCaptured += (s, e) => preview.Enqueue(e[0]);
                 var devices = new[] { (EnumLiveChannelCategory.Main, 320, 240), (EnumLiveChannelCategory.UltraVision, 160, 120) }
                     .Select(d => new CPVideoDeviceInfo { Id = "dev-" + d.Item1, Category = d.Item1, Width = d.Item2, Height = d.Item3, FrameRate = 20, IsEnable = true, IsAvailable = true });
                 video.ChangeCameraSettingsForSonopost(true, EnumLiveChannelCategory.UltraVision, devices, new RainbowImageDetectConfig(), "mic0", false);
                 Assert.Equal(new[] { "Main:320x240", "UltraVision:160x120" }, live.Channels.Select(c => $"{c.Name}:{c.Width}x{c.Height}"));
-                Assert.True(ServerFixture.WaitFor(() => size?.Width == 160, 10));
+                Assert.True(ServerFixture.WaitFor(() => size?.Width == 160 && preview.Count > 2, 10));
+                var previewed = preview.Count;
 
                 Assert.True(server.StartSonopostLive("live-sonopost"));
                 Assert.True(ServerFixture.WaitFor(() => live.States.Contains("Main:Pushing") && live.States.Contains("UltraVision:Pushing") && live.HeartRates > 0, 10));
+                Assert.True(ServerFixture.PreviewRestarted(preview, previewed));
                 Assert.Contains("Main:EnterRoom_Success", live.States);
                 server.CloseLive("live-sonopost");
                 Assert.True(ServerFixture.WaitFor(() => !server.LiveService.SessionsOf(account.Id).Any(), 10));

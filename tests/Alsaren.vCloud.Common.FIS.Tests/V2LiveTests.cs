@@ -131,9 +131,14 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             try
             {
                 var (terminal, video) = Connect(name);
-                video.ChangeCameraSettings(true, "cam1", "mic1", false, true, false);
+                var preview = new ConcurrentQueue<byte>();
+                video.PreviewCameraCaptured += (s, e) => preview.Enqueue(e[0]);
+                video.ChangeCameraSettings(true, "cam1", "mic1", true, true, false);
+                Assert.True(ServerFixture.WaitFor(() => preview.Count > 2, 10));
+                var previewed = preview.Count;
                 Assert.True(ServerFixture.WaitFor(() => _fixture.Server.StartLiveV2(name, true), 10));
                 Assert.True(ServerFixture.WaitFor(() => live.States.Contains(DeviceLiveStateEnum.Pushing) && cameraFrames > 2, 10));
+                Assert.True(ServerFixture.PreviewRestarted(preview, previewed));
                 var pushing = _fixture.Server.Http.Calls.Where(c => c.Method == "IDeviceService.ReportLiveStateAsync")
                     .Select(c => JsonSerializer.Deserialize<ReportLiveStateRequest>(c.Params))
                     .First(r => r.Token == _fixture.Server.V2Tokens[name] && r.LiveState == DeviceLiveStateEnum.Pushing);
