@@ -225,12 +225,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Consultation
 
         public bool IsEntered { get; private set; }
 
-        public string CameraId => _roomInfo?.VideoDeviceId;
-
-        public bool IsMute { get; private set; }
-
-        public int CameraSwitches { get; private set; }
-
         public void Enter(TRTCRoomInfo roomInfo)
         {
             if (roomInfo.AppId == 0 || roomInfo.RoomId == 0 || string.IsNullOrEmpty(roomInfo.UserId) || string.IsNullOrEmpty(roomInfo.UserSig))
@@ -273,12 +267,10 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Consultation
 
         public void SwitchCamera()
         {
-            CameraSwitches++;
         }
 
         public void Mute(bool isMute)
         {
-            IsMute = isMute;
         }
 
         public void UpdateCameraId(string cameraId)
@@ -384,7 +376,7 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Consultation
     }
 
     /// <summary>From Start on, pushes the device's generated camera at the asked size to its url (when it has one) and shows
-    /// each pushed frame; counts them.</summary>
+    /// each pushed frame.</summary>
     public class RtmpPusherV2 : IRtmpPusherV2
     {
         private readonly Capturer _camera;
@@ -393,18 +385,9 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Consultation
 
         public string PushUrl { get; }
 
-        public string MicId { get; }
-
-        public bool IsMute { get; private set; }
-
-        public int CameraSwitches { get; private set; }
-
-        public long PushedFrames => _camera.FrameCount;
-
         public RtmpPusherV2(CPVideoDeviceOutputInfo outputInfo, string pushUrl, string micId, int width, int height)
         {
             PushUrl = pushUrl;
-            MicId = micId;
             _camera = new Capturer(outputInfo.VideoDeviceId, width, height, GeneratedCamera.FrameRate);
             _camera.ImageFrameReceived += (s, e) => ImageFrameReceived?.Invoke(this, e);
         }
@@ -424,12 +407,10 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.Consultation
 
         public void SetMute(bool isMute)
         {
-            IsMute = isMute;
         }
 
         public void SwitchCamera()
         {
-            CameraSwitches++;
         }
 
         public void Dispose()

@@ -349,19 +349,13 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
         public int FrameRate { get; }
 
-        public int Bitrate { get; }
-
-        public int MinBitrate { get; }
-
-        /// <summary>Without a frame rate the channel is captured at 15 fps, as the stand-in capturers do; no bitrates: 0.</summary>
+        /// <summary>Without a frame rate the channel is captured at 15 fps, as the stand-in capturers do.</summary>
         public RtcUserInfo(EnumLiveChannelCategory category, string userId, string userSign, int width, int height, int frameRate = 15,
             int bitrate = 0, int minBitrate = 0) : base(category, width, height)
         {
             UserId = userId;
             UserSign = userSign;
             FrameRate = frameRate;
-            Bitrate = bitrate;
-            MinBitrate = minBitrate;
         }
     }
 
@@ -379,10 +373,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
     {
         public string HeartRateCode { get; set; }
 
-        public string MicId { get; }
-
-        public bool IsMute { get; }
-
         public bool IsMergeChannel { get; set; }
 
         public EnumMergeType MergeType { get; set; }
@@ -390,8 +380,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
         protected ExtendedData(string heartRateCode, string micId, bool isMute)
         {
             HeartRateCode = heartRateCode;
-            MicId = micId;
-            IsMute = isMute;
         }
     }
 

@@ -1,7 +1,7 @@
 // Stands in for the live-video devices of Alsaren.vCloud.FIS.CrossPlatform.Common (not served by any registry): capturers,
 // pushers and their creators, the capture-card driver and the rainbow-image detector. Plain stand-ins (DESIGN.md, "Devices and
 // media"): a capturer generates frames of the asked size at the asked rate; a pusher checks that it was given what a push needs
-// (RTC: room and sign; RTMP: url), reports the states the code waits for, and counts the frames it pushed.
+// (RTC: room and sign; RTMP: url), and reports the states the code waits for.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -185,7 +185,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
         private EnumPushDataSourceType _dataSourceType;
         private Capturer _screen;
         private Capturer _camera;
-        private long _pushedFrames;
 
         public event EventHandler<CPVideoFrameData> PreviewCameraCapured;
 
@@ -203,22 +202,7 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
         public string CameraId { get; private set; }
 
-        public string MicId { get; private set; }
-
-        public bool IsMute { get; private set; }
-
         public bool IsPushing => _screen != null;
-
-        public long PushedFrames
-        {
-            get
-            {
-                lock (_locker)
-                {
-                    return _pushedFrames + (_screen?.FrameCount ?? 0);
-                }
-            }
-        }
 
         public CapturePusher(EnumLiveProtocol protocol, int terminalWidth, int terminalHeight, EnumResolutionMode resolution,
             EnumPushDataSourceType dataSourceType, Action<EnumLiveStates> liveStateChanged)
@@ -237,8 +221,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
             {
                 UpdateResolution(configuration);
                 CameraId = configuration.VideoDevicePath;
-                MicId = configuration.AudioDevicePath;
-                IsMute = configuration.IsMute;
                 SetPreviewCamera(configuration.ShowPreviewImage);
                 if (!configuration.ShouldPushData || IsPushing)
                 {
@@ -284,7 +266,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
                     return;
                 }
                 _screen.Dispose();
-                _pushedFrames += _screen.FrameCount;
                 _screen = null;
             }
             _liveStateChanged?.Invoke(EnumLiveStates.Stopped);
@@ -329,12 +310,10 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
         public void ChangeMic(string micId)
         {
-            MicId = micId;
         }
 
         public void SetMute(bool isMute)
         {
-            IsMute = isMute;
         }
 
         /// <summary>A speed test enters the room anonymously: it can start when given the app, the room and the sign.</summary>
@@ -398,22 +377,8 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
         private readonly object _locker = new object();
         private readonly bool _isRtc;
         private readonly Dictionary<EnumLiveChannelCategory, Capturer> _channels = new Dictionary<EnumLiveChannelCategory, Capturer>();
-        private long _pushedFrames;
 
         public event EventHandler<ChannelStateEventArgs> ChannelStateChanged;
-
-        public bool IsMute { get; private set; }
-
-        public long PushedFrames
-        {
-            get
-            {
-                lock (_locker)
-                {
-                    return _pushedFrames + _channels.Values.Sum(c => c.FrameCount);
-                }
-            }
-        }
 
         public SonopostPusher(bool isRtc)
         {
@@ -431,7 +396,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
             }
             lock (_locker)
             {
-                IsMute = ((ExtendedData)extendedData).IsMute;
                 foreach (var user in users)
                 {
                     var device = devices?.FirstOrDefault(d => d.Category == user.Category && d.IsEnable && d.IsAvailable);
@@ -461,7 +425,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
                 foreach (var channel in _channels)
                 {
                     channel.Value.Dispose();
-                    _pushedFrames += channel.Value.FrameCount;
                     ChannelStateChanged?.Invoke(this, new ChannelStateEventArgs(channel.Key, EnumLiveStates.Stopped));
                 }
                 _channels.Clear();
@@ -471,7 +434,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
         public void SetMute(bool isMute)
         {
-            IsMute = isMute;
         }
 
         public void Dispose()
@@ -497,7 +459,7 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
     }
 
     /// <summary>Detects the rainbow (test-pattern) picture of a capture card and pauses the live parts while it shows
-    /// (IsPaused). The generated frames never show it, so the stand-in only keeps its settings.</summary>
+    /// (IsPaused). The generated frames never show it, so the stand-in only tells whether it detects.</summary>
     public class RainbowImageDetector
     {
         public static RainbowImageDetector Instance { get; } = new RainbowImageDetector();
@@ -506,11 +468,8 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
         public bool IsDetecting { get; private set; }
 
-        public int[] IntervalTimes { get; private set; }
-
         public void SetIntervalTime(int beforeDisableIntervalTime, int beforeEnableIntervalTime, int afterEnableIntervalTime, int scanIntervalTime)
         {
-            IntervalTimes = new[] { beforeDisableIntervalTime, beforeEnableIntervalTime, afterEnableIntervalTime, scanIntervalTime };
         }
 
         public void StartDetect()

@@ -2,7 +2,7 @@
 // their creator, the channel states, the real-time capture of the main channel, the live status that the consultation reads,
 // the scan camera's frames and the whiteboard strokes. Plain stand-ins (DESIGN.md, "Devices and media"): a pusher pushes the
 // generated picture of each channel it was given a device and an address for (RTC: room and sign; RTMP: url), reports it
-// Pushing and counts its frames.
+// Pushing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -235,24 +235,8 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
         private readonly object _locker = new object();
         private readonly bool _isRtc;
         private readonly Dictionary<EnumLiveChannelCategory, Capturer> _channels = new Dictionary<EnumLiveChannelCategory, Capturer>();
-        private long _pushedFrames;
 
         public event EventHandler<ChannelStateEventArgsV2> ChannelStateChanged;
-
-        public bool IsMute { get; private set; }
-
-        public string MicId { get; private set; }
-
-        public long PushedFrames
-        {
-            get
-            {
-                lock (_locker)
-                {
-                    return _pushedFrames + _channels.Values.Sum(c => c.FrameCount);
-                }
-            }
-        }
 
         public PusherV2(bool isRtc)
         {
@@ -270,8 +254,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
             }
             lock (_locker)
             {
-                IsMute = ((ExtendedData)extendedData).IsMute;
-                MicId = ((ExtendedData)extendedData).MicId;
                 foreach (var user in users)
                 {
                     var device = devices?.FirstOrDefault(d => d.Category == user.Category);
@@ -306,7 +288,6 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
                 foreach (var channel in _channels)
                 {
                     channel.Value.Dispose();
-                    _pushedFrames += channel.Value.FrameCount;
                     ChannelStateChanged?.Invoke(this, new ChannelStateEventArgsV2(channel.Key, DeviceLiveStateEnum.Closeing));
                 }
                 _channels.Clear();
@@ -316,12 +297,10 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
 
         public void SetMute(bool isMute)
         {
-            IsMute = isMute;
         }
 
         public void SwitchMic(string micId)
         {
-            MicId = micId;
         }
 
         /// <summary>A speed test enters the room anonymously: it can start when given the app, the user and the sign.</summary>

@@ -413,4 +413,14 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
 
         public string TagId { get; set; }
     }
+
+    public class ReportImageInfo
+    {
+        public List<byte[]> ReportImages { get; set; }
+        public string ShareUrl { get; set; }
+        public ReportImageInfo()
+        {
+            ReportImages = new List<byte[]>();
+        }
+    }
 }

@@ -540,4 +540,10 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             return ConsultationIntiator.RejectEmergencyConsultation();
         }
     }
+
+    public class ConsultationSubscriberInfo
+    {
+        public string Id { get; set; }
+        public string RoomId { get; set; }
+    }
 }

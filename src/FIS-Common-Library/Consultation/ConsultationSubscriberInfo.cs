@@ -1,8 +1,0 @@
-namespace Alsaren.vCloud.Common.FIS.Consultation
-{
-    public class ConsultationSubscriberInfo
-    {
-        public string Id { get; set; }
-        public string RoomId { get; set; }
-    }
-}
