@@ -7,6 +7,7 @@ using Alsaren.vCloud.Common.FIS.Consultation;
 using Alsaren.vCloud.Common.FIS.FLYINSONOLogin;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Client.Chat;
+using Alsaren.vCloud.Protocol.Messages.Live;
 using VCloudServer;
 using Xunit;
 
@@ -187,9 +188,10 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             Assert.Equal(ConsultationState.Started, Server.Appointments[record.Id].State);
             Assert.Equal(LiveStates.Closed, consultation.HangupConsultation());
             Server.MeetingProtocol = LiveProtocol.Rtc;
-            var beats = meeting.HeartRates;
-            Thread.Sleep(4000);
-            Assert.Equal(beats, meeting.HeartRates);
+            int Beats() => Server.LiveService.Received.OfType<LiveHeartRateRequest>().Count(r => r.RoomId == meeting.RoomId);
+            var beats = Beats();
+            Thread.Sleep(2500);
+            Assert.Equal(beats, Beats());
             Assert.Equal(ConsultationState.WaitForReportUpload, Server.Appointments[record.Id].State);
 
             // The expert asks for an emergency consultation, turned down and then taken.
