@@ -266,7 +266,7 @@ namespace Alsaren.vCloud.FIS.CrossPlatform.Common.LiveVideo
                     capturer.ImageFrameReceived += (s, e) =>
                     {
                         // A device reports its channel once it has entered its room: with its first pushed frame.
-                        if (((Capturer)s).FrameCount == 1)
+                        if (capturer.FrameCount == 1)
                         {
                             Task.Run(() => ChannelStateChanged?.Invoke(this, new ChannelStateEventArgsV2(category, DeviceLiveStateEnum.Pushing)));
                         }
