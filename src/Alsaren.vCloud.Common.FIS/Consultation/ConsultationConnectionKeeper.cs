@@ -135,6 +135,8 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                             Logger.WriteLineInfo($"ConsultationConnectionKeeper Offlined called since shouldStop");
                             OnOfflined();
                         }
+                        _heartBeatAlive = false;
+                        return;
                     }
 
                 }
@@ -148,7 +150,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                 {
                     if (_clientLeaf.IsClosed || _clientLeaf.Online == false)
                     {
-                        if (_heartBeatInterval == 2) //给2次心跳失败之后的异常
+                        if (_heartBeatInterval <= 2) //给2次心跳失败之后的异常
                         {
                             ClientLeafClosed.Invoke(this, null);
                             return;
