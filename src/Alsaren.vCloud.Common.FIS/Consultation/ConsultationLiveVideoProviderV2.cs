@@ -156,7 +156,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                                 trtcRoomInfo.TerminalId = this._consultationInfo.TerminalInfo?.Id;
                                 trtcRoomInfo.CameraId = this._consultationInfo.TerminalInfo?.CameraId;
                                 trtcRoomInfo.IsMultiChannel = this._consultationInfo.TerminalInfo != null && this._consultationInfo.TerminalInfo.IsMultiChannels;
-                                trtcRoomInfo.TerminalRoomId = (uint)this._consultationInfo.TerminalInfo?.TerminalIntegerRoomId;
+                                trtcRoomInfo.TerminalRoomId = (uint)(this._consultationInfo.TerminalInfo?.TerminalIntegerRoomId ?? 0);
                                 trtcRoomInfo.IsLiveMode = false;
                                 trtcRoomInfo.IsOldServerMode = false;
                                 trtcRoomInfo.Category = Alsaren.FIS.TRTCClient.Common.Enum.EnumLiveChannelCategory.camera;
