@@ -748,10 +748,10 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                                 }
                                 else if (dataItem.Key == "Weight")
                                 {
-                                    int weight;
-                                    if (int.TryParse(dataItem.Value, out weight))
+                                    float weight;
+                                    if (float.TryParse(dataItem.Value, out weight))
                                     {
-                                        vCloudExamInfo.PatientScanInfo.Weight = (float)weight;
+                                        vCloudExamInfo.PatientScanInfo.Weight = weight;
                                     }
                                 }
                             }
