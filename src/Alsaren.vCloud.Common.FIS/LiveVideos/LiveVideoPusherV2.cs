@@ -42,6 +42,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         private readonly string _deviceType;
         private readonly string _softwareVersion;
         private ManualResetEvent _manualResetEvent = new ManualResetEvent(false);
+        private readonly object _reportLocker = new object();
         private EnumPusherType _currentPushType;
         private ILiveVideoPusherV2 _pusher;
         private bool _hasReportedStatus;
@@ -144,7 +145,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 lock (_locker)
                 {
                     _hasReportedStatus = false;
-                    _manualResetEvent.Reset();
+                    _manualResetEvent = new ManualResetEvent(false);
                     _pusher.ChannelStateChanged += OnChannelStateChanged;
                     if (_pusher.StartPusher(pushParams, _currentVideoDeviceInfoList))
                     {
@@ -200,11 +201,15 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         {
             try
             {
-                _manualResetEvent.WaitOne(30 * 1000);
-                if (!_hasReportedStatus)
+                var resetEvent = _manualResetEvent;
+                resetEvent.WaitOne(30 * 1000);
+                lock (_reportLocker)
                 {
-                    UpdateChannelState(DeviceLiveStateEnum.Offlined, "Start Pushing Error");
-                    _hasReportedStatus = true;
+                    if (resetEvent == _manualResetEvent && !_hasReportedStatus)
+                    {
+                        UpdateChannelState(DeviceLiveStateEnum.Offlined, "Start Pushing Error");
+                        _hasReportedStatus = true;
+                    }
                 }
             }
             catch (Exception e)
@@ -284,11 +289,14 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             {
                 Logger.WriteLineInfo(
                     $"{nameof(LiveVideoPusherV2)} Update Channel State:{e.Category}_{e.State}");
-                if (!_hasReportedStatus)
+                lock (_reportLocker)
                 {
-                    UpdateChannelState(e.State, "Terminal Start Pushing");
-                    _hasReportedStatus = true;
-                    _manualResetEvent.Set();
+                    if (!_hasReportedStatus)
+                    {
+                        UpdateChannelState(e.State, "Terminal Start Pushing");
+                        _hasReportedStatus = true;
+                        _manualResetEvent.Set();
+                    }
                 }
             }
             catch (Exception ex)
