@@ -57,7 +57,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 return VCloudSubItemTestStatus.Failed;
             }
 
-            string[] cols = _requriedUsVersion.Split('.');
+            string[] cols = (_requriedUsVersion ?? string.Empty).Split('.');
             string[] cols2 = _currentUsVersion.Split('.');
 
             if (cols.Length >= cols2.Length)
