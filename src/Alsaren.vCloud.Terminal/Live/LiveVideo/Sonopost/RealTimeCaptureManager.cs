@@ -330,7 +330,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
 			}
 
 			var image = LiveVideoStatusChecker.Instance.GetCaptureImage();
-			if (image == null)
+			if (image == null || image.Data == null || image.Data.Length == 0 || image.Width <= 0 || image.Height <= 0)
 			{
 				return  new CPBase64ImageData(0, 0, "", EnumFailReasonForNullBase64Data.ManagerReturnNull);
 			}
