@@ -357,7 +357,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                 }
                 int total = filePaths.Count();
                 double p = 0;
-                using (FileStream fs = new FileStream(combineFile, FileMode.OpenOrCreate))
+                using (FileStream fs = new FileStream(combineFile, FileMode.Create))
                 {
                     using (BinaryWriter wr = new BinaryWriter(fs))
                     {
