@@ -90,6 +90,7 @@ namespace Alsaren.vCloud.Common.FIS.Upgraders
                         leaf.Close();
                     }
                 }
+                FileHelper.DeleteFile(packagePath);
                 System.IO.File.Move(tempFile, packagePath);
             }
         }
