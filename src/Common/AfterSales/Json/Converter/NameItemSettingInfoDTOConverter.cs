@@ -164,9 +164,9 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales.Converters
                                 nameItemTypeTemp = EnumNameItemType.BoolParameterInfo;
                                 boolValue = reader.GetBoolean();
                             }
-                            else if (reader.TokenType is JsonTokenType.String)
+                            else if (reader.TokenType is JsonTokenType.String || reader.TokenType is JsonTokenType.Null)
                             {
-                                nameItemTypeTemp = EnumNameItemType.StringParameterInfo;
+                                nameItemTypeTemp = nameItemTypeTemp == EnumNameItemType.ExtendCommandSettingInfo ? nameItemTypeTemp : EnumNameItemType.StringParameterInfo;
                                 stringValue = reader.GetString()!;
                             }
                             break;
