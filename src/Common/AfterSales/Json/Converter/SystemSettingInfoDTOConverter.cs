@@ -62,6 +62,9 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales.Converters
                         case "ListPages":
                             listPages = JsonSerializer.Deserialize<List<ListPageSettingInfoDTO>?>(ref reader, options)!;
                             break;
+                        default:
+                            reader.Skip();
+                            break;
                     }
                 }
             }
