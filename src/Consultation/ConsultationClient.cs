@@ -646,23 +646,30 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
             try
             {
-                using (var exitMeetingRequest = new ExitMeetingRequest())
+                try
                 {
-                    exitMeetingRequest.UserId = FLYINSONOUser.AccountId;
-                    exitMeetingRequest.RoomId = ConsultationInfo?.RoomId;
-                    exitMeetingRequest.RecipientIds = new List<string>() { FLYINSONOUser.AccountId };
-                    exitMeetingRequest.LoginSource = FLYINSONOUser.LoginSource;
-                    exitMeetingRequest.ForceClosed = forceClosed;
-                    exitMeetingRequest.ClientLanguage = GetCurrentLanguage();
-                    var rResult = ClientLeaf.Send(exitMeetingRequest, 10000);
-                    if (rResult != null)
+                    using (var exitMeetingRequest = new ExitMeetingRequest())
                     {
-                        var exitResult = ExitMeetingResult.Convert(rResult);
-                        if (exitResult != null)
+                        exitMeetingRequest.UserId = FLYINSONOUser.AccountId;
+                        exitMeetingRequest.RoomId = ConsultationInfo?.RoomId;
+                        exitMeetingRequest.RecipientIds = new List<string>() { FLYINSONOUser.AccountId };
+                        exitMeetingRequest.LoginSource = FLYINSONOUser.LoginSource;
+                        exitMeetingRequest.ForceClosed = forceClosed;
+                        exitMeetingRequest.ClientLanguage = GetCurrentLanguage();
+                        var rResult = ClientLeaf.Send(exitMeetingRequest, 10000);
+                        if (rResult != null)
                         {
-                            result = exitResult.State;
+                            var exitResult = ExitMeetingResult.Convert(rResult);
+                            if (exitResult != null)
+                            {
+                                result = exitResult.State;
+                            }
                         }
                     }
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteLineWarn($"ConsultationHangup send exit request error: {ex}");
                 }
 
                 lock (ConsultationInfoLocker)
