@@ -56,8 +56,8 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 _screenWidth = 1080;
                 if (_screenHeight > 1920)
                 {
-                    _screenHeight = (int)((double)screenHeight / heightRate);
-                    _screenWidth = 1920;
+                    _screenWidth = (int)(1920 / heightRate);
+                    _screenHeight = 1920;
                 }
             }
             _usModel = usModel;
