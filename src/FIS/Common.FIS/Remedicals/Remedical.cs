@@ -170,7 +170,10 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                 (s, exist) =>
                 {
                     exist.StatusChanged -= OnScanDataStatusChanged;
-                    exist.Dispose();
+                    if (!ReferenceEquals(exist, scanData))
+                    {
+                        exist.Dispose();
+                    }
                     return scanData;
                 });
             scanData.StatusChanged += OnScanDataStatusChanged;
