@@ -422,6 +422,7 @@ internal class LiveVideo : ILiveVideo
             if (_micId != cbspc.AudioDevicePath)
             {
                 _micId = cbspc.AudioDevicePath;
+                isEnabledChanged = true;
                 if (!needRestart)
                 {
                     LiveClient?.ChangeMic(_micId);
