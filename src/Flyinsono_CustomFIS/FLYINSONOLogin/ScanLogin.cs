@@ -57,7 +57,6 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
             {
                 _clientLeaf.Close();
                 Logger.WriteLineError("Scan Login Create Leaf Failed");
-                return;
             }
 
             _connectionChecker = new ConnectionChecker(_clientLeaf, _connectionCheckCycle);
