@@ -118,28 +118,39 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             Logger.WriteLineInfo($"Consultation Live-- {FLYINSONOUser.Name} reject meet request begin");
             CurrentLiveStatus = LiveStates.Idle;
             StopConsultation();
-            var roomId = ConsultationInfo.RoomId;
-            var initiatorId = ConsultationInfo.ConsultationMemberInfos.FirstOrDefault(x => x.RoleType == ConsultationRoleType.Initiator)?.Id;
+            var roomId = ConsultationInfo?.RoomId;
+            var initiatorId = ConsultationInfo?.ConsultationMemberInfos?.FirstOrDefault(x => x.RoleType == ConsultationRoleType.Initiator)?.Id;
             lock (ConsultationInfoLocker)
                 ConsultationInfo = null;
             Logger.WriteLineInfo($"Consultation Live-- {FLYINSONOUser.Name} reject Consultation request end");
-            using (var meeting = new RejectMeetingRequest())
+            try
             {
-                meeting.RoomId = roomId;
-                meeting.RecipientId = FLYINSONOUser.AccountId;
-                meeting.InitiatorId = initiatorId;
-                meeting.LoginSource = FLYINSONOUser.LoginSource;
-                meeting.ClientLanguage = GetCurrentLanguage();
-                var resultMsg = ClientLeaf.Send(meeting, 10000);
-                Logger.WriteLineInfo( "Send RejectMeetingRequest To Server");
-                if (resultMsg != null)
+                using (var meeting = new RejectMeetingRequest())
                 {
-                    var result = MeetingResult.Convert(resultMsg);
-                    if (result != null)
+                    meeting.RoomId = roomId;
+                    meeting.RecipientId = FLYINSONOUser.AccountId;
+                    meeting.InitiatorId = initiatorId;
+                    meeting.LoginSource = FLYINSONOUser.LoginSource;
+                    meeting.ClientLanguage = GetCurrentLanguage();
+                    var resultMsg = ClientLeaf.Send(meeting, 10000);
+                    Logger.WriteLineInfo( "Send RejectMeetingRequest To Server");
+                    if (resultMsg != null)
                     {
-                        return result.State;
+                        var result = MeetingResult.Convert(resultMsg);
+                        if (result != null)
+                        {
+                            return result.State;
+                        }
                     }
                 }
+            }
+            catch (ConnectionTimeoutException te)
+            {
+                Logger.WriteLineError($"ConnectionTimeoutException happened when reject Consultation{te}");
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteLineError($"Exception happened when reject Consultation{ex}");
             }
             return LiveStates.Error;
         }
