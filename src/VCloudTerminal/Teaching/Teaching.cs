@@ -227,7 +227,7 @@ namespace Alsaren.vCloud.Common.FIS.Teaching
             _uploadingCaptureDatas.AddOrUpdate(captureData.Id, s => captureData, (s, exist) =>
             {
                 exist.StatusChanged -= OnCaptureDataStatusChanged;
-                exist.Dispose();
+                if (!ReferenceEquals(exist, captureData)) exist.Dispose();
                 return captureData;
             });
             captureData.StatusChanged += OnCaptureDataStatusChanged;
