@@ -138,7 +138,8 @@ namespace Alsaren.vCloud.Common.FIS.Teaching
                 return destPath;
             }
 
-            return string.Empty;
+            var cachedPath = status != UploadStatus.Deleted ? GetVidFilePath(status) : string.Empty;
+            return File.Exists(cachedPath) ? cachedPath : string.Empty;
         }
 
         private void Save()
