@@ -155,7 +155,13 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
         public override void Dispose()
         {
+            if (_disposed)
+            {
+                return;
+            }
 
+            StopConnectionKeeper();
+            _disposed = true;
         }
     }
 
