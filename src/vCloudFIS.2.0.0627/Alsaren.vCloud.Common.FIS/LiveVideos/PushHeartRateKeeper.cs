@@ -126,6 +126,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 {
                     Logger.WriteLineError(string.Format("Push HeartRateKeeper error,Exception  Timeout Connection 2 ,retry timeout , to stop keeper， url：{0},ex:{1}", _liveServiceUrl, ex));
                     _stopped = true;
+                    OnOfflined();
                 }
                 else
                 {
