@@ -51,6 +51,10 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             _heartRateType = EnumHeartRateType.LiveCode;
             _token = token;
             _heartRateCode = consultationCode;
+            if (checkInterval <= 0)
+            {
+                checkInterval = 5;
+            }
             _checkInterval = checkInterval;
             _educationService = educationService;
         }
@@ -58,6 +62,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         public void Start()
         {
             _stopped = false;
+            _waitEvent.Reset();
 
             Logger.WriteLineInfo($"PushHeartRateKeeperV2 is started,Consultation Code :{_heartRateCode},Interval:{_checkInterval}");
             Task.Run((Action)DoCheck);
