@@ -740,8 +740,8 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                             {
                                 if (dataItem.Key == "Height")
                                 {
-                                    int height;
-                                    if (int.TryParse(dataItem.Value, out height))
+                                    float height;
+                                    if (float.TryParse(dataItem.Value, out height))
                                     {
                                         vCloudExamInfo.PatientScanInfo.Height = height;
                                     }
