@@ -244,7 +244,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                                     CameraId = _consultationInfo.TerminalInfo?.CameraId,
                                     IsMultiChannel = _consultationInfo.TerminalInfo != null &&
                                                      _consultationInfo.TerminalInfo.IsMultiChannels,
-                                    TerminalRoomId = (uint)_consultationInfo.TerminalInfo?.TerminalIntegerRoomId,
+                                    TerminalRoomId = (uint)(_consultationInfo.TerminalInfo?.TerminalIntegerRoomId ?? 0),
                                     IsLiveMode = false,
                                     IsOldServerMode = true,
                                     Category = EnumLiveChannelCategory.UltraVision
