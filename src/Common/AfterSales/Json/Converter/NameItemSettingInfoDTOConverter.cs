@@ -198,6 +198,9 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales.Converters
                             nameItemTypeTemp = EnumNameItemType.ExtendCommandSettingInfo;
                             additionalCommandDescription = reader.GetString()!;
                             break;
+                        default:
+                            reader.Skip();
+                            break;
                     }
                 }
             }
