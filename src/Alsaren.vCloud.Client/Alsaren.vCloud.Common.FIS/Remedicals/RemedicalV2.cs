@@ -356,7 +356,10 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
             }, (_, exist) =>
             {
                 exist.StatusChanged -= OnScanDataStatusChanged;
-                exist.Dispose();
+                if (!ReferenceEquals(exist, scanData))
+                {
+                    exist.Dispose();
+                }
                 return scanData;
             });
 
