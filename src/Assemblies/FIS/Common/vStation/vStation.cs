@@ -259,7 +259,10 @@ namespace Alsaren.vCloud.Common.FIS.vStation
                         s => vidData, (s, exist) =>
                         {
                             exist.StatusChanged -= OnvStationVidDataStatusChanged;
-                            exist.Dispose();
+                            if (!ReferenceEquals(exist, vidData))
+                            {
+                                exist.Dispose();
+                            }
                             return vidData;
                         });
                     vidData.StatusChanged += OnvStationVidDataStatusChanged;
