@@ -96,8 +96,8 @@ namespace Alsaren.vCloud.Common.FIS.Test
 
                 if (_screenHeight > 1080)
                 {
-                    _screenHeight = (int)(screenHeight / height);
-                    _screenWidth = 1080;
+                    _screenWidth = (int)(1080 / height);
+                    _screenHeight = 1080;
                 }
             }
         }
