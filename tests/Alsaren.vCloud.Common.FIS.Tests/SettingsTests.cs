@@ -13,7 +13,8 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             + "{\"Result\":\"Passed\",\"Groups\":[{\"Items\":[{\"Value\":\"5 of 5\",\"Name\":\"Probes\",\"Key\":\"probes\"}],\"Name\":\"Checks\",\"Key\":\"checks\"}],\"Name\":\"Self test\",\"Key\":\"selfTest\"},"
             + "{\"Value\":true,\"Name\":\"Auto freeze\",\"Key\":\"autoFreeze\"},"
             + "{\"Value\":\"Alsaren Hospital\",\"Name\":\"Hospital\",\"Key\":\"hospital\"},"
-            + "{\"Value\":\"English\",\"Items\":[\"Chinese\",\"English\"],\"Name\":\"Language\",\"Key\":\"language\"}"
+            + "{\"Value\":\"English\",\"Items\":[\"Chinese\",\"English\"],\"Name\":\"Language\",\"Key\":\"language\"},"
+            + "{\"Value\":null,\"Items\":[\"Low\",\"High\"],\"Name\":\"Power\",\"Key\":\"power\"}"
             + "],\"Name\":\"General\",\"Key\":\"general\"}],\"Name\":\"System\",\"Key\":\"system\"}],\"ApplyLicenseResult\":\"\"}";
 
         [Fact]
@@ -31,6 +32,9 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             var choice = Assert.IsType<ChoiceParameterInfo>(items[3]);
             Assert.Equal("English", choice.Value);
             Assert.Equal(new[] { "Chinese", "English" }, choice.Items);
+            var unset = Assert.IsType<ChoiceParameterInfo>(items[4]);
+            Assert.Null(unset.Value);
+            Assert.Equal(new[] { "Low", "High" }, unset.Items);
 
             var options = new JsonSerializerOptions
             {
@@ -44,6 +48,10 @@ namespace Alsaren.vCloud.Common.FIS.Tests
                 }
             };
             Assert.Equal(Settings, JsonSerializer.Serialize(DTOConverter.ConvertSystemSettingInfoToSystemSettingInfoDTO(settings), options));
+
+            // properties the converters do not know are passed over, whatever their value
+            var withUnknown = Settings.Insert(1, "\"Theme\":{\"Colors\":[\"Dark\"]},").Replace("{\"Value\":true,", "{\"Hint\":{\"Lines\":[1]},\"Value\":true,");
+            Assert.Equal(Settings, JsonSerializer.Serialize(DTOConverter.ConvertSystemSettingInfoToSystemSettingInfoDTO(DTOConverter.ConvertSystemSettingInfoDTOStringToSystemSettingInfo(withUnknown)), options));
         }
     }
 }

@@ -129,6 +129,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
                 File.WriteAllBytes(whole + ".part" + i, bytes.Skip(i * 1000).Take(1000).ToArray());
                 parts.Insert(0, afterSales.UploadFile(whole + ".part" + i));
             }
+            File.WriteAllBytes(Path.Combine(folder, "joined.zip"), new byte[5000]); // an earlier, longer download
             afterSales.GetLargeFile(parts, Path.Combine(folder, "joined.zip"));
             Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(folder, "joined.zip")));
             terminal.Disconnect();

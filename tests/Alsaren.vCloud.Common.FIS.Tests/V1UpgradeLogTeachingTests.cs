@@ -60,6 +60,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             Assert.Equal(new Version(2, 1, 0), package.Version);
             Assert.Equal(MD5.HashData(bytes), package.FileMD5);
 
+            File.WriteAllBytes(Local("streamed.bin"), new byte[10]); // an earlier download
             upgraders.DownloadPackage(package.Url, Local("streamed.bin"), UpgradePlatform.Linux, UpgradeType.Sonopost);
             Assert.Equal(bytes, File.ReadAllBytes(Local("streamed.bin")));
             var progress = new List<double>();

@@ -57,7 +57,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
                 Func<int, bool> removed = n => ServerFixture.WaitFor(() => { lock (changes) { return changes.Count(c => c.Contains("Removed")) == n; } }, 20);
                 using var bitmap = new SKBitmap(160, 120);
                 var frame = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
-                var patient = new PatientScanInfo { PatientId = "P1", FirstName = "Ann", IsMale = false };
+                var patient = new PatientScanInfo { PatientId = "P1", FirstName = "Ann", IsMale = false, Height = 162.5f, Weight = 54.5f };
                 var first = remedical.CreateScanData("P1", new vCloudExamRecord("", "E1", "W1"), WriteVid("v2-first", frame), VidType.Scan, "Carotid", patient, UploadStatus.Idle);
                 var second = remedical.CreateScanData("P1", "E1", "W1", WriteVid("v2-second", frame), VidType.AlsarenVidMovie, "Carotid", patient, UploadStatus.Idle);
                 var files = new[] { first.VidFilePath, second.VidFilePath, Path.ChangeExtension(first.VidFilePath, ".sd") };
@@ -76,6 +76,8 @@ namespace Alsaren.vCloud.Common.FIS.Tests
                 Assert.Equal(vid, Read(datas[0].FileToken));
                 Assert.Equal(frame, Read(datas[0].CoverImageToken));
                 Assert.Equal(100, SKBitmap.Decode(Read(datas[0].PreviewFileToken)).Height);
+                var info = remedical.GetvCloudExamInfo(exam.Code).PatientScanInfo;
+                Assert.Equal((162.5f, 54.5f), (info.Height, info.Weight));
 
                 // the server lost the exam: the upload's error 4015 makes the code create it again under its code
                 _fixture.Server.V2Exams.TryRemove(exam.Code, out _);
