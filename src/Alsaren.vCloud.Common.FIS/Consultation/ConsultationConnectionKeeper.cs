@@ -26,7 +26,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         public bool HeartBeatAlive => _heartBeatAlive;
 
         private int _heartBeatInterval = 2;
-        private double _chechInterminal = 3;
+        private double _checkInterval = 3;
 
         private readonly ManualResetEvent _waitEvent = new ManualResetEvent(false);
         public ConsultationConnectionKeeper(string roomId, string accountId, string liveServiceUrl)
@@ -171,12 +171,12 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             }
             if (_stopped == false)
             {
-                _waitEvent.WaitOne(TimeSpan.FromSeconds(_chechInterminal));
+                _waitEvent.WaitOne(TimeSpan.FromSeconds(_checkInterval));
                 if (!_stopped)
                 {
-                    if (_chechInterminal == 0)
+                    if (_checkInterval == 0)
                     {
-                        _chechInterminal = 3;
+                        _checkInterval = 3;
                     }
                     DoCheck();
                 }
