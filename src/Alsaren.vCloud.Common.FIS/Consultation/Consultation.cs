@@ -75,7 +75,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
             ConsultationRecipient = new ConsultationRecipient(ConsultationLiveVideoProvider, terminalId, uniqueId);
             ConsultationRecipient.ConsultationDisconnected += OnConsultationDisconnected;
-            ConsultationRecipient.ConsultationRequestArrived += OnConcultationRequestArrived;
+            ConsultationRecipient.ConsultationRequestArrived += OnConsultationRequestArrived;
             ConsultationRecipient.JoinConsultationNotifyArrived += OnJoinConsultationNotifyArrived;
             ConsultationRecipient.ConsultationMemberChangedNotificationArrived += OnConsultationMemberChangedNotificationArrived;
             ConsultationRecipient.RejectConsultationNotifyArrived += OnRejectConsultationNotifyArrived;
@@ -354,7 +354,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                 ConsultationIntiator.Dispose();
 
                 ConsultationRecipient.ConsultationDisconnected -= OnConsultationDisconnected;
-                ConsultationRecipient.ConsultationRequestArrived -= OnConcultationRequestArrived;
+                ConsultationRecipient.ConsultationRequestArrived -= OnConsultationRequestArrived;
                 ConsultationRecipient.JoinConsultationNotifyArrived -= OnJoinConsultationNotifyArrived;
                 ConsultationRecipient.ConsultationMemberChangedNotificationArrived -= OnConsultationMemberChangedNotificationArrived;
                 ConsultationRecipient.RejectConsultationNotifyArrived -= OnRejectConsultationNotifyArrived;
@@ -470,7 +470,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             ConsultationRecordsChanged?.Invoke(this, e);
         }
 
-        private void OnConcultationRequestArrived(object sender, ConsultationInfo e)
+        private void OnConsultationRequestArrived(object sender, ConsultationInfo e)
         {
             if (e?.ConsultationMemberInfos?.FirstOrDefault(x => x.RoleType==ConsultationRoleType.Recipient)?.Id == FLYINSONOUser.AccountId)
             {

@@ -80,7 +80,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             ConsultationRecipient = new ConsultationRecipientV2(ConsultationLiveVideoProvider, ConsultationManager,
                 _deviceId, liveConsultationService, userService, deviceService);
             ConsultationRecipient.ConsultationDisconnected += OnConsultationDisconnected;
-            ConsultationRecipient.ConsultationRequestArrived += OnConcultationRequestArrived;
+            ConsultationRecipient.ConsultationRequestArrived += OnConsultationRequestArrived;
             ConsultationRecipient.ConsultationMemberChangedNotificationArrived += OnConsultationMemberChangedNotificationArrived;
             ConsultationRecipient.InteractiveBoardInfoArrived += OnInteractiveBoardInfoArrived;
             ConsultationRecipient.ClearInteractiveBoardArrived += OnClearInteractiveBoardArrived;
@@ -150,7 +150,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                 ConsultationLiveVideoProvider.DeviceCameraFrameArrived -= OnUltrasoundCameraFrameArrived;
                 ConsultationLiveVideoProvider.Dispose();
                 ConsultationRecipient.ConsultationDisconnected -= OnConsultationDisconnected;
-                ConsultationRecipient.ConsultationRequestArrived -= OnConcultationRequestArrived;
+                ConsultationRecipient.ConsultationRequestArrived -= OnConsultationRequestArrived;
                 ConsultationRecipient.ConsultationMemberChangedNotificationArrived -= OnConsultationMemberChangedNotificationArrived;
                 ConsultationRecipient.InteractiveBoardInfoArrived -= OnInteractiveBoardInfoArrived;
                 ConsultationRecipient.ClearInteractiveBoardArrived -= OnClearInteractiveBoardArrived;
@@ -170,7 +170,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             ChangeLiveConsultationEvent?.Invoke(this, e);
         }
 
-        private void OnConcultationRequestArrived(object sender, ConsultationInfo e)
+        private void OnConsultationRequestArrived(object sender, ConsultationInfo e)
         {
             CrossPlatformHelper.Instance.HardwareDetector.StopCameraPreview();
             ConsultationRequestArrived?.Invoke(this, e);
