@@ -221,10 +221,10 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         {
             if (ConsultationInfo == null) return;
 
-            var moteVideoUserChangeNotification = MuteVideoUserChangeNotification.Convert(e);
-            if (moteVideoUserChangeNotification != null)
+            var muteVideoUserChangeNotification = MuteVideoUserChangeNotification.Convert(e);
+            if (muteVideoUserChangeNotification != null)
             {
-                HandleMuteVideoUserChangeNotification(moteVideoUserChangeNotification);
+                HandleMuteVideoUserChangeNotification(muteVideoUserChangeNotification);
             }
 
             var meetingHangupNotification = MeetingHangupNotification.Convert(e);
@@ -568,11 +568,11 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                         interactiveBoardRequest.ChatSubscriberId = ConsultationInfo.TerminalInfo?.Id;
                         interactiveBoardRequest.JsonData = jsonData;
 
-                        var interacitveResult = ClientLeaf.Send(interactiveBoardRequest, 10000);
+                        var interactiveResult = ClientLeaf.Send(interactiveBoardRequest, 10000);
 
-                        if (interacitveResult != null)
+                        if (interactiveResult != null)
                         {
-                            var result = ResultMessage.Convert(interacitveResult);
+                            var result = ResultMessage.Convert(interactiveResult);
 
                             if (result != null && result.ResultCode == 0)
                             {
@@ -608,11 +608,11 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                         interactiveBoardRequest.RecipientIds = members;
                         interactiveBoardRequest.ChatSubscriberId = ConsultationInfo.TerminalInfo?.Id;
 
-                        var interacitveResult = ClientLeaf.Send(interactiveBoardRequest, 10000);
+                        var interactiveResult = ClientLeaf.Send(interactiveBoardRequest, 10000);
 
-                        if (interacitveResult != null)
+                        if (interactiveResult != null)
                         {
-                            var result = ResultMessage.Convert(interacitveResult);
+                            var result = ResultMessage.Convert(interactiveResult);
 
                             if (result != null && result.ResultCode == 0)
                             {
