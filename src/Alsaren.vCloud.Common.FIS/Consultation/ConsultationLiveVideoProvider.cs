@@ -126,7 +126,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         /// <summary>
         /// 分离显示终端视频流的图像
         /// </summary>
-        private TerminalLiveDataBytes _termialLiveDataBytes = new TerminalLiveDataBytes();
+        private TerminalLiveDataBytes _terminalLiveDataBytes = new TerminalLiveDataBytes();
 
         /// <summary>
         /// cp视频数据
@@ -141,7 +141,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         /// <summary>
         /// cp视频数据
         /// </summary>
-        private CPVideoFrameData _rtcTerminaVideoFrameData;
+        private CPVideoFrameData _rtcTerminalVideoFrameData;
 
         /// <summary>
         /// cp视频数据
@@ -491,7 +491,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
                         if (terminal.CameraLiveEnabled && terminal.TerminalLiveEnabled)
                         {
-                            _termialLiveDataBytes.Update(data.Data, terminalArraySize, cameraArraySize, terminal.TerminalWidth, terminal.TerminalHeight, data.Width, this._imageHelper.OSType);
+                            _terminalLiveDataBytes.Update(data.Data, terminalArraySize, cameraArraySize, terminal.TerminalWidth, terminal.TerminalHeight, data.Width, this._imageHelper.OSType);
                         }
                         else
                         {
@@ -549,8 +549,8 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                         }
 
                         // 实时流TB及TC拉流。
-                        var terminalData = this._termialLiveDataBytes.TerminalData;
-                        var cameraData = this._termialLiveDataBytes.CameraData;
+                        var terminalData = this._terminalLiveDataBytes.TerminalData;
+                        var cameraData = this._terminalLiveDataBytes.CameraData;
                         var cameraEnabled = terminal.CameraLiveEnabled;
                         if (terminalData != null)
                         {
@@ -720,9 +720,9 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                         {
                             int terminalArraySize = terminalWith * terminalHeitht * 4;
                             int cameraArraySize = cameraWith * cameraHeitht * 4;
-                            _termialLiveDataBytes.Update(e.Data, terminalArraySize, cameraArraySize, terminalWith, terminalHeitht, e.Width, this._imageHelper.OSType);
-                            var terminalData = this._termialLiveDataBytes.TerminalData;
-                            var cameraData = this._termialLiveDataBytes.CameraData;
+                            _terminalLiveDataBytes.Update(e.Data, terminalArraySize, cameraArraySize, terminalWith, terminalHeitht, e.Width, this._imageHelper.OSType);
+                            var terminalData = this._terminalLiveDataBytes.TerminalData;
+                            var cameraData = this._terminalLiveDataBytes.CameraData;
                             this.ResizeVideoFrameData(ref this._terminalVideoFrameData, terminalWith, terminalHeitht, terminalData, e.ImageData);
                             this.ResizeVideoFrameData(ref this._cameraVideoFrameData, cameraWith, cameraHeitht, cameraData);
                         }
@@ -781,8 +781,8 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                                                           $"dataWidth: {width}, dataHeight {height}");
                                 }
                             }
-                            this.ResizeVideoFrameData(ref this._rtcTerminaVideoFrameData, terminalWith, terminalHeitht, this._rtcTerminalLiveDataBuffer);
-                            this.OnTerminalVideoFrameArrived(sender, this._rtcTerminaVideoFrameData);
+                            this.ResizeVideoFrameData(ref this._rtcTerminalVideoFrameData, terminalWith, terminalHeitht, this._rtcTerminalLiveDataBuffer);
+                            this.OnTerminalVideoFrameArrived(sender, this._rtcTerminalVideoFrameData);
                         }
                         else
                         { 
