@@ -706,25 +706,25 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                         && terminal.CameraLiveEnabled)
                     {
                         // 获取要分离图像的宽度、高度
-                        int terminalWith = terminal.TerminalWidth;
-                        int terminalHeitht = terminal.TerminalHeight;
-                        int cameraWith = terminal.CameraWidth;
-                        int cameraHeitht = terminal.CameraHeight;
+                        int terminalWidth = terminal.TerminalWidth;
+                        int terminalHeight = terminal.TerminalHeight;
+                        int cameraWidth = terminal.CameraWidth;
+                        int cameraHeight = terminal.CameraHeight;
                         if (liveProtocol == LiveProtocol.Rtmp)
                         {
-                            _imageHelper.SplitImageData(ref _liveDataBytes,  e, terminalWith, terminalHeitht, cameraWith, cameraHeitht, cameraEnable);
-                            this.ResizeVideoFrameData(ref this._terminalVideoFrameData, terminalWith, terminalHeitht, this._liveDataBytes.TerminalData, e.ImageData);
-                            this.ResizeVideoFrameData(ref this._cameraVideoFrameData, cameraWith, cameraHeitht, this._liveDataBytes.CameraData);
+                            _imageHelper.SplitImageData(ref _liveDataBytes,  e, terminalWidth, terminalHeight, cameraWidth, cameraHeight, cameraEnable);
+                            this.ResizeVideoFrameData(ref this._terminalVideoFrameData, terminalWidth, terminalHeight, this._liveDataBytes.TerminalData, e.ImageData);
+                            this.ResizeVideoFrameData(ref this._cameraVideoFrameData, cameraWidth, cameraHeight, this._liveDataBytes.CameraData);
                         }
                         else if (liveProtocol == LiveProtocol.Rtc)
                         {
-                            int terminalArraySize = terminalWith * terminalHeitht * 4;
-                            int cameraArraySize = cameraWith * cameraHeitht * 4;
-                            _terminalLiveDataBytes.Update(e.Data, terminalArraySize, cameraArraySize, terminalWith, terminalHeitht, e.Width, this._imageHelper.OSType);
+                            int terminalArraySize = terminalWidth * terminalHeight * 4;
+                            int cameraArraySize = cameraWidth * cameraHeight * 4;
+                            _terminalLiveDataBytes.Update(e.Data, terminalArraySize, cameraArraySize, terminalWidth, terminalHeight, e.Width, this._imageHelper.OSType);
                             var terminalData = this._terminalLiveDataBytes.TerminalData;
                             var cameraData = this._terminalLiveDataBytes.CameraData;
-                            this.ResizeVideoFrameData(ref this._terminalVideoFrameData, terminalWith, terminalHeitht, terminalData, e.ImageData);
-                            this.ResizeVideoFrameData(ref this._cameraVideoFrameData, cameraWith, cameraHeitht, cameraData);
+                            this.ResizeVideoFrameData(ref this._terminalVideoFrameData, terminalWidth, terminalHeight, terminalData, e.ImageData);
+                            this.ResizeVideoFrameData(ref this._cameraVideoFrameData, cameraWidth, cameraHeight, cameraData);
                         }
                         if (this._terminalVideoFrameData != null)
                         {
@@ -743,11 +743,11 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                              && !terminal.CameraLiveEnabled)
                     {
                         // 获取要分离图像的宽度、高度
-                        int terminalWith = terminal.TerminalWidth;
-                        int terminalHeitht = terminal.TerminalHeight;
-                        if ( liveProtocol == LiveProtocol.Rtc && terminalWith > 0 && terminalHeitht > 0)
+                        int terminalWidth = terminal.TerminalWidth;
+                        int terminalHeight = terminal.TerminalHeight;
+                        if ( liveProtocol == LiveProtocol.Rtc && terminalWidth > 0 && terminalHeight > 0)
                         {
-                            int terminalSize = terminalWith * terminalHeitht * 4;
+                            int terminalSize = terminalWidth * terminalHeight * 4;
 
                             // 初始化存储数据的缓存区间。
                             if (this._rtcTerminalLiveDataBuffer == null)
@@ -761,10 +761,10 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
                             if (this._rtcTerminalLiveDataBuffer.Length >= terminalSize)
                             {
-                                for (int row = 0; row < terminalHeitht; row++)
+                                for (int row = 0; row < terminalHeight; row++)
                                 {
                                     // 复制左侧静图数据。
-                                    Array.Copy(e.Data, row * e.Width * 4, this._rtcTerminalLiveDataBuffer, row * terminalWith * 4, terminalWith * 4);
+                                    Array.Copy(e.Data, row * e.Width * 4, this._rtcTerminalLiveDataBuffer, row * terminalWidth * 4, terminalWidth * 4);
                                 }
                             }
                             else
@@ -781,7 +781,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                                                           $"dataWidth: {width}, dataHeight {height}");
                                 }
                             }
-                            this.ResizeVideoFrameData(ref this._rtcTerminalVideoFrameData, terminalWith, terminalHeitht, this._rtcTerminalLiveDataBuffer);
+                            this.ResizeVideoFrameData(ref this._rtcTerminalVideoFrameData, terminalWidth, terminalHeight, this._rtcTerminalLiveDataBuffer);
                             this.OnTerminalVideoFrameArrived(sender, this._rtcTerminalVideoFrameData);
                         }
                         else
