@@ -369,9 +369,9 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
         private void CreateRtmpPlayer(ConsultationMemberInfo consultationMember)
         {
-            var videoProvier = new RtmpVideoPlayerV2(consultationMember);
-            videoProvier.VideoFrameArrived += this.OnRemoteVideoFrameArrived;
-            this._videoProviders.Add(videoProvier);
+            var videoProvider = new RtmpVideoPlayerV2(consultationMember);
+            videoProvider.VideoFrameArrived += this.OnRemoteVideoFrameArrived;
+            this._videoProviders.Add(videoProvider);
         }
 
         private void OnRemoteVideoFrameArrived(object sender, ConsultationVideoFrameData e)
