@@ -312,7 +312,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                         FailMessage = "Args:Point is invalid,is not divisible by 8",
                     };
                 }
-                var currentStrokePointList = ConvertToSrokePointList(whiteBoardDataDTO.Points);
+                var currentStrokePointList = ConvertToStrokePointList(whiteBoardDataDTO.Points);
                 if (currentStrokePointList != null)
                 {
                     List<StrokePointList> currentStrokePointListList;
@@ -376,7 +376,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             };
         }
 
-        private StrokePointList ConvertToSrokePointList(string pointstring)
+        private StrokePointList ConvertToStrokePointList(string pointstring)
         {
             try
             {
