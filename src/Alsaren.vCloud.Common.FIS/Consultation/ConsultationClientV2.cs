@@ -380,23 +380,23 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
         {
             try
             {
-                var strokePointLists = new List<StrokePoint>();
+                var strokePoints = new List<StrokePoint>();
                 for (var i = 0; i < pointstring.Length; i += 8)
                 {
-                    var currentTemp1 = pointstring.Substring(i, 4);
-                    var currentTemp2 = pointstring.Substring(i + 4, 4);
-                    var x = double.Parse(currentTemp1);
-                    var y = double.Parse(currentTemp2);
+                    var xText = pointstring.Substring(i, 4);
+                    var yText = pointstring.Substring(i + 4, 4);
+                    var x = double.Parse(xText);
+                    var y = double.Parse(yText);
 
                     double realX = x / _flyinsonoWidth * _usInkCanvasWidth;
                     double realY = y / _flyinsonoHeight * _usInkCanvasHeight;
 
-                    strokePointLists.Add(new StrokePoint(realX, realY));
+                    strokePoints.Add(new StrokePoint(realX, realY));
                 }
 
                 return new StrokePointList
                 {
-                    StrokePoints = strokePointLists,
+                    StrokePoints = strokePoints,
                 };
             }
             catch (Exception e)
