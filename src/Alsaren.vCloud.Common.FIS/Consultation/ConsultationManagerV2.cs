@@ -58,13 +58,13 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                     return null;
                 }
 
-                var p = new FindConsultationDetailRequest
+                var request = new FindConsultationDetailRequest
                 {
                     ConsultationCode = consultationCode,
                     Token = token,
                     IsShowOriginal = true
                 };
-                var result = JsonRpcHelper.FindConsultationDetail(_liveConsultationService, p);
+                var result = JsonRpcHelper.FindConsultationDetail(_liveConsultationService, request);
                 deviceId = result?.DeviceCode;
                 var patientInfo = DTOConverter.ConvertConsultationDetailDTOTovCloudExamInfo(result);
                 if (patientInfo == null)
@@ -102,10 +102,10 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                     return new ResultInfoDTO { IsSuccess = false, FailMessage = "ConsultationV2 SwitchToLocalPatientFromFlutter Fail:Args is null" };
                 }
 
-                var getPatientInfo = FindConsultationDetail(switchToLocalPatientRequestDTO.ConsultationCode,
+                var patientInfo = FindConsultationDetail(switchToLocalPatientRequestDTO.ConsultationCode,
                     switchToLocalPatientRequestDTO.Token, out var deviceId);
 
-                if (getPatientInfo == null)
+                if (patientInfo == null)
                 {
                     return new ResultInfoDTO
                     {
@@ -114,7 +114,7 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                     };
                 }
 
-                SwitchToLocalPatientEvent?.Invoke(this, getPatientInfo);
+                SwitchToLocalPatientEvent?.Invoke(this, patientInfo);
                 return new ResultInfoDTO { IsSuccess = true };
             }
             catch (Exception e)
