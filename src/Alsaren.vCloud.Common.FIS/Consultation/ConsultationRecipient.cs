@@ -60,16 +60,16 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
                 }
                 CurrentLiveStatus = LiveStates.Accepting;
                 Logger.WriteLineInfo($"Consultation Live-- {FLYINSONOUser.Name} accept Consultation request begin");
-                using (var meeting = new AcceptMeetingRequest())
+                using (var acceptMeetingRequest = new AcceptMeetingRequest())
                 {
-                    meeting.RoomId = ConsultationInfo.RoomId;
-                    meeting.InitiatorId = _initiatorId;
-                    meeting.RecipientId = FLYINSONOUser.AccountId;
-                    meeting.FeatureSource = FeatureSource.Consultation;
-                    meeting.Source = FLYINSONOUser.LoginSource;
-                    meeting.PushLiveState = ConsultationInfo.State;
-                    meeting.ClientLanguage = GetCurrentLanguage();
-                    var resultMsg = ClientLeaf.Send(meeting, 10000);
+                    acceptMeetingRequest.RoomId = ConsultationInfo.RoomId;
+                    acceptMeetingRequest.InitiatorId = _initiatorId;
+                    acceptMeetingRequest.RecipientId = FLYINSONOUser.AccountId;
+                    acceptMeetingRequest.FeatureSource = FeatureSource.Consultation;
+                    acceptMeetingRequest.Source = FLYINSONOUser.LoginSource;
+                    acceptMeetingRequest.PushLiveState = ConsultationInfo.State;
+                    acceptMeetingRequest.ClientLanguage = GetCurrentLanguage();
+                    var resultMsg = ClientLeaf.Send(acceptMeetingRequest, 10000);
                     Logger.WriteLineInfo( "Send AcceptMeetingRequest To Server");
                     if (resultMsg != null)
                     {
@@ -125,14 +125,14 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
             Logger.WriteLineInfo($"Consultation Live-- {FLYINSONOUser.Name} reject Consultation request end");
             try
             {
-                using (var meeting = new RejectMeetingRequest())
+                using (var rejectMeetingRequest = new RejectMeetingRequest())
                 {
-                    meeting.RoomId = roomId;
-                    meeting.RecipientId = FLYINSONOUser.AccountId;
-                    meeting.InitiatorId = initiatorId;
-                    meeting.LoginSource = FLYINSONOUser.LoginSource;
-                    meeting.ClientLanguage = GetCurrentLanguage();
-                    var resultMsg = ClientLeaf.Send(meeting, 10000);
+                    rejectMeetingRequest.RoomId = roomId;
+                    rejectMeetingRequest.RecipientId = FLYINSONOUser.AccountId;
+                    rejectMeetingRequest.InitiatorId = initiatorId;
+                    rejectMeetingRequest.LoginSource = FLYINSONOUser.LoginSource;
+                    rejectMeetingRequest.ClientLanguage = GetCurrentLanguage();
+                    var resultMsg = ClientLeaf.Send(rejectMeetingRequest, 10000);
                     Logger.WriteLineInfo( "Send RejectMeetingRequest To Server");
                     if (resultMsg != null)
                     {
