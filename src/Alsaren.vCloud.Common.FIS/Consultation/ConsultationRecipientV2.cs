@@ -469,11 +469,11 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
                         ConsultationMemberChange(consultationMemberChangeDTO);
 
-                        var finediConsultationMemberInfo = ConsultationInfo?.ConsultationMemberInfos.FirstOrDefault(f => f.Id == consultationMemberChangeDTO.MemberInfo.Id);
-                        if (finediConsultationMemberInfo != null)
+                        var foundConsultationMemberInfo = ConsultationInfo?.ConsultationMemberInfos.FirstOrDefault(f => f.Id == consultationMemberChangeDTO.MemberInfo.Id);
+                        if (foundConsultationMemberInfo != null)
                         {
-                            finediConsultationMemberInfo.OperationType = ClientMessageOperationType.Remove;
-                            ConsultationInfo?.ConsultationMemberInfos.Remove(finediConsultationMemberInfo);
+                            foundConsultationMemberInfo.OperationType = ClientMessageOperationType.Remove;
+                            ConsultationInfo?.ConsultationMemberInfos.Remove(foundConsultationMemberInfo);
                         }
 
                         var consultationMemberNotificaiton = DTOConverter.ConvertConsultationMemberChangeDTOToConsultationMemberNotificaiton(consultationMemberChangeDTO);
@@ -498,8 +498,8 @@ namespace Alsaren.vCloud.Common.FIS.Consultation
 
                         ConsultationMemberChange(consultationMemberChangeDTO);
 
-                        var finediConsultationMemberInfo = ConsultationInfo?.ConsultationMemberInfos.FirstOrDefault(f => f.Id == consultationMemberChangeDTO.MemberInfo.Id);
-                        if (finediConsultationMemberInfo == null)
+                        var foundConsultationMemberInfo = ConsultationInfo?.ConsultationMemberInfos.FirstOrDefault(f => f.Id == consultationMemberChangeDTO.MemberInfo.Id);
+                        if (foundConsultationMemberInfo == null)
                         {
                             ConsultationInfo?.ConsultationMemberInfos.Add(addConsultationMember);
                         }
