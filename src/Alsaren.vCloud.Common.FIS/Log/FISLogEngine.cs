@@ -13,7 +13,7 @@ namespace Alsaren.vCloud.Common.FIS.Log
 
         private const string InfoTag = "I ; ";
 
-        private const string DebguTag = "D ; ";
+        private const string DebugTag = "D ; ";
 
         private const string WarnTag = "W ; ";
 
@@ -144,7 +144,7 @@ namespace Alsaren.vCloud.Common.FIS.Log
             }
             else if(level == LogLevel.Debug)
             {
-                messageBuilder.Append(DebguTag);
+                messageBuilder.Append(DebugTag);
             }
             else if(level == LogLevel.UserOperation)
             {
