@@ -768,11 +768,11 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                                 {
                                     try
                                     {
-                                        var result2 = EnumHelper.GetEnumByString<GestationalAgeOriginEnum>(dataItem.Value);
-                                        vCloudExamInfo.PatientScanInfo.PatientObInfo.GestationalAgeOriginEnum = result2;
-                                        if (result2.HasValue)
+                                        var gestationalAgeOrigin = EnumHelper.GetEnumByString<GestationalAgeOriginEnum>(dataItem.Value);
+                                        vCloudExamInfo.PatientScanInfo.PatientObInfo.GestationalAgeOriginEnum = gestationalAgeOrigin;
+                                        if (gestationalAgeOrigin.HasValue)
                                         {
-                                            switch (result2.Value)
+                                            switch (gestationalAgeOrigin.Value)
                                             {
                                                 case GestationalAgeOriginEnum.None:
                                                     vCloudExamInfo.PatientScanInfo.PatientObInfo.GestationalAgeOrigin = 0;
@@ -1018,20 +1018,20 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             {
                 if (ageUnitsEnum.HasValue)
                 {
-                    int value1 = 0;
-                    int value2 = 0;
-                    int value3 = 0;
-                    int value4 = 0;
+                    int years = 0;
+                    int months = 0;
+                    int weeks = 0;
+                    int days = 0;
 
                     switch (ageUnitsEnum.Value)
                     {
                         case AgeUnitsEnum.Year:
                             {
                                 var yearDataItem = ageInfoList.FirstOrDefault(x => x.Key == "AgeYear");
-                                if (int.TryParse(yearDataItem?.Value, out value1))
+                                if (int.TryParse(yearDataItem?.Value, out years))
                                 {
                                     vCloudExamInfo.PatientScanInfo.AgeUnit = AgeUnitsEnum.Year;
-                                    vCloudExamInfo.PatientScanInfo.AgeYears = value1;
+                                    vCloudExamInfo.PatientScanInfo.AgeYears = years;
                                 }
                             }
                             break;
@@ -1039,11 +1039,11 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                             {
                                 var yearDataItem = ageInfoList.FirstOrDefault(x => x.Key == "AgeYear");
                                 var monthDataItem = ageInfoList.FirstOrDefault(x => x.Key == "AgeMonth");
-                                if (int.TryParse(yearDataItem?.Value, out value1) && int.TryParse(monthDataItem?.Value, out value2))
+                                if (int.TryParse(yearDataItem?.Value, out years) && int.TryParse(monthDataItem?.Value, out months))
                                 {
                                     vCloudExamInfo.PatientScanInfo.AgeUnit = AgeUnitsEnum.YearMonth;
-                                    vCloudExamInfo.PatientScanInfo.AgeYears = value1;
-                                    vCloudExamInfo.PatientScanInfo.AgeMonths = value2;
+                                    vCloudExamInfo.PatientScanInfo.AgeYears = years;
+                                    vCloudExamInfo.PatientScanInfo.AgeMonths = months;
                                 }
                             }
                             break;
@@ -1051,11 +1051,11 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                             {
                                 var monthDataItem = ageInfoList.FirstOrDefault(x => x.Key == "AgeMonth");
                                 var weekDataItem = ageInfoList.FirstOrDefault(x => x.Key == "AgeWeek");
-                                if (int.TryParse(monthDataItem?.Value, out value2) && int.TryParse(weekDataItem?.Value, out value3))
+                                if (int.TryParse(monthDataItem?.Value, out months) && int.TryParse(weekDataItem?.Value, out weeks))
                                 {
                                     vCloudExamInfo.PatientScanInfo.AgeUnit = AgeUnitsEnum.Month;
-                                    vCloudExamInfo.PatientScanInfo.AgeMonths = value2;
-                                    vCloudExamInfo.PatientScanInfo.AgeWeeks = value3;
+                                    vCloudExamInfo.PatientScanInfo.AgeMonths = months;
+                                    vCloudExamInfo.PatientScanInfo.AgeWeeks = weeks;
                                 }
                             }
                             break;
@@ -1064,11 +1064,11 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                             {
                                 var weekDataItem = ageInfoList.FirstOrDefault(x => x.Key == "AgeWeek");
                                 var dayDataItem = ageInfoList.FirstOrDefault(x => x.Key == "AgeDay");
-                                if (int.TryParse(weekDataItem?.Value, out value3) && int.TryParse(dayDataItem?.Value, out value4))
+                                if (int.TryParse(weekDataItem?.Value, out weeks) && int.TryParse(dayDataItem?.Value, out days))
                                 {
                                     vCloudExamInfo.PatientScanInfo.AgeUnit = AgeUnitsEnum.MonthWeekDay;
-                                    vCloudExamInfo.PatientScanInfo.AgeWeeks = value3;
-                                    vCloudExamInfo.PatientScanInfo.AgeDays = value4;
+                                    vCloudExamInfo.PatientScanInfo.AgeWeeks = weeks;
+                                    vCloudExamInfo.PatientScanInfo.AgeDays = days;
                                 }
                             }
                             break;
@@ -2091,16 +2091,16 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                 return null;
             }
 
-            var liveProtocal = LiveProtocol.Rtmp;
+            var liveProtocol = LiveProtocol.Rtmp;
             switch (initiateLiveConsultationResult.LiveProtocol)
             {
                 case TransactionStatusEnum.TransactionInit:
                 case TransactionStatusEnum.TransactionSuccess:
                 case TransactionStatusEnum.TransactionFailed:
-                    liveProtocal = LiveProtocol.Http;
+                    liveProtocol = LiveProtocol.Http;
                     break;
                 case TransactionStatusEnum.TransactionFinished:
-                    liveProtocal = LiveProtocol.Rtmp;
+                    liveProtocol = LiveProtocol.Rtmp;
                     break;
             }
 
@@ -2121,7 +2121,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                     }
                     else if (member.MemberType == LiveMemberEnum.LiveTerminal)
                     {
-                        terminalInfo = DTOConverter.ConvertLiveConsultationMemberToTerminalInfo(member, liveProtocal);
+                        terminalInfo = DTOConverter.ConvertLiveConsultationMemberToTerminalInfo(member, liveProtocol);
                     }
                 }
             }
@@ -2135,7 +2135,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             {
                 ConsultationId = initiateLiveConsultationResult.ConsultationCode,
                 IntegerRoomId = initiateLiveConsultationResult.RoomNo,
-                LiveProtocol = liveProtocal,
+                LiveProtocol = liveProtocol,
                 State = LiveStates.InLive,
                 AppId = initiateLiveConsultationResult.AppId,
                 LiveTalkingMode = LiveTalkingMode.PcPush256,
@@ -2294,16 +2294,16 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                 return null;
             }
 
-            var liveProtocal = LiveProtocol.Rtmp;
+            var liveProtocol = LiveProtocol.Rtmp;
             switch (acceptLiveConsultationResult.LiveProtocol)
             {
                 case TransactionStatusEnum.TransactionInit:
                 case TransactionStatusEnum.TransactionSuccess:
                 case TransactionStatusEnum.TransactionFailed:
-                    liveProtocal = LiveProtocol.Http;
+                    liveProtocol = LiveProtocol.Http;
                     break;
                 case TransactionStatusEnum.TransactionFinished:
-                    liveProtocal = LiveProtocol.Rtmp;
+                    liveProtocol = LiveProtocol.Rtmp;
                     break;
             }
 
@@ -2432,7 +2432,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                             Name = member.Name,
                             IsSupportRtc = member.SupportRtc,
                             TerminalIntegerRoomId = 0,
-                            TerminalLiveProtocol = liveProtocal,//视频源的推流协议
+                            TerminalLiveProtocol = liveProtocol,//视频源的推流协议
                             State = state,
                             IsMultiChannels = !member.MergedChannel,
                             Channels = pullUrls,
@@ -2454,7 +2454,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             {
                 ConsultationId = acceptLiveConsultationResult.ConsultationCode,
                 IntegerRoomId = acceptLiveConsultationResult.RoomNo,
-                LiveProtocol = liveProtocal,
+                LiveProtocol = liveProtocol,
                 State = LiveStates.InLive,
                 AppId = acceptLiveConsultationResult.AppId,
                 LiveTalkingMode = LiveTalkingMode.PcPush256,
@@ -2471,16 +2471,16 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                 return null;
             }
 
-            var liveProtocal = LiveProtocol.Rtmp;
+            var liveProtocol = LiveProtocol.Rtmp;
             switch (joinLiveConsultationResult.LiveProtocol)
             {
                 case TransactionStatusEnum.TransactionInit:
                 case TransactionStatusEnum.TransactionSuccess:
                 case TransactionStatusEnum.TransactionFailed:
-                    liveProtocal = LiveProtocol.Http;
+                    liveProtocol = LiveProtocol.Http;
                     break;
                 case TransactionStatusEnum.TransactionFinished:
-                    liveProtocal = LiveProtocol.Rtmp;
+                    liveProtocol = LiveProtocol.Rtmp;
                     break;
             }
 
@@ -2609,7 +2609,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
                             Name = member.Name,
                             IsSupportRtc = member.SupportRtc,
                             TerminalIntegerRoomId = 0,
-                            TerminalLiveProtocol = liveProtocal,//视频源的推流协议
+                            TerminalLiveProtocol = liveProtocol,//视频源的推流协议
                             State = state,
                             IsMultiChannels = !member.MergedChannel,
                             Channels = pullUrls,
@@ -2631,7 +2631,7 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             {
                 ConsultationId = joinLiveConsultationResult.ConsultationCode,
                 IntegerRoomId = joinLiveConsultationResult.RoomNo,
-                LiveProtocol = liveProtocal,
+                LiveProtocol = liveProtocol,
                 State = LiveStates.InLive,
                 AppId = joinLiveConsultationResult.AppId,
                 LiveTalkingMode = LiveTalkingMode.PcPush256,
@@ -2722,8 +2722,8 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             vCloudExamInfo.PatientScanInfo.PatientId = patientId;
             vCloudExamInfo.PatientScanInfo.Phone = phone;
             vCloudExamInfo.PatientScanInfo.IdentityCard = identityCard;
-            var ageUnitEnm = EnumHelper.GetEnumByString<AgeUnitsEnum>(ageUnit);
-            GetAgeInfo(consultationInfo.PatientDatas, vCloudExamInfo, ageUnitEnm);
+            var ageUnitEnum = EnumHelper.GetEnumByString<AgeUnitsEnum>(ageUnit);
+            GetAgeInfo(consultationInfo.PatientDatas, vCloudExamInfo, ageUnitEnum);
             if (consultationInfo.PatientType == OrganizationPatientTypeEnum.PatientType)
             {
                 vCloudExamInfo.PatientScanInfo.InsuranceCode = insuranceCode;
@@ -2737,8 +2737,8 @@ namespace Alsaren.vCloud.Common.FIS.Helper
             {
                 vCloudExamInfo.PatientScanInfo.AnimalDetail = new AnimalDetail();
                 vCloudExamInfo.PatientScanInfo.AnimalDetail.Species = species;
-                var evt = EnumHelper.GetEnumByString<AnimalSpeciesEnum>(species);
-                vCloudExamInfo.PatientScanInfo.AnimalDetail.SpeciesEnum = evt;
+                var speciesEnum = EnumHelper.GetEnumByString<AnimalSpeciesEnum>(species);
+                vCloudExamInfo.PatientScanInfo.AnimalDetail.SpeciesEnum = speciesEnum;
                 vCloudExamInfo.PatientScanInfo.AnimalDetail.Breed = breed;
             }
 
