@@ -125,7 +125,6 @@ namespace Alsaren.vCloud.Common.FIS.Log
             StringBuilder messageBuilder = new StringBuilder();
             messageBuilder.Append(string.Format("[{0:yyyyMMddHHmmss},{1:d3}]-", now, now.Millisecond));
 
-            var message = msg;
             if(level == LogLevel.Error)
             {
                 messageBuilder.Append(ErrorTag);
@@ -151,7 +150,7 @@ namespace Alsaren.vCloud.Common.FIS.Log
                 messageBuilder.Append(UserOperationTag);
             }
 
-            messageBuilder.Append(message);
+            messageBuilder.Append(msg);
             return messageBuilder.ToString();
         }
         #endregion Implementation of ILogEngine
