@@ -13,7 +13,7 @@ namespace Alsaren.vCloud.Common.FIS.Log
 
         private const string InfoTag = "I ; ";
 
-        private const string DebguTag = "D ; ";
+        private const string DebugTag = "D ; ";
 
         private const string WarnTag = "W ; ";
 
@@ -125,7 +125,6 @@ namespace Alsaren.vCloud.Common.FIS.Log
             StringBuilder messageBuilder = new StringBuilder();
             messageBuilder.Append(string.Format("[{0:yyyyMMddHHmmss},{1:d3}]-", now, now.Millisecond));
 
-            var message = msg;
             if(level == LogLevel.Error)
             {
                 messageBuilder.Append(ErrorTag);
@@ -144,14 +143,14 @@ namespace Alsaren.vCloud.Common.FIS.Log
             }
             else if(level == LogLevel.Debug)
             {
-                messageBuilder.Append(DebguTag);
+                messageBuilder.Append(DebugTag);
             }
             else if(level == LogLevel.UserOperation)
             {
                 messageBuilder.Append(UserOperationTag);
             }
 
-            messageBuilder.Append(message);
+            messageBuilder.Append(msg);
             return messageBuilder.ToString();
         }
         #endregion Implementation of ILogEngine
