@@ -118,12 +118,12 @@ namespace Alsaren.vCloud.Common.FIS.Teaching
 
         private string GetFileName(string path)
         {
-            var fileNameWithptR = Path.GetFileName(path);
+            var fileNameWithExtension = Path.GetFileName(path);
             var ex = Path.GetExtension(path);
             var fileName = string.Empty;
-            if (!string.IsNullOrEmpty(fileNameWithptR) && !string.IsNullOrEmpty(ex))
+            if (!string.IsNullOrEmpty(fileNameWithExtension) && !string.IsNullOrEmpty(ex))
             {
-                fileName = fileNameWithptR.Replace(ex, string.Empty);
+                fileName = fileNameWithExtension.Replace(ex, string.Empty);
             }
             return fileName;
         }

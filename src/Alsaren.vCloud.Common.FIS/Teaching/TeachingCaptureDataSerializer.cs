@@ -36,7 +36,7 @@ namespace Alsaren.vCloud.Common.FIS.Teaching
                     var id = string.Empty;
                     var vidPath = string.Empty;
                     var userId = string.Empty;
-                    var uploadStatuc = UploadStatus.Idle;
+                    var uploadStatus = UploadStatus.Idle;
                     foreach (var item in config.Items)
                         switch (item.Key)
                         {
@@ -48,7 +48,7 @@ namespace Alsaren.vCloud.Common.FIS.Teaching
                                 userId = item.Value;
                                 break;
                             case "UploadStatus":
-                                Enum.TryParse(item.Value, out uploadStatuc);
+                                Enum.TryParse(item.Value, out uploadStatus);
                                 break;
 
                             case "OrginalFilePath":
@@ -56,7 +56,7 @@ namespace Alsaren.vCloud.Common.FIS.Teaching
                                 break;
                         }
 
-                    return new TeachingCaptureData(leaf, vidPath,id, userId, uploadStatuc);
+                    return new TeachingCaptureData(leaf, vidPath,id, userId, uploadStatus);
                 }
                 catch (Exception exp)
                 {
