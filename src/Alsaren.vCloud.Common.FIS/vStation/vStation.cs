@@ -143,15 +143,15 @@ namespace Alsaren.vCloud.Common.FIS.vStation
         {
             var vidData = (vStationVidData)sender;
             OnvStationVidDataChanged(new vStationVidDataChangedEventArgs(vidData,ScanDataChangeType.Update));
-            if (vidData.Status == UploadStatus.Uploaded && _uploadingvStationVidDatas.TryRemove(vidData.Id, out var oldSystem))
+            if (vidData.Status == UploadStatus.Uploaded && _uploadingvStationVidDatas.TryRemove(vidData.Id, out var removedVidData))
             {
-                oldSystem.StatusChanged -= OnvStationVidDataStatusChanged;
-                OnvStationVidDataChanged(new vStationVidDataChangedEventArgs(oldSystem, ScanDataChangeType.Removed));
-                oldSystem.Dispose();
+                removedVidData.StatusChanged -= OnvStationVidDataStatusChanged;
+                OnvStationVidDataChanged(new vStationVidDataChangedEventArgs(removedVidData, ScanDataChangeType.Removed));
+                removedVidData.Dispose();
             }
-            if (vidData.Status == UploadStatus.Deleted && _uploadingvStationVidDatas.TryRemove(vidData.Id, out var system))
+            if (vidData.Status == UploadStatus.Deleted && _uploadingvStationVidDatas.TryRemove(vidData.Id, out var deletedVidData))
             {
-                system.StatusChanged -= OnvStationVidDataStatusChanged;
+                deletedVidData.StatusChanged -= OnvStationVidDataStatusChanged;
             }
         }
         private bool Connect()
@@ -384,9 +384,9 @@ namespace Alsaren.vCloud.Common.FIS.vStation
                 {
                     vidData.StatusChanged -= OnvStationVidDataStatusChanged;
                     vidData.Dispose();
-                    if (_uploadingvStationVidDatas.TryRemove(vidData.Id, out vStationVidData dispose))
+                    if (_uploadingvStationVidDatas.TryRemove(vidData.Id, out vStationVidData removedVidData))
                     {
-                        OnvStationVidDataChanged(new vStationVidDataChangedEventArgs(dispose, ScanDataChangeType.Removed));
+                        OnvStationVidDataChanged(new vStationVidDataChangedEventArgs(removedVidData, ScanDataChangeType.Removed));
                     }
 
                 }
