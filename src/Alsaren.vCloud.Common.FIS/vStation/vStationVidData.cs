@@ -78,21 +78,21 @@ namespace Alsaren.vCloud.Common.FIS.vStation
                 throw new InvalidOperationException("File already deleted.");
             }
 
-            var downloadFolder = string.Empty;
+            var subFolder = string.Empty;
             switch (status)
             {
                 case UploadStatus.Idle:
                 case UploadStatus.Waiting:
                 case UploadStatus.Uploading:
-                    downloadFolder = "Upload";
+                    subFolder = "Upload";
                     break;
                 case UploadStatus.Fail:
-                    downloadFolder = "Failed";
+                    subFolder = "Failed";
                     break;
                 default:
                     break;
             }
-            var workingFolder = GetWorkingFolder(downloadFolder);
+            var workingFolder = GetWorkingFolder(subFolder);
             var fileName = Id+".vd";
             return Path.Combine(workingFolder,fileName);
         }
