@@ -93,14 +93,14 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                 var result = AddRecordSuccess.Convert(_leaf.Send(request));
                 if (result != null)
                 {
-                    var temrecordId = result.TerminalRecordId;
-                    var record = new vCloudExamRecord(temrecordId, examId, workOrderId);
+                    var terminalRecordId = result.TerminalRecordId;
+                    var record = new vCloudExamRecord(terminalRecordId, examId, workOrderId);
                     lock (_examRecordCachesLocker)
                     {
                         var exist = _examRecordCaches.FirstOrDefault(x => x.ExamId == examId);
                         if (exist == null)
                         {
-                            var cache = new ExamRecordCache(examId, temrecordId, workOrderId);
+                            var cache = new ExamRecordCache(examId, terminalRecordId, workOrderId);
                             _examRecordCaches.Add(cache);
                             RemedicalSQLiteHelper.Instance.CreateOrUpdateExamRecordCache(cache);
                         }
@@ -226,7 +226,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                     {
                         throw new OperationCanceledException("Cancelled.");
                     }
-                    var storageInfo = GetRemdicalStorageInfo();
+                    var storageInfo = GetRemedicalStorageInfo();
                     if (_cancellationTokenSource.IsCancellationRequested)
                     {
                         throw new OperationCanceledException("Cancelled.");
@@ -398,7 +398,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
         /// 获取影像数据存储服务器存储信息
         /// </summary>
         /// <returns></returns>
-        private Alsaren.vCloud.Common.Storage.Upload.StorageInfo GetRemdicalStorageInfo() {
+        private Alsaren.vCloud.Common.Storage.Upload.StorageInfo GetRemedicalStorageInfo() {
             lock (_terminalStorageInfoLocker) {
                 if (_terminalStorageInfo == null) {
                     using (var request = MessagePool.GetMessage<GetRemedicalStorageInfoRequest>()) {
