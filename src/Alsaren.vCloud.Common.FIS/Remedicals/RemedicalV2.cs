@@ -261,37 +261,37 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                     {
                         if (string.IsNullOrEmpty(projectCode))
                         {
-                            var examCache = new PatientRelationship(patientId, result.PatientCode);
+                            var patientRelationship = new PatientRelationship(patientId, result.PatientCode);
 
                             var exist = _patientRelationships.FirstOrDefault(x => x.PatientIdInServer == result.PatientCode);
 
                             if (exist == null)
                             {
-                                _patientRelationships.Add(examCache);
+                                _patientRelationships.Add(patientRelationship);
                             }
                             else
                             {
                                 exist.PatientIdInUSMachine = patientId;
                             }
 
-                            RemedicalSQLiteHelperV2.Instance.CreateOrUpdatePatientRelationship(examCache);
+                            RemedicalSQLiteHelperV2.Instance.CreateOrUpdatePatientRelationship(patientRelationship);
                         }
                         else
                         {
-                            var examCache = new PatientRelationshipForResearch(patientId, result.PatientCode,projectCode);
+                            var patientRelationshipForResearch = new PatientRelationshipForResearch(patientId, result.PatientCode,projectCode);
 
                             var exist = _patientRelationshipsForResearch.FirstOrDefault(x => x.PatientIdInServer == result.PatientCode);
 
                             if (exist == null)
                             {
-                                _patientRelationshipsForResearch.Add(examCache);
+                                _patientRelationshipsForResearch.Add(patientRelationshipForResearch);
                             }
                             else
                             {
                                 exist.ProjectCodeWithPatientIdInUSMachine = projectCode + "_" + patientId;
                             }
 
-                            RemedicalSQLiteHelperV2.Instance.CreateOrUpdatePatientRelationshipForResearch(examCache);
+                            RemedicalSQLiteHelperV2.Instance.CreateOrUpdatePatientRelationshipForResearch(patientRelationshipForResearch);
                         }
                       
                     }
@@ -509,22 +509,22 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
 
                 RemedicalSQLiteHelperV2.Instance.PatientRelationshipCreatedOrUpdated -= OnPatientRelationshipCreatedOrUpdated;
 
-                foreach (var pair in _uploadingScanDatas.Values.ToArray())
+                foreach (var scanData in _uploadingScanDatas.Values.ToArray())
                 {
-                    pair.StatusChanged -= OnScanDataStatusChanged;
-                    pair.Dispose();
-                    if (_uploadingScanDatas.TryRemove(pair.Id, out vCloudScanDataV2 removed))
+                    scanData.StatusChanged -= OnScanDataStatusChanged;
+                    scanData.Dispose();
+                    if (_uploadingScanDatas.TryRemove(scanData.Id, out vCloudScanDataV2 removed))
                     {
                         OnScanDataChanged(new ScanDataChangedEventArgs(removed, ScanDataChangeType.Removed));
                     }
                 }
-                foreach (var pair in _uploadingReportDatas.Values.ToArray())
+                foreach (var reportData in _uploadingReportDatas.Values.ToArray())
                 {
-                    pair.StatusChanged -= OnReportDataStatusChanged;
-                    pair.Dispose();
-                    if (_uploadingReportDatas.TryRemove(pair.Id, out ReportData removed))
+                    reportData.StatusChanged -= OnReportDataStatusChanged;
+                    reportData.Dispose();
+                    if (_uploadingReportDatas.TryRemove(reportData.Id, out ReportData removed))
                     {
-                        OnUploadReportResultChanged(new UploadReportResultEventArgs(false, pair.ReportInfo.ReportId, pair.ReportInfo.ExamId));
+                        OnUploadReportResultChanged(new UploadReportResultEventArgs(false, reportData.ReportInfo.ReportId, reportData.ReportInfo.ExamId));
                     }
                 }
                 _disposed = true;
@@ -694,7 +694,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                         vCloudExamInfos.Add(vCloudExamInfo);
                         lock (_locker)
                         {
-                            var examRecordCachesForIssuedCases= new ExamRecordCacheForIssuedCases(string.Empty, vCloudExamInfo.ExamPairInfo?.ExamIdInServer,
+                            var examRecordCacheForIssuedCases= new ExamRecordCacheForIssuedCases(string.Empty, vCloudExamInfo.ExamPairInfo?.ExamIdInServer,
                                 string.Empty,vCloudExamInfo.ExamPairInfo?.PatientIdInServer);
 
                             // 补填patientIdInServer
@@ -704,11 +704,11 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                                 vCloudExamInfo.ExamPairInfo.PatientIdInUSMachine = patientRelationship.PatientIdInUSMachine;
                             }
                             // 缓存案例，避免下次取的时候重复
-                            RemedicalSQLiteHelperV2.Instance.CreateOrUpdateExamRecordCacheForIssuedCases(examRecordCachesForIssuedCases);
+                            RemedicalSQLiteHelperV2.Instance.CreateOrUpdateExamRecordCacheForIssuedCases(examRecordCacheForIssuedCases);
                             
-                            if (_examRecordCachesForIssuedCases.FirstOrDefault(x => x.ExamRecordId == examRecordCachesForIssuedCases.ExamRecordId) == null)
+                            if (_examRecordCachesForIssuedCases.FirstOrDefault(x => x.ExamRecordId == examRecordCacheForIssuedCases.ExamRecordId) == null)
                             {
-                                _examRecordCachesForIssuedCases.Add(examRecordCachesForIssuedCases);
+                                _examRecordCachesForIssuedCases.Add(examRecordCacheForIssuedCases);
                             }
                             
                         }
@@ -737,7 +737,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                             vCloudExamInfos.Add(vCloudExamInfo);
                             lock (_locker)
                             {
-                                var examRecordCachesForIssuedCases = new ExamRecordCacheForIssuedCases(string.Empty, vCloudExamInfo.ExamPairInfo?.ExamIdInServer,
+                                var examRecordCacheForIssuedCases = new ExamRecordCacheForIssuedCases(string.Empty, vCloudExamInfo.ExamPairInfo?.ExamIdInServer,
                                     string.Empty,vCloudExamInfo.ExamPairInfo?.PatientIdInServer);
 
                                 // 补填patientIdInServer
@@ -748,11 +748,11 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                                 }
                                 // 缓存案例，避免下次取的时候重复
                                 RemedicalSQLiteHelperV2.Instance.CreateOrUpdateExamRecordCacheForIssuedCases(
-                                    examRecordCachesForIssuedCases);
+                                    examRecordCacheForIssuedCases);
                                 if (_examRecordCachesForIssuedCases.FirstOrDefault(x =>
-                                        x.ExamRecordId == examRecordCachesForIssuedCases.ExamRecordId) == null)
+                                        x.ExamRecordId == examRecordCacheForIssuedCases.ExamRecordId) == null)
                                 {
-                                    _examRecordCachesForIssuedCases.Add(examRecordCachesForIssuedCases);
+                                    _examRecordCachesForIssuedCases.Add(examRecordCacheForIssuedCases);
                                 }
                             }
                         }
