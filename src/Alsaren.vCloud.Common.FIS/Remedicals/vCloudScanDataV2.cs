@@ -608,15 +608,15 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                     //拿到vid内部的影像部位信息，如：乳腺，肝脏，甲状腺
                     var key = extendedData.Data.Keys.FirstOrDefault(t =>
                         t.Element == "Position" && t.Group == BreastImageLocation);
-                    var quadrantkey = extendedData.Data.Keys.FirstOrDefault(t => t.Element == "Quadrant" && t.Group == BreastImageLocation);
+                    var quadrantKey = extendedData.Data.Keys.FirstOrDefault(t => t.Element == "Quadrant" && t.Group == BreastImageLocation);
 
-                    if (key != null && quadrantkey != null)
+                    if (key != null && quadrantKey != null)
                     {
-                       var boolen = Enum.TryParse(extendedData.Data[key].GetValue()?.ToString(),out Position position);
-                       if (boolen)
+                       var positionParsed = Enum.TryParse(extendedData.Data[key].GetValue()?.ToString(),out Position position);
+                       if (positionParsed)
                        {
-                          var boolen1 = Enum.TryParse(extendedData.Data[quadrantkey].GetValue()?.ToString(),out QuadrantEnum quadrantPosition);
-                          if (boolen1)
+                          var quadrantParsed = Enum.TryParse(extendedData.Data[quadrantKey].GetValue()?.ToString(),out QuadrantEnum quadrantPosition);
+                          if (quadrantParsed)
                           {
                              return new ImageLocationDTO
                              {
@@ -633,9 +633,9 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                         t.Element == "Position" && t.Group == LiverImageLocation);
                     if (key != null)
                     {
-                        var boolen = Enum.TryParse(extendedData.Data[key].GetValue()?.ToString(),
+                        var liverPositionParsed = Enum.TryParse(extendedData.Data[key].GetValue()?.ToString(),
                             out LiverPosition liverPosition);
-                        if (boolen)
+                        if (liverPositionParsed)
                         {
                             return new ImageLocationDTO
                             {
@@ -889,8 +889,8 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
 
         private AlsarenImage Compress(AlsarenImage alsarenImage, long compressLevel = 80)
         {
-            var imageDate = alsarenImage.ImageData;
-            using (var imageStream = new MemoryStream(imageDate))
+            var imageData = alsarenImage.ImageData;
+            using (var imageStream = new MemoryStream(imageData))
             {
                 using (var skBitmap = SKBitmap.Decode(imageStream))
                 {
@@ -915,7 +915,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                                 using (var memoryStream = new SKDynamicMemoryWStream())
                                 {
                                     SKPixmap.Encode(memoryStream, skPixmap, SKEncodedImageFormat.Jpeg, (int)compressLevel);
-                                    imageDate = memoryStream.CopyToData().ToArray();
+                                    imageData = memoryStream.CopyToData().ToArray();
                                 }
                             }
                         }
@@ -927,7 +927,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                         {
                             resizeBitmap.Dispose();
                         }
-                        var compressAlsarenImage = new AlsarenImage(alsarenImage.Index, width, height, imageDate);
+                        var compressAlsarenImage = new AlsarenImage(alsarenImage.Index, width, height, imageData);
                         return compressAlsarenImage;
                     }
                 }
