@@ -278,20 +278,20 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
 
         private void Move(UploadStatus source, UploadStatus dest)
         {
-            string sceSdPath = GetScanDataFilePath(source);
-            string sceVidPath = GetVidFilePath(source);
+            string sourceSdPath = GetScanDataFilePath(source);
+            string sourceVidPath = GetVidFilePath(source);
             string destSdPath = GetScanDataFilePath(dest);
             string destVidPath = GetVidFilePath(dest);
 
-            if (File.Exists(sceSdPath) && !File.Exists(destSdPath))
+            if (File.Exists(sourceSdPath) && !File.Exists(destSdPath))
             {
-                File.Move(sceSdPath, destSdPath);
+                File.Move(sourceSdPath, destSdPath);
                 ScanDataFilePath = destSdPath;
             }
 
-            if (File.Exists(sceVidPath) && !File.Exists(destVidPath))
+            if (File.Exists(sourceVidPath) && !File.Exists(destVidPath))
             {
-                File.Move(sceVidPath, destVidPath);
+                File.Move(sourceVidPath, destVidPath);
                 VidFilePath = destVidPath;
             }
         }
@@ -427,10 +427,10 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
             {
                 try
                 {
-                    var sceDataInfo = File.ReadAllText(scanDataFilePath);
+                    var scanDataText = File.ReadAllText(scanDataFilePath);
 
                     var loader = new ConfigLoader();
-                    var sconfig = loader.LoadConfig(sceDataInfo);
+                    var configSections = loader.LoadConfig(scanDataText);
 
                     string id = string.Empty;
                     string examId = string.Empty;
@@ -443,7 +443,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                     var status = UploadStatus.Idle;
                     PatientScanInfo patientScanInfo = new PatientScanInfo();
 
-                    foreach (var section in sconfig)
+                    foreach (var section in configSections)
                     {
                         if (section.Name == "ScanData")
                         {

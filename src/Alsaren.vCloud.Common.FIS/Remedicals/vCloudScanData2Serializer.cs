@@ -82,12 +82,12 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
             {
                 try
                 {
-                    var sceDataInfo = File.ReadAllText(scanDataFilePath);
+                    var scanDataText = File.ReadAllText(scanDataFilePath);
 
                     var loader = new ConfigLoader();
-                    var sconfig = loader.LoadConfig(sceDataInfo);
+                    var configSections = loader.LoadConfig(scanDataText);
                     string patientId = string.Empty;
-                    string encyrpted = string.Empty;
+                    string patientIdInServer = string.Empty;
                     string id = string.Empty;
                     string examId = string.Empty;
                     string examRecordId = string.Empty;
@@ -108,7 +108,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                     MeasuredResultsDTO measuredResults = null;
                     ScanImageDTO commentResults = null;
 
-                    foreach (var section in sconfig)
+                    foreach (var section in configSections)
                     {
                         if (section.Name == "ScanData")
                         {
@@ -126,7 +126,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                                         patientId = item.Value;
                                         break;
                                     case "PatientIdInServer":
-                                        encyrpted = item.Value;
+                                        patientIdInServer = item.Value;
                                         break;
                                     case "WorkOrderId":
                                         workOrderId = item.Value;
@@ -186,7 +186,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
 
                     var record = new vCloudExamRecord(examRecordId, examId, workOrderId);
 
-                    return new vCloudScanDataV2(patientId, record, id, vidFilePath, dataType, description, patientScanInfo, status, remedicalService, storageService, deviceService, token, updateExamRecordCache, measuredResults, commentResults, isScreenShotVersion, canRecreateExamRecord, isConsultationData, projectCode, imageList, updateExamRecordCacheForResearch) { PatientIdInServer = encyrpted };
+                    return new vCloudScanDataV2(patientId, record, id, vidFilePath, dataType, description, patientScanInfo, status, remedicalService, storageService, deviceService, token, updateExamRecordCache, measuredResults, commentResults, isScreenShotVersion, canRecreateExamRecord, isConsultationData, projectCode, imageList, updateExamRecordCacheForResearch) { PatientIdInServer = patientIdInServer };
                 }
                 catch (Exception ex)
                 {
