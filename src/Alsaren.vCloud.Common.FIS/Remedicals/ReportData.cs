@@ -228,8 +228,8 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
             }
             else if (!result.IsSuccess && result.ErrorCode == 4016)
             {
-                var create = CreateExamRecord(out string newExamRecordId, out var patientIdInServer);
-                if (create)
+                var createExamSuccess = CreateExamRecord(out string newExamRecordId, out var patientIdInServer);
+                if (createExamSuccess)
                 {
                     PatientIdInServer = patientIdInServer;
                     var examPairInfo = new ExamPairInfo(ReportInfo.ExamId, ReportInfo.PatientId, newExamRecordId, patientIdInServer);
@@ -373,15 +373,15 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                     Token = _token
                 };
 
-                StorageServiceSettingDTO coreModel = JsonRpcHelper.GetAuthorization(_storageService, storageRequest);
+                StorageServiceSettingDTO authorizationInfo = JsonRpcHelper.GetAuthorization(_storageService, storageRequest);
 
-                if (coreModel == null)
+                if (authorizationInfo == null)
                 {
                     throw new Exception($"GetAuthorization Error,AuthorizationInfo is null ");
                 }
 
-                var result = UploadFileHelper.UploadFile(coreModel.StorageUrl, PdfFilePath, coreModel.ContentType,
-                                                         coreModel.Authorization, null, cancellationTokenSource);
+                var result = UploadFileHelper.UploadFile(authorizationInfo.StorageUrl, PdfFilePath, authorizationInfo.ContentType,
+                                                         authorizationInfo.Authorization, null, cancellationTokenSource);
 
                 if (cancellationTokenSource.IsCancellationRequested)
                 {
@@ -390,7 +390,7 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
 
                 if (result)
                 {
-                    return coreModel.StorageUrl;
+                    return authorizationInfo.StorageUrl;
                 }
 
                 return string.Empty;
