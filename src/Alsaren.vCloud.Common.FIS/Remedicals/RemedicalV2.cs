@@ -923,11 +923,10 @@ namespace Alsaren.vCloud.Common.FIS.Remedicals
                     
                 }
 
-                var recordCode = examRecordId;
                 var request = new GetDeviceExamReportsRequest()
                 {
                     Token = _token,
-                    RecordCode = recordCode,
+                    RecordCode = examRecordId,
                     LanguageCode = CultureInfo.CurrentCulture.Name
                 };
                 var result = JsonRpcHelper.GetDeviceExamReports(_reportService, request);
