@@ -87,16 +87,16 @@ internal class LiveVideo : ILiveVideo
 
     private void OnMessageArrived(object? sender, Message e)
     {
-        var message1 = StartLiveNotification.Convert(e);
-        if (message1 != null)
+        var startLiveNotification = StartLiveNotification.Convert(e);
+        if (startLiveNotification != null)
         {
-            HandleStatLiveNotification(message1);
+            HandleStartLiveNotification(startLiveNotification);
         }
 
-        var message2 = CloseLiveNotification.Convert(e);
-        if (message2 != null)
+        var closeLiveNotification = CloseLiveNotification.Convert(e);
+        if (closeLiveNotification != null)
         {
-            HandleCloseLiveNotification(message2);
+            HandleCloseLiveNotification(closeLiveNotification);
         }
     }
 
@@ -127,7 +127,7 @@ internal class LiveVideo : ILiveVideo
         }
     }
 
-    private void HandleStatLiveNotification(StartLiveNotification startLiveNotification)
+    private void HandleStartLiveNotification(StartLiveNotification startLiveNotification)
     {
         lock (CPCombineSmartPushConfiguration.Instance)
         {
