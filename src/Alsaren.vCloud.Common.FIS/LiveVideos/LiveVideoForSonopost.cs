@@ -182,7 +182,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
 
                 LiveProtocol protocol = startLiveNotification.LiveProtocol;
                 LiveDataMode mode = startLiveNotification.PushLiveMode;
-                var data = CreateExtentedData(protocol, startLiveNotification, _micDeviceId, _isMute);
+                var data = CreateExtendedData(protocol, startLiveNotification, _micDeviceId, _isMute);
                 Logger.WriteLineInfo($"ExtendedData:{data}");
                 LiveEventArgs liveEventArgs = new LiveEventArgs(true, protocol, mode, data);
                 _liveVideoPusherManager.LiveStateChanged(liveEventArgs);
@@ -196,7 +196,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         /// <param name="micId">当前语音设备Id</param>
         /// <param name="isMute">是否启用静音</param>
         /// <returns>扩展数据</returns>
-        private IExtendedData CreateExtentedData(LiveProtocol protocol, NewStartLiveNotification notification,string micId,bool isMute)
+        private IExtendedData CreateExtendedData(LiveProtocol protocol, NewStartLiveNotification notification,string micId,bool isMute)
         {
             var channels = notification.PushChannels;
             if (protocol == LiveProtocol.RTMP)
@@ -276,7 +276,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                     deviceChanged = true;
                 }
 #pragma warning disable S107 // Methods should not have too many parameters
-                void CleareCurrentInfos()
+                void ClearCurrentInfos()
 #pragma warning restore S107 // Methods should not have too many parameters
                 {
                     _currentVideoDeviceInfoList.Clear();
@@ -300,7 +300,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 {
                     if (_currentVideoDeviceInfoList.Count != 0 || deviceChanged)
                     {
-                        CleareCurrentInfos();
+                        ClearCurrentInfos();
                     }
                 }
                 else if (infos.Count() != _currentVideoDeviceInfoList.Count() || deviceChanged)
