@@ -19,7 +19,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             List<CPVideoDeviceOutputInfo> lstNew = new List<CPVideoDeviceOutputInfo>();
             if (liveVideoEnabled)
             {
-                CPVideoDeviceOutputInfo info1 = new CPVideoDeviceOutputInfo()
+                CPVideoDeviceOutputInfo mainInfo = new CPVideoDeviceOutputInfo()
                 {
                     Category = EnumLiveChannelCategory.Main,
                     VideoDeviceId = _uniqueId,
@@ -28,10 +28,10 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                     OutputHeight = _usScreenHeight,
                     OutputWidth = _usScreenWidth
                 };
-                lstNew.Add(info1);
+                lstNew.Add(mainInfo);
                 if (cameraEnabled)
                 {
-                    CPVideoDeviceOutputInfo info2 = new CPVideoDeviceOutputInfo()
+                    CPVideoDeviceOutputInfo cameraInfo = new CPVideoDeviceOutputInfo()
                     {
                         Category = EnumLiveChannelCategory.Camera1,
                         IdForServer = "Camera1",
@@ -40,13 +40,13 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                         OutputHeight = 480,
                         OutputWidth = 640
                     };
-                    lstNew.Add(info2);
+                    lstNew.Add(cameraInfo);
                 }
             }
             return lstNew;
         }
 
-        private IExtendedData CreateExtentedData(EnumLiveProtocol protocol, StartLiveToDeviceNotification notification, string micId,bool isMute)
+        private IExtendedData CreateExtendedData(EnumLiveProtocol protocol, StartLiveToDeviceNotification notification, string micId,bool isMute)
         {
             if (protocol == EnumLiveProtocol.Rtc)
             {
@@ -147,26 +147,26 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                         {
                             Logger.WriteLineError(notification.VideoDeviceOutputList[i].VideoDeviceId + "'s RtmpPushUrl is null");
                         }
-                        EnumLiveChannelCategory id;
+                        EnumLiveChannelCategory category;
                         string rtmpUrl = notification.VideoDeviceOutputList[i].LiveData?.RtmpPushUrl;
                         if (notification.VideoDeviceOutputList[i].VideoDeviceSourceType == VideoDeviceSourceTypeEnum.Desktop)
                         {
-                            id = EnumLiveChannelCategory.Main;
+                            category = EnumLiveChannelCategory.Main;
                         }
                         else
                         {
                             switch (index)
                             {
                                 case 0:
-                                    id = EnumLiveChannelCategory.Camera1;
+                                    category = EnumLiveChannelCategory.Camera1;
                                     index += 1;
                                     break;
                                 case 1:
-                                    id = EnumLiveChannelCategory.Camera2;
+                                    category = EnumLiveChannelCategory.Camera2;
                                     index += 1;
                                     break;
                                 case 2:
-                                    id = EnumLiveChannelCategory.Camera3;
+                                    category = EnumLiveChannelCategory.Camera3;
                                     index += 1;
                                     break;
                                 default:
@@ -175,7 +175,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                         }
                         int width = notification.VideoDeviceOutputList[i].OutputWidth;
                         int height = notification.VideoDeviceOutputList[i].OutputHeight;
-                        extendedData.UserInfos.Add(new RtmpUserInfo(id, rtmpUrl, width, height));
+                        extendedData.UserInfos.Add(new RtmpUserInfo(category, rtmpUrl, width, height));
                     }
                 }
                 return extendedData;

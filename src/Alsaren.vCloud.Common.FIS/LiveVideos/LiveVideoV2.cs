@@ -409,7 +409,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 {
                     case TransactionStatusEnum.VRTCMode:
                         {
-                            extendedData = CreateExtentedData(EnumLiveProtocol.Rtc, startLiveToDeviceNotification, _micDeviceId, _isMute);
+                            extendedData = CreateExtendedData(EnumLiveProtocol.Rtc, startLiveToDeviceNotification, _micDeviceId, _isMute);
                         }
                         break;
                     case TransactionStatusEnum.HPVCMode:
@@ -418,7 +418,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                     case TransactionStatusEnum.RTMPMode:
                     default:
                         {
-                            extendedData = CreateExtentedData(EnumLiveProtocol.Rtmp, startLiveToDeviceNotification, _micDeviceId, _isMute);
+                            extendedData = CreateExtendedData(EnumLiveProtocol.Rtmp, startLiveToDeviceNotification, _micDeviceId, _isMute);
                         }
                         break;
                 }
@@ -505,7 +505,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         {
             lock (_locker)
             {
-                bool needReconfugureLive = false;
+                bool needReconfigureLive = false;
 
                 if (!enableCameraLive)
                 {
@@ -516,26 +516,26 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 if (_firstCommit)
                 {
                     _firstCommit = false;
-                    needReconfugureLive = true;
+                    needReconfigureLive = true;
                 }
                 if (_cameraId != cameraId)
                 {
                     _cameraId = cameraId;
-                    needReconfugureLive = true;
+                    needReconfigureLive = true;
                 }
                 _isMainLiveVideoDisabled = !enableLiveVideo;
                 if (_liveVideoEnabled != enableLiveVideo)
                 {
                     _liveVideoEnabled = enableLiveVideo;
-                    needReconfugureLive = true;
+                    needReconfigureLive = true;
                 }
                 if (_cameraLiveEnabled != enableCameraLive)
                 {
                     _cameraLiveEnabled = enableCameraLive;
-                    needReconfugureLive = true;
+                    needReconfigureLive = true;
                 }
 
-                if (needReconfugureLive)
+                if (needReconfigureLive)
                 {
                     List<CPVideoDeviceOutputInfo> videoDeviceInfoLst = GetVideoDeviceInfos(enableLiveVideo, enableCameraLive, cameraId);
                     _currentVideoDeviceInfoList.Clear();
@@ -577,17 +577,17 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         {
             lock (_locker)
             {
-                bool needReconfugureLive = false;
+                bool needReconfigureLive = false;
 
                 if (_firstCommit)
                 {
                     _firstCommit = false;
-                    needReconfugureLive = true;
+                    needReconfigureLive = true;
                 }
 
                 if (infos is null)
                 {
-                    if (_currentVideoDeviceInfoList.Count != 0 || needReconfugureLive)
+                    if (_currentVideoDeviceInfoList.Count != 0 || needReconfigureLive)
                     {
                         _currentVideoDeviceInfoList.Clear();
                         _previewManager.UpdateCurrentVideoDeviceInfoList(new List<CPVideoDeviceOutputInfo>());
@@ -630,7 +630,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                                 break;
                         }
 
-                        CPVideoDeviceOutputInfo deviceInfonew = new CPVideoDeviceOutputInfo()
+                        CPVideoDeviceOutputInfo newDeviceInfo = new CPVideoDeviceOutputInfo()
                         {
                             VideoDeviceId = item.Id,
                             IdForServer = category,
@@ -639,10 +639,10 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                             OutputWidth = item.Width,
                             OutputHeight = item.Height
                         };
-                        lstNew.Add(deviceInfonew);
+                        lstNew.Add(newDeviceInfo);
                     }
 
-                    if (lstNew.Count() != _currentVideoDeviceInfoList.Count() || needReconfugureLive)
+                    if (lstNew.Count() != _currentVideoDeviceInfoList.Count() || needReconfigureLive)
                     {
                         _currentVideoDeviceInfoList.Clear();
                         foreach (CPVideoDeviceOutputInfo item in lstNew)
@@ -652,7 +652,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                         }
                         _previewManager.UpdateCurrentVideoDeviceInfoList(lstNew.ToList());
                     }
-                    else if (IsDifferent(lstNew.ToList()) || needReconfugureLive)
+                    else if (IsDifferent(lstNew.ToList()) || needReconfigureLive)
                     {
                         _currentVideoDeviceInfoList.Clear();
                         foreach (CPVideoDeviceOutputInfo item in lstNew)
@@ -675,15 +675,15 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                     _pusherManager.SetMute(isMute);
                 }
 
-                CPVideoDeviceInfo info1 = infos?.FirstOrDefault(x => x.Category == previewLiveChannel);
-                if (showPreviewImage && info1 is not null)
+                CPVideoDeviceInfo previewInfo = infos?.FirstOrDefault(x => x.Category == previewLiveChannel);
+                if (showPreviewImage && previewInfo is not null)
                 {
-                    if (info1.Id != _oldPreviewCameraId && _previewManager.IsPreviewing)
+                    if (previewInfo.Id != _oldPreviewCameraId && _previewManager.IsPreviewing)
                     {
                         _previewManager.StopPreview(true);
                     }
-                    _oldPreviewCameraId = info1.Id;
-                    _previewManager.StartPreview(info1.Id, info1.Width, info1.Height, info1.FrameRate, info1.Category);
+                    _oldPreviewCameraId = previewInfo.Id;
+                    _previewManager.StartPreview(previewInfo.Id, previewInfo.Width, previewInfo.Height, previewInfo.FrameRate, previewInfo.Category);
                 }
                 else
                 {
@@ -691,14 +691,14 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 }
             }
 
-            bool needReconfugureRainbowImageDetect = false;
+            bool needReconfigureRainbowImageDetect = false;
             bool intervalTimeChanged = false;
-            bool initon = false;
+            bool init = false;
             if (_rainbowImageDetectConfig is null)
             {
-                needReconfugureRainbowImageDetect = true;
+                needReconfigureRainbowImageDetect = true;
                 intervalTimeChanged = true;
-                initon = true;
+                init = true;
                 _rainbowImageDetectConfig = rainbowImageDetectConfig;
             }
             else
@@ -706,7 +706,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 if (_rainbowImageDetectConfig.IsDetectRainbowImage != rainbowImageDetectConfig.IsDetectRainbowImage)
                 {
                     _rainbowImageDetectConfig.IsDetectRainbowImage = rainbowImageDetectConfig.IsDetectRainbowImage;
-                    needReconfugureRainbowImageDetect = true;
+                    needReconfigureRainbowImageDetect = true;
                 }
 
                 if (_rainbowImageDetectConfig.BeforeDisableIntervalTime != rainbowImageDetectConfig.BeforeDisableIntervalTime)
@@ -731,7 +731,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 }
             }
 
-            UpdateRainbowImageDetectConfig(needReconfugureRainbowImageDetect, initon, intervalTimeChanged);
+            UpdateRainbowImageDetectConfig(needReconfigureRainbowImageDetect, init, intervalTimeChanged);
         }
 
         private void UpdateRainbowImageDetectConfig(bool updateEnable, bool init, bool updateIntervalTime)
