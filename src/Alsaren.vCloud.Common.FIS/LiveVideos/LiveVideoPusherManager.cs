@@ -69,7 +69,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             _currentVideoDeviceInfoList = new List<CPVideoDeviceInfo>();
 
             _liveVideoPusher = new SonopostLiveVideoPusher(leaf, terminalId, terminalName);
-            _liveVideoPusher.PusherStateChanged += OnPusherStateChanegd;
+            _liveVideoPusher.PusherStateChanged += OnPusherStateChanged;
             Init();
         }
 
@@ -116,7 +116,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         public void PushModeChanged(LiveDataMode pushLiveMode, LiveProtocol liveProtocol)
         {
             SetCurrentPusherType(pushLiveMode,liveProtocol);
-            UpdateDeviceResoution(_currentVideoDeviceInfoList);
+            UpdateDeviceResolution(_currentVideoDeviceInfoList);
         }
 
         //设置当前推流类型
@@ -183,7 +183,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         }
 
         //推送改变
-        private void OnPusherStateChanegd(object sender, PusherState e)
+        private void OnPusherStateChanged(object sender, PusherState e)
         {
             PusherStateChanged?.Invoke(this, e);
         }
@@ -201,7 +201,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         /// 更新分辨率
         /// </summary>
         /// <param name="videoDeviceInfos">视频设备列表</param>
-        private void UpdateDeviceResoution(List<CPVideoDeviceInfo> videoDeviceInfos)
+        private void UpdateDeviceResolution(List<CPVideoDeviceInfo> videoDeviceInfos)
         {
             try
             {
@@ -467,7 +467,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             StopPreview();
             if (_liveVideoPusher != null)
             {
-                _liveVideoPusher.PusherStateChanged -= OnPusherStateChanegd;
+                _liveVideoPusher.PusherStateChanged -= OnPusherStateChanged;
                 _liveVideoPusher.Dispose();
                 _liveVideoPusher = null;
             }

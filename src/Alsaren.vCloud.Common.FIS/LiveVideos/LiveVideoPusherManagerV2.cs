@@ -51,7 +51,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             _currentVideoDeviceInfoList = new List<CPVideoDeviceOutputInfo>();
 
             _liveVideoPusher = new LiveVideoPusherV2(token, liveConsultationService, deviceService, educationService, deviceModel, deviceType, softwareVersion);
-            _liveVideoPusher.PusherStateChanged += OnPusherStateChanegd;
+            _liveVideoPusher.PusherStateChanged += OnPusherStateChanged;
             _liveVideoPusher.LiveNotification += OnLiveNotification;
             RegisterPusherCreations();
         }
@@ -201,7 +201,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             _liveVideoPusher?.ReStartPusher();
         }
 
-        private void OnPusherStateChanegd(object sender, PusherState e)
+        private void OnPusherStateChanged(object sender, PusherState e)
         {
             PusherStateChanged?.Invoke(this, e);
         }
@@ -232,7 +232,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
         /// 更新设备分辨率
         /// </summary>
         /// <param name="videoDeviceInfos"></param>
-        private void UpdateDeviceResoution(List<CPVideoDeviceOutputInfo> videoDeviceInfos)
+        private void UpdateDeviceResolution(List<CPVideoDeviceOutputInfo> videoDeviceInfos)
         {
             try
             {
@@ -396,7 +396,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
             StopPreview();
             _liveVideoPusher.Dispose();
             _liveVideoPusher.LiveNotification -= OnLiveNotification;
-            _liveVideoPusher.PusherStateChanged -= OnPusherStateChanegd;
+            _liveVideoPusher.PusherStateChanged -= OnPusherStateChanged;
         }
 
         public void UpdateCurrentVideoDeviceInfoList(List<CPVideoDeviceOutputInfo> infos)
@@ -411,7 +411,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
                 }
             }
             _liveVideoPusher.UpdateCurrentVideoDeviceInfoList(infos);
-            UpdateDeviceResoution(_currentVideoDeviceInfoList);
+            UpdateDeviceResolution(_currentVideoDeviceInfoList);
         }
 
         public void ChangeHeartRateCode(string consultationCode)
