@@ -51,10 +51,10 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
 		{
 			ChatRoomId = roomId;
 
-			var rtcClientURL = new TcpCreator(url);
-			Logger.WriteLineInfo("RtcTerminalClient:" + rtcClientURL.Url);
+			var tcpCreator = new TcpCreator(url);
+			Logger.WriteLineInfo("RtcTerminalClient:" + tcpCreator.Url);
 
-			_clientLeaf = new ClientLeaf(new LeafIdContext(), LeafMode.Client, rtcClientURL, null);
+			_clientLeaf = new ClientLeaf(new LeafIdContext(), LeafMode.Client, tcpCreator, null);
 
 			if (_clientLeaf.Online == false)
 			{
