@@ -240,8 +240,8 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
 
 							sw.Stop();
 							
-							var bLoop = false;
-							while (!bLoop)
+							var noMoreImages = false;
+							while (!noMoreImages)
 							{
 								var imageData = LiveVideoStatusChecker.Instance.GetRecordImage();
 								
@@ -267,7 +267,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
 								}
 								else
 								{
-									bLoop = true;
+									noMoreImages = true;
 								}
 							}
 
