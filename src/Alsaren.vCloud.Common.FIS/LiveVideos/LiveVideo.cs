@@ -433,8 +433,7 @@ internal class LiveVideo : ILiveVideo
 
             if (_cameraMute != mute)
             {
-                var value = mute;
-                _cameraMute = value;
+                _cameraMute = mute;
                 _liveClient?.SetMute(_cameraMute);
                 Logger.WriteLineInfo(
                     string.Format($"Change Camera Setting: Camera Mute Changed:{_cameraMute}"));
