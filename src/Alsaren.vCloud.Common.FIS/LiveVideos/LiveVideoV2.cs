@@ -148,7 +148,7 @@ namespace Alsaren.vCloud.Common.FIS.LiveVideos
 
         private void OnNotificationReceived(object sender, NotificationArgs e)
         {
-            switch ((NotificationTypeEnum)e.NotificationType)
+            switch (e.NotificationType)
             {
                 case NotificationTypeEnum.RpcStartLiveToDevice:
                     {
