@@ -473,20 +473,20 @@ namespace Alsaren.vCloud.Common.FIS
                 message.IsUserDefinedAccount = this._isUserDefined;
                 message.Source = this._loginSource;
                 message.TerminalVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                var replay = NewTerminalLoginResult4.Convert(_leaf?.Send(message));
+                var reply = NewTerminalLoginResult4.Convert(_leaf?.Send(message));
 
-                if (replay != null)
+                if (reply != null)
                 {
-                    UniqueId = replay.TerminalUniqueId;
+                    UniqueId = reply.TerminalUniqueId;
 
-                    this.HandleLoginResult(replay.Status, replay.AccountId, replay.AccountSessionId);
+                    this.HandleLoginResult(reply.Status, reply.AccountId, reply.AccountSessionId);
                 }
                 else
                 {
                     throw new InvalidOperationException("Login failed.");
                 }
 
-                return replay;
+                return reply;
             }
         }
 
@@ -550,14 +550,14 @@ namespace Alsaren.vCloud.Common.FIS
                         message.IsSonopost = true;
                         message.Capability = _deviceName;
                         message.SonopostVerson = SonopostVersonEnum.CLASSIC;
-                        var result1 = ChangeTerminalDeviceInfoResult.Convert(_leaf?.Send(message));
-                        if (result1 != null && result1.IsSuccess)
+                        var result = ChangeTerminalDeviceInfoResult.Convert(_leaf?.Send(message));
+                        if (result != null && result.IsSuccess)
                         {
                             Logger.WriteLineInfo($"ChangeTerminalDeviceInfoRequest success");
                         }
                         else
                         {
-                            Logger.WriteLineError($"ChangeTerminalDeviceInfoRequest failed: {result1?.Msg}");
+                            Logger.WriteLineError($"ChangeTerminalDeviceInfoRequest failed: {result?.Msg}");
                         }
                     }
                 }

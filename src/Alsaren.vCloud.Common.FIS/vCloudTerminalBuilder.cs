@@ -254,9 +254,9 @@ namespace Alsaren.vCloud.Common.FIS
                             var response = httpClient.GetAsync(http + serverUrl + "/HomePage/API/Connect.json").GetAwaiter().GetResult();
                             if (response != null)
                             {
-                                var resposeStr = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                                var responseStr = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                                 watch.Stop();
-                                if (response.IsSuccessStatusCode && resposeStr.Length > 0 && i > 0)
+                                if (response.IsSuccessStatusCode && responseStr.Length > 0 && i > 0)
                                 {
                                     Logger.WriteLineInfo(string.Format("Connect serverUrl:{0}, spend time:{1}ms", serverUrl, watch.ElapsedMilliseconds));
                                     totalTime += (int)watch.ElapsedMilliseconds;

@@ -143,15 +143,15 @@ namespace Alsaren.vCloud.Common.FIS
                     };
                     foreach (var serverItem in serverInfoList)
                     {
-                        var hosts = serverItem.Host.Split(':');
-                        if (hosts.Length == 1)
+                        var hostAndPort = serverItem.Host.Split(':');
+                        if (hostAndPort.Length == 1)
                         {
-                            domain = hosts[0];
+                            domain = hostAndPort[0];
                         }
-                        else if (hosts.Length == 2)
+                        else if (hostAndPort.Length == 2)
                         {
-                            domain = hosts[0];
-                            int.TryParse(hosts[1], out port);
+                            domain = hostAndPort[0];
+                            int.TryParse(hostAndPort[1], out port);
                         }
                         else
                         {

@@ -447,7 +447,7 @@ namespace Alsaren.vCloud.Common.FIS
                 url = url.Replace("{1}", "0");
                 Logger.WriteLineInfo($"Websocket uri :{vCloudServerConfig.Instance.NotificationUrl}");
                 _webSocket = new FISWebSocket(url);
-                _webSocket.NotificationReceived += OnNoitificationReceived;
+                _webSocket.NotificationReceived += OnNotificationReceived;
                 _webSocket.Connect();
             }
         }
@@ -458,7 +458,7 @@ namespace Alsaren.vCloud.Common.FIS
             {
                 if (_webSocket != null)
                 {
-                    _webSocket.NotificationReceived -= OnNoitificationReceived;
+                    _webSocket.NotificationReceived -= OnNotificationReceived;
                     _webSocket.Dispose();
                     _webSocket = null;
                 }
@@ -469,7 +469,7 @@ namespace Alsaren.vCloud.Common.FIS
             }
         }
 
-        private void OnNoitificationReceived(object sender, NotificationArgs e)
+        private void OnNotificationReceived(object sender, NotificationArgs e)
         {
             switch (e.NotificationType)
             {
