@@ -71,10 +71,10 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
             var processMsg = ProcessNotification.Convert(e);
             if (processMsg != null)
                 HandleProcessNotification(processMsg);
-            var retmote = ClientRemoteMaintenanceNotification.Convert(e);
-            if (retmote != null)
+            var remoteMaintenanceMsg = ClientRemoteMaintenanceNotification.Convert(e);
+            if (remoteMaintenanceMsg != null)
             {
-                HandleClientRemoteMaintenanceNotification(retmote);
+                HandleClientRemoteMaintenanceNotification(remoteMaintenanceMsg);
             }
             var getLogMsg = GetLogNotification.Convert(e);
             if (getLogMsg != null)
@@ -242,11 +242,11 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                     int index = fileTokenList.IndexOf(token);
                     string fileDirectory = Path.GetDirectoryName(filePath);
                     var filename = token.Substring(token.LastIndexOf('/')+1);
-                    string file1 = Path.Combine(fileDirectory, filename);
+                    string partFilePath = Path.Combine(fileDirectory, filename);
                     bool isEmpty = false;
-                    if (File.Exists(file1))
+                    if (File.Exists(partFilePath))
                     {
-                        using (FileStream fs = new FileStream(file1, FileMode.OpenOrCreate))
+                        using (FileStream fs = new FileStream(partFilePath, FileMode.OpenOrCreate))
                         {
                             if (fs.Length == 0)
                             {
@@ -254,21 +254,21 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                             }
                         }
                     }
-                    if (!File.Exists(file1) || isEmpty)
+                    if (!File.Exists(partFilePath) || isEmpty)
                     {
-                        DownloadHelper.GetFile(token, file1, x =>
+                        DownloadHelper.GetFile(token, partFilePath, x =>
                         {
                             lock (_progressLock)
                             {
                                 progressList[index] = x;
                                 if (progress != null)
                                 {
-                                    double aaa = 0;
+                                    double totalProgress = 0;
                                     foreach (var item in progressList)
                                     {
-                                        aaa += item;
+                                        totalProgress += item;
                                     }
-                                    progress(aaa / fileTokenList.Count * 0.9);
+                                    progress(totalProgress / fileTokenList.Count * 0.9);
                                 }
                             }
 
@@ -282,12 +282,12 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                             progressList[index] = 1;
                             if (progress != null)
                             {
-                                double aaa = 0;
+                                double totalProgress = 0;
                                 foreach (var item in progressList)
                                 {
-                                    aaa += item;
+                                    totalProgress += item;
                                 }
-                                progress(aaa / fileTokenList.Count * 0.9);
+                                progress(totalProgress / fileTokenList.Count * 0.9);
                             }
                         }
                     }
@@ -298,7 +298,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                     }
                     lock (_progressLock)
                     {
-                        files.Add(file1);
+                        files.Add(partFilePath);
                     }
                  });
                 if (files.Count != fileTokenList.Count)

@@ -992,7 +992,7 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
             {
 
                 case ControlDeviceParameterEnum.Connect:
-                    var resultConnnectionRequest = new ControlDeviceResponseRequest
+                    var resultConnectionRequest = new ControlDeviceResponseRequest
                     {
                         ControlType = ControlDeviceParameterEnum.Connect,
                         UserCode = connectStatusToDeviceNotification.ControlUserCode,
@@ -1002,9 +1002,9 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                     };
                     var isSuccess = isLiveConsultation
                             ? JsonRpcHelper.AcceptRemoteConnnectionInLiveConsultationService(
-                                _liveConsultationService, resultConnnectionRequest)
+                                _liveConsultationService, resultConnectionRequest)
                             : JsonRpcHelper.AcceptRemoteConnnectionInDeviceService(
-                                _deviceService, resultConnnectionRequest);
+                                _deviceService, resultConnectionRequest);
                     if (!isSuccess)
                     {
                         Logger.WriteLineError("VCloudTerminalV2 End RemoteConnnection Failed");
@@ -1203,14 +1203,14 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                                 var probeApplicationInfoDto =
                                     DTOConverter.ConvertProbeApplicationInfoToProbeApplicationInfoDTO(_probeApplicationInfo);
 
-                                var resultConnnectionRequest = new SendControlParameterByDeviceRequest
+                                var sendControlParameterRequest = new SendControlParameterByDeviceRequest
                                 {
                                     ControlUserCode = _master?.UserId,
                                     Parameter = controlParameterDto,
                                     ProbeApplication = probeApplicationInfoDto,
                                     Token = _token
                                 };
-                                var isSuccess = JsonRpcHelper.SendControlParameterByDevice(_deviceService, resultConnnectionRequest);
+                                var isSuccess = JsonRpcHelper.SendControlParameterByDevice(_deviceService, sendControlParameterRequest);
                                 if (!isSuccess)
                                 {
                                     Logger.WriteLineError("AfterSalesV2 SendControlParameterByDevice Failed");
@@ -1263,14 +1263,14 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                                 var probeApplicationInfoDto =
                                     DTOConverter.ConvertProbeApplicationInfoToProbeApplicationInfoDTO(_probeApplicationInfo);
 
-                                var resultConnnectionRequest = new SendControlParameterByDeviceRequest
+                                var sendControlParameterRequest = new SendControlParameterByDeviceRequest
                                 {
                                     ControlUserCode = _master?.UserId,
                                     Parameter = controlParameterDto,
                                     ProbeApplication = probeApplicationInfoDto,
                                     Token = _token
                                 };
-                                var isSuccess = JsonRpcHelper.SendControlParameterByDevice(_deviceService, resultConnnectionRequest);
+                                var isSuccess = JsonRpcHelper.SendControlParameterByDevice(_deviceService, sendControlParameterRequest);
                                 if (!isSuccess)
                                 {
                                     Logger.WriteLineError("AfterSalesV2 SendControlParameterByDeviceAsync Failed");
@@ -1708,9 +1708,9 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                                 if (progress != null)
                                 {
                                     double total = 0;
-                                    foreach (var temprogress in progressList)
+                                    foreach (var fileProgress in progressList)
                                     {
-                                        total += temprogress;
+                                        total += fileProgress;
                                     }
                                     progress(total / fileTokenList.Count * 0.9);
                                 }
@@ -1726,9 +1726,9 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales
                             if (progress != null)
                             {
                                 double total = 0;
-                                foreach (var temprogress in progressList)
+                                foreach (var fileProgress in progressList)
                                 {
-                                    total += temprogress;
+                                    total += fileProgress;
                                 }
                                 progress(total / fileTokenList.Count * 0.9);
                             }

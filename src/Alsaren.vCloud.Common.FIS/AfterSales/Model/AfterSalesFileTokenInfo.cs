@@ -54,11 +54,11 @@ namespace Alsaren.vCloud.Common.FIS.AfterSales.Model
                 }
                 else
                 {
-                    string[] tokenSouceArray = fileTokenArray[1].Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (tokenSouceArray.Length == 2)
+                    string[] tokenSourceArray = fileTokenArray[1].Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                    if (tokenSourceArray.Length == 2)
                     {
-                        Url = tokenSouceArray[0];
-                        TokenId = tokenSouceArray[1];
+                        Url = tokenSourceArray[0];
+                        TokenId = tokenSourceArray[1];
 
                         return;
                     }
