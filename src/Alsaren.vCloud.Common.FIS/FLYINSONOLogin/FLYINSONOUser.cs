@@ -36,7 +36,7 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
         private string _accountId;
         private ConnectionChecker _connectionChecker;
         private HeartRateKeeper _heartRateKeeper;
-        private int _reconectCounter;
+        private int _reconnectCounter;
         private bool _disposed;
         private bool _isScanLogin;
 
@@ -401,11 +401,11 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
                                     using (var editorRequest = MessagePool.GetMessage<GetReportEditorRequest>())
                                     {
                                         editorRequest.HospitalId = result.HospitalMessage?.Id;
-                                        var response2 = _clientLeaf.Send(editorRequest, 10000);
+                                        var editorResponse = _clientLeaf.Send(editorRequest, 10000);
                                         Logger.WriteLineInfo("End to send GetReportEditorRequest");
-                                        if (response2 != null)
+                                        if (editorResponse != null)
                                         {
-                                            var editorResult = GetReportEditorResult.Convert(response2);
+                                            var editorResult = GetReportEditorResult.Convert(editorResponse);
                                             if (editorResult != null)
                                             {
                                                 _reportEditorId = editorResult.UserInfo?.Id;
@@ -573,7 +573,7 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
             if (_disposed)
                 return;
             //防止网络问题导致断线后无限重新登陆登出影响体验
-            if (_reconectCounter < 5)
+            if (_reconnectCounter < 5)
             {
                 Logger.WriteLineWarn("Flyinsono user " + _accountName + " connection check offline");
                 if (!string.IsNullOrEmpty(_accountName) && !string.IsNullOrEmpty(_password))
@@ -584,7 +584,7 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
                         Logger.WriteLineWarn("Flyinsono user " + _accountName + " relogin due to connection check offline");
                         Status = FLYINSONOUserLoginStatus.ReLogin;
                         Login();
-                        _reconectCounter++;
+                        _reconnectCounter++;
                     }
                 }
             }

@@ -26,7 +26,7 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
         private ClientLeaf _clientLeaf = null;
         private ConnectionChecker _connectionChecker = null;
         private int _connectionCheckCycle;
-        private int _reconectCounter = 0;
+        private int _reconnectCounter = 0;
         private bool _disposed = false;
 
         public string LeafId => _clientLeaf?.Id.ToString();
@@ -90,10 +90,10 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
                 return;
             }
 
-            if (_reconectCounter < 5)
+            if (_reconnectCounter < 5)
             {
                 CreateLeaf();
-                _reconectCounter++;
+                _reconnectCounter++;
             }
         }
 
