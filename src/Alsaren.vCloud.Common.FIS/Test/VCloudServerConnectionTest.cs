@@ -12,7 +12,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
     {
         private readonly string _currentUsVersion;
 
-        private string _requriedUsVersion;
+        private string _requiredUsVersion;
 
         public ClientLeaf Leaf { get; private set; }
 
@@ -38,7 +38,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
             if (result != VCloudSubItemTestStatus.Successful)
             {
                 return new VCloudServiceTestResult(Id, VCloudTestItemStatus.TestFailed,
-                    _vCloudServerConnectionTestError2, _requriedUsVersion);
+                    _vCloudServerConnectionTestError2, _requiredUsVersion);
             }
 
             return new VCloudServiceTestResult(Id, VCloudTestItemStatus.TestDone);
@@ -46,7 +46,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
 
         private VCloudSubItemTestStatus CheckCurrentUsMachineVersion()
         {
-            if (string.IsNullOrWhiteSpace(_requriedUsVersion))
+            if (string.IsNullOrWhiteSpace(_requiredUsVersion))
             {
                 Logger.WriteLineError("required US software version is empty");
             }
@@ -57,31 +57,31 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 return VCloudSubItemTestStatus.Failed;
             }
 
-            string[] cols = (_requriedUsVersion ?? string.Empty).Split('.');
-            string[] cols2 = _currentUsVersion.Split('.');
+            string[] requiredVersionParts = (_requiredUsVersion ?? string.Empty).Split('.');
+            string[] currentVersionParts = _currentUsVersion.Split('.');
 
-            if (cols.Length >= cols2.Length)
+            if (requiredVersionParts.Length >= currentVersionParts.Length)
             {
-                for (int i = 0; i < cols.Length; i++)
+                for (int i = 0; i < requiredVersionParts.Length; i++)
                 {
-                    int mV2 = 0;
-                    int mV1 = 0;
-                    if (cols2.Length - 1 < i)
+                    int currentPart = 0;
+                    int requiredPart = 0;
+                    if (currentVersionParts.Length - 1 < i)
                     {
-                        mV2 = 0;
+                        currentPart = 0;
                     }
                     else
                     {
-                        int.TryParse(cols2[i], out mV2);
+                        int.TryParse(currentVersionParts[i], out currentPart);
                     }
 
-                    int.TryParse(cols[i], out mV1);
-                    if (mV2 > mV1)
+                    int.TryParse(requiredVersionParts[i], out requiredPart);
+                    if (currentPart > requiredPart)
                     {
                         return VCloudSubItemTestStatus.Successful;
                     }
 
-                    if (mV2 < mV1)
+                    if (currentPart < requiredPart)
                     {
                         return VCloudSubItemTestStatus.Failed;
                     }
@@ -90,26 +90,26 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 return VCloudSubItemTestStatus.Successful;
             }
 
-            for (int i = 0; i < cols2.Length; i++)
+            for (int i = 0; i < currentVersionParts.Length; i++)
             {
-                int mV = 0;
-                int mV2 = 0;
-                if (cols.Length - 1 < i)
+                int currentPart = 0;
+                int requiredPart = 0;
+                if (requiredVersionParts.Length - 1 < i)
                 {
-                    mV2 = 0;
+                    requiredPart = 0;
                 }
                 else
                 {
-                    int.TryParse(cols[i], out mV2);
+                    int.TryParse(requiredVersionParts[i], out requiredPart);
                 }
 
-                int.TryParse(cols2[i], out mV);
-                if (mV > mV2)
+                int.TryParse(currentVersionParts[i], out currentPart);
+                if (currentPart > requiredPart)
                 {
                     return VCloudSubItemTestStatus.Successful;
                 }
 
-                if (mV < mV2)
+                if (currentPart < requiredPart)
                 {
                     return VCloudSubItemTestStatus.Failed;
                 }
@@ -120,7 +120,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
 
         private VCloudSubItemTestStatus CheckvCloudServerConnected()
         {
-            _requriedUsVersion = string.Empty;
+            _requiredUsVersion = string.Empty;
             int port = VCloudServiceTest.VCloudPort;
             string host = VCloudServiceTest.VCloudHost;
 
@@ -147,10 +147,10 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 if (vResult == null)
                     return VCloudSubItemTestStatus.Failed;
 
-                _requriedUsVersion = vResult.RequriedUsVersion;
+                _requiredUsVersion = vResult.RequriedUsVersion;
             }
 
-            Logger.WriteLineInfo("vCloudServiceTest - Required US version is " + _requriedUsVersion);
+            Logger.WriteLineInfo("vCloudServiceTest - Required US version is " + _requiredUsVersion);
             return VCloudSubItemTestStatus.Successful;
         }
 
