@@ -39,7 +39,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
         /// <summary>
         /// 当前直播状态
         /// </summary>
-        EnumLiveStates updateLiveState;
+        EnumLiveStates _currentLiveState;
 
         /// <summary>
         /// IsEnable
@@ -88,15 +88,15 @@ namespace Alsaren.vCloud.Common.FIS.Test
             _screenHeight = screenHeight;
             _screenWidth = screenWidth;
 
-            double height = (double)screenHeight / (double)screenWidth;
+            double heightRate = (double)screenHeight / (double)screenWidth;
             if (_screenWidth > 720)
             {
-                _screenHeight = (int)(720 * height);
+                _screenHeight = (int)(720 * heightRate);
                 _screenWidth = 720;
 
                 if (_screenHeight > 1080)
                 {
-                    _screenWidth = (int)(1080 / height);
+                    _screenWidth = (int)(1080 / heightRate);
                     _screenHeight = 1080;
                 }
             }
@@ -287,7 +287,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
         private VCloudSubItemTestStatus TestLivePush()
         {
             ILiveVideoPusher videoPusher = null;
-            updateLiveState = EnumLiveStates.EnterRoom_Entering;
+            _currentLiveState = EnumLiveStates.EnterRoom_Entering;
             try
             {
                 Logger.WriteLineInfo("LiveUsServiceTest -TestLivePush begin");
@@ -354,7 +354,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
 
 
                         int index = 0;
-                        while (updateLiveState == EnumLiveStates.EnterRoom_Entering && index < 10)
+                        while (_currentLiveState == EnumLiveStates.EnterRoom_Entering && index < 10)
                         {
                             index++;
                             Thread.Sleep(500);
@@ -367,14 +367,14 @@ namespace Alsaren.vCloud.Common.FIS.Test
                         videoPusher = null;
 
 
-                        if (updateLiveState == EnumLiveStates.EnterRoom_Success)
+                        if (_currentLiveState == EnumLiveStates.EnterRoom_Success)
                         {
-                            Logger.WriteLineInfo(string.Format("LiveUsServiceTest: TestLivePush  Successful, LiveState:{0}", updateLiveState));
+                            Logger.WriteLineInfo(string.Format("LiveUsServiceTest: TestLivePush  Successful, LiveState:{0}", _currentLiveState));
                             return VCloudSubItemTestStatus.Successful;
                         }
                         else
                         {
-                            Logger.WriteLineWarn(string.Format("LiveUsServiceTest: TestLivePush  failed, LiveState:{0}", updateLiveState));
+                            Logger.WriteLineWarn(string.Format("LiveUsServiceTest: TestLivePush  failed, LiveState:{0}", _currentLiveState));
                             return VCloudSubItemTestStatus.Failed;
                         }
                     }
@@ -394,7 +394,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
                     videoPusher = null;
                 }
 
-                updateLiveState = EnumLiveStates.EnterRoom_Entering;
+                _currentLiveState = EnumLiveStates.EnterRoom_Entering;
             }
         }
 
@@ -469,7 +469,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
         /// <param name="liveState"></param>
         private void UpdateLiveState(EnumLiveStates liveState)
         {
-            updateLiveState = liveState;
+            _currentLiveState = liveState;
         }
     }
 }

@@ -139,16 +139,16 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 {
                     return VCloudSubItemTestStatus.Successful;
                 }
-                var pusher = CrossPlatformHelper.Instance.HardwareDetector.GetHardwareList(EnumHardwareType.VideoCapture).FirstOrDefault();
-                if (pusher == null)
+                var hardwareInfo = CrossPlatformHelper.Instance.HardwareDetector.GetHardwareList(EnumHardwareType.VideoCapture).FirstOrDefault();
+                if (hardwareInfo == null)
                 {
                     return VCloudSubItemTestStatus.Failed;
                 }
                 var deviceInfo = new CPVideoDeviceInfo
                 {
                     Category = EnumLiveChannelCategory.Main,
-                    Id = pusher.Id,
-                    Name = pusher.Name,
+                    Id = hardwareInfo.Id,
+                    Name = hardwareInfo.Name,
                     Width = 640,
                     Height = 480,
                     FrameRate = 24,
@@ -159,13 +159,13 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 if (_extendedData is RtmpExtendedData rtmpExtendedData)
                 {
                     //若视频数据采集能力可以覆盖服务端设置的采集视频格式， 则以采集视频格式为主 否则就修改为640*480
-                    var item = pusher.Capabilities.FirstOrDefault(x => x.Width == rtmpExtendedData.UserInfos.FirstOrDefault().Width && x.Height == rtmpExtendedData.UserInfos.FirstOrDefault().Height);
+                    var item = hardwareInfo.Capabilities.FirstOrDefault(x => x.Width == rtmpExtendedData.UserInfos.FirstOrDefault().Width && x.Height == rtmpExtendedData.UserInfos.FirstOrDefault().Height);
                     if (item == null)
                     {
-                        var item1 = pusher.Capabilities.FirstOrDefault(x => x.Width == 640 && x.Height == 480);
+                        var item1 = hardwareInfo.Capabilities.FirstOrDefault(x => x.Width == 640 && x.Height == 480);
                         if (item1 == null)
                         {
-                            capability = pusher.Capabilities.FirstOrDefault(); ;
+                            capability = hardwareInfo.Capabilities.FirstOrDefault(); ;
                         }
                         else
                         {
@@ -183,13 +183,13 @@ namespace Alsaren.vCloud.Common.FIS.Test
                 else if (_extendedData is RtcExtendedData rtcExtendedData)
                 {
                     //若视频数据采集能力可以覆盖服务端设置的采集视频格式， 则以采集视频格式为主 否则就修改为640*480
-                    var item = pusher.Capabilities.FirstOrDefault(x => x.Width == rtcExtendedData.UserInfos.FirstOrDefault().Width && x.Height == rtcExtendedData.UserInfos.FirstOrDefault().Height);
+                    var item = hardwareInfo.Capabilities.FirstOrDefault(x => x.Width == rtcExtendedData.UserInfos.FirstOrDefault().Width && x.Height == rtcExtendedData.UserInfos.FirstOrDefault().Height);
                     if (item == null)
                     {
-                        var item1 = pusher.Capabilities.FirstOrDefault(x => x.Width == 640 && x.Height == 480);
+                        var item1 = hardwareInfo.Capabilities.FirstOrDefault(x => x.Width == 640 && x.Height == 480);
                         if (item1 == null)
                         {
-                            capability = pusher.Capabilities.FirstOrDefault(); ;
+                            capability = hardwareInfo.Capabilities.FirstOrDefault(); ;
                         }
                         else
                         {
@@ -310,8 +310,8 @@ namespace Alsaren.vCloud.Common.FIS.Test
             using (var getLiveUserSign = MessagePool.GetMessage<GetLiveRoomSignRequest>())
             {
                 //人为构造房间号
-                var tesetRoomId = Guid.NewGuid().ToString();
-                var testBody = tesetRoomId;
+                var testRoomId = Guid.NewGuid().ToString();
+                var testBody = testRoomId;
                 getLiveUserSign.RoomId = testBody;
                 var getLiveRoomSign = GetLiveRoomSignResult.Convert(VCloudServiceTest.GetvCloudLeaf().Send(getLiveUserSign, 10000));
                 if (getLiveRoomSign == null)
@@ -325,7 +325,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
 
                 rtcExData.RoomId = getLiveRoomSign.IntegerRoomId;
                 rtcExData.AppId = getLiveRoomSign.AppId;
-                var rtcUserInfo = new RtcUserInfo(EnumLiveChannelCategory.Main, tesetRoomId, getLiveRoomSign.UserSign, 1280, 720, 20, 2000, 1000);
+                var rtcUserInfo = new RtcUserInfo(EnumLiveChannelCategory.Main, testRoomId, getLiveRoomSign.UserSign, 1280, 720, 20, 2000, 1000);
                 rtcExData.UserInfos.Add(rtcUserInfo);
                 _extendedData = rtcExData;
                 return VCloudSubItemTestStatus.Successful;

@@ -76,7 +76,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
             string filePath = Path.Combine(VCloudServiceTest.WorkingFolder, "RemedicalTest");
             File.WriteAllText(filePath, "Just test for remedical storage!");
 
-            string result = UploadHelper.UploadFile(GetRemdicalStorageInfo(), filePath,
+            string result = UploadHelper.UploadFile(GetRemedicalStorageInfo(), filePath,
                 string.Empty, null, null);
 
             if (string.IsNullOrEmpty(result))
@@ -132,7 +132,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
             return VCloudSubItemTestStatus.Successful;
         }
 
-        StorageInfo GetRemdicalStorageInfo()
+        StorageInfo GetRemedicalStorageInfo()
         {
             lock (_terminalStorageInfoLocker)
             {

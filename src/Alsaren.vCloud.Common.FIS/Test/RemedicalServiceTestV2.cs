@@ -63,7 +63,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
             string filePath = Path.Combine(VCloudServiceTest.WorkingFolder, _testFileName);
             File.WriteAllText(filePath, "Just test for remedical storage!");
 
-            var setting = GetRemdicalStorageInfo();
+            var setting = GetRemedicalStorageInfo();
             if (setting == null)
                 return VCloudSubItemTestStatus.Failed;
 
@@ -79,7 +79,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
             }
         }
 
-        StorageServiceSettingDTO GetRemdicalStorageInfo()
+        StorageServiceSettingDTO GetRemedicalStorageInfo()
         {
             lock (_terminalStorageInfoLocker)
             {

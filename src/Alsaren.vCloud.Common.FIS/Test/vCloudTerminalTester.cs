@@ -15,10 +15,10 @@ namespace Alsaren.vCloud.Common.FIS.Test
 
             try
             {
-                string ipEx = string.Format("{0}:{1}", host, port);
+                string address = string.Format("{0}:{1}", host, port);
 
                 leaf = new ClientLeaf(new LeafIdContext(),
-                    LeafMode.KeepAlive, new TcpCreator(ipEx));
+                    LeafMode.KeepAlive, new TcpCreator(address));
 
                 if (!leaf.Online)
                 {
@@ -27,14 +27,14 @@ namespace Alsaren.vCloud.Common.FIS.Test
                     return DeviceTestResult.CanNotConnect;
                 }
 
-                var loginRequ = new AuthenticateAccountRequest
+                var loginRequest = new AuthenticateAccountRequest
                 {
                     Name = account,
                     Password = password,
                     Type = LoginType.TerminalAccount
                 };
 
-                var result = ClientLeafExtension.Send(leaf, loginRequ, 5000);
+                var result = ClientLeafExtension.Send(leaf, loginRequest, 5000);
 
                 var vResult = AuthenticateAccountResult.Convert(result);
                 if (vResult != null)
