@@ -147,8 +147,7 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
                         request.Source = _loginSource;
                         request.Force = true;
                         request.Type = LoginType.整体静脉诊断仪;
-                        var appVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                        request.ClientVersion = appVersion;
+                        request.ClientVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                         var response = LoginResult2.Convert(_clientLeaf.Send(request, 10000));
                         if (response != null)
@@ -248,8 +247,7 @@ namespace Alsaren.vCloud.Common.FIS.FLYINSONOLogin
                         request.Source = _loginSource;
                         request.Force = true;
                         request.Type = LoginType.整体静脉诊断仪;
-                        var appVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                        request.ClientVersion = appVersion;
+                        request.ClientVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                         var response = LoginResult2.Convert(_clientLeaf.Send(request, 10000));
                         if (response != null)

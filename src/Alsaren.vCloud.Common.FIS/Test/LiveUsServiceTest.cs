@@ -310,14 +310,12 @@ namespace Alsaren.vCloud.Common.FIS.Test
                     ClientLeaf messageProcess = VCloudServiceTest.GetvCloudLeaf();
                     string terminalId = Guid.NewGuid().ToString();
 
-                    string id = terminalId;
-
                     // Step1 : Create Pusher Configuration
                     CPTestLivePushConfiguration.Instance.Initialize(workingFolder);
 
                     using (GetvCloudLiveRoomSignRequest request = MessagePool.GetMessage<GetvCloudLiveRoomSignRequest>())
                     {
-                        request.RoomId = id;
+                        request.RoomId = terminalId;
                         request.TerminalVersion = VCloudServiceTest.TerminalVersion;
 
                         var response = GetvCloudLiveRoomSignResult.Convert((messageProcess.Send(request, 10000)));
@@ -330,8 +328,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
 
                         userSign = response.UserSign;
 
-                        var appId = response.AppId;
-                        CPTestLivePushConfiguration.Instance.AppId = appId;
+                        CPTestLivePushConfiguration.Instance.AppId = response.AppId;
 
                         var integerRoomId = response.IntegerRoomId;
                         CPTestLivePushConfiguration.Instance.RoomId = (uint)integerRoomId;

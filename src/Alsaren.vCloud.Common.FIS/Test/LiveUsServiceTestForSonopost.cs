@@ -311,8 +311,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
             {
                 //人为构造房间号
                 var testRoomId = Guid.NewGuid().ToString();
-                var testBody = testRoomId;
-                getLiveUserSign.RoomId = testBody;
+                getLiveUserSign.RoomId = testRoomId;
                 var getLiveRoomSign = GetLiveRoomSignResult.Convert(VCloudServiceTest.GetvCloudLeaf().Send(getLiveUserSign, 10000));
                 if (getLiveRoomSign == null)
                 {

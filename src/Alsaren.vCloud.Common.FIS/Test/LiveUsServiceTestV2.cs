@@ -138,8 +138,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
                         IdForServer = CommonParameter.Instance.MachineId,
                     };
                     CameraCaptureCapability cameraCaptureCapability = null;
-                    var extendedData = _extendedData;
-                    if (extendedData is RtcExtendedData rtcExtendedData)
+                    if (_extendedData is RtcExtendedData rtcExtendedData)
                     {
                         var tempCameraCaptureCapability = hardwareInfo.Capabilities.FirstOrDefault(x =>
                             x.Width == rtcExtendedData.UserInfos.FirstOrDefault().Width &&
@@ -166,8 +165,7 @@ namespace Alsaren.vCloud.Common.FIS.Test
                     }
                     else
                     {
-                        extendedData = _extendedData;
-                        if (extendedData is RtmpExtendedData rtmpExtendedData)
+                        if (_extendedData is RtmpExtendedData rtmpExtendedData)
                         {
                             var tempCameraCaptureCapability = hardwareInfo.Capabilities.FirstOrDefault(x =>
                                 x.Width == rtmpExtendedData.UserInfos.FirstOrDefault().Width &&
