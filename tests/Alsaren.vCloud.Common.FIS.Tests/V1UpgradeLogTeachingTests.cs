@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Alsaren.IUS.Common;
 using Alsaren.IUS.Common.Log;
 using Alsaren.vCloud.Common.FIS.Log;
@@ -68,6 +69,9 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             Assert.Equal(bytes, File.ReadAllBytes(Local("resumable.bin")));
             Assert.Equal(3, progress.Count);
             Assert.Equal(1.0, progress.Last());
+            info.UpgradeType = UpgradeType.FIS; // the server has no Linux FIS package and answers no result
+            Assert.True(Task.Run(() => upgraders.DownloadPackage(Local("missing.bin"), info)).Wait(TimeSpan.FromSeconds(30)));
+            Assert.False(File.Exists(Local("missing.bin")));
             terminal.Disconnect();
         }
 

@@ -333,6 +333,13 @@ namespace Alsaren.vCloud.Common.FIS.Upgraders
                                     }
 
                                 }
+                                else
+                                {
+                                    // 服务器无应答，下载失败
+                                    FileHelper.DeleteFile(tempFile);
+                                    leaf.Close();
+                                    return;
+                                }
                             }
                         }
                     }
