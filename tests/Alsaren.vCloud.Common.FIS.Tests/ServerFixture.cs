@@ -54,6 +54,20 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             return connectionInfo;
         }
 
+        /// <summary>Logs a V2 device on through the builder, as the host does. WebSocket4Net's connect (SuperSocket.ClientEngine 0.9.0)
+        /// drops a loopback connect that completes at once, and that notification socket never opens: such a device logs on again.</summary>
+        public IvCloudTerminalV2 ConnectV2(ConnectionInfo connectionInfo)
+        {
+            var terminal = new vCloudTerminalBuilderV2().Connect(connectionInfo, false, false, "", "");
+            for (var attempt = 0; attempt < 2 && terminal.Status == TerminalStatus.Logon && !WaitFor(() =>
+                Server.V2Tokens.TryGetValue(connectionInfo.Account.Name, out var token) && Server.Http.IsNotificationConnected(token), 5); attempt++)
+            {
+                terminal.Disconnect();
+                terminal = new vCloudTerminalBuilderV2().Connect(connectionInfo, false, false, "", "");
+            }
+            return terminal;
+        }
+
         /// <summary>Polls until the condition holds or the seconds run out.</summary>
         public static bool WaitFor(Func<bool> condition, int seconds)
         {

@@ -43,8 +43,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             _name = name;
             _fixture.Server.AddAccount(name, "pw", "After-sales V2");
             _fixture.Server.V2Config.RemoteControlHeartRateSeconds = 1;
-            var terminal = new vCloudTerminalBuilderV2().Connect(_fixture.V2ConnectionInfo(name, "pw", TerminalFeatureType.AfterSales, TerminalFeatureType.Upgrade),
-                false, false, "", "");
+            var terminal = _fixture.ConnectV2(_fixture.V2ConnectionInfo(name, "pw", TerminalFeatureType.AfterSales, TerminalFeatureType.Upgrade));
             _fixture.Server.V2Config.RemoteControlHeartRateSeconds = 0;
             _afterSales = terminal.GetFeature<IAfterSalesV2>(TerminalFeatureType.AfterSales);
             _afterSales.MasterChanged += (s, m) => _masters.Add(m);

@@ -24,7 +24,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
         {
             _fixture.Server.AddAccount(device, "pw", "Clinic C");
             _fixture.Server.AddAccount(doctor, "pw", "Clinic C");
-            var terminal = new vCloudTerminalBuilderV2().Connect(_fixture.V2ConnectionInfo(device, "pw", TerminalFeatureType.Consultation), false, false, "", "");
+            var terminal = _fixture.ConnectV2(_fixture.V2ConnectionInfo(device, "pw", TerminalFeatureType.Consultation));
             var consultation = terminal.GetFeature<IConsultationV2>(TerminalFeatureType.Consultation);
             var token = _fixture.Server.DoctorToken(doctor);
             Assert.Equal(_fixture.Server.Accounts[doctor].Id, consultation.GetUserInfo(token));

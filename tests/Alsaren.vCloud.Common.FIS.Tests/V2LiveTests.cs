@@ -34,7 +34,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
         private (IvCloudTerminalV2, ILiveVideoV2) Connect(string name)
         {
             _fixture.Server.AddAccount(name, "pw", "Clinic LV");
-            var terminal = new vCloudTerminalBuilderV2().Connect(_fixture.V2ConnectionInfo(name, "pw", TerminalFeatureType.LiveVideo), false, false, "", "");
+            var terminal = _fixture.ConnectV2(_fixture.V2ConnectionInfo(name, "pw", TerminalFeatureType.LiveVideo));
             return (terminal, terminal.GetFeature<ILiveVideoV2>(TerminalFeatureType.LiveVideo));
         }
 

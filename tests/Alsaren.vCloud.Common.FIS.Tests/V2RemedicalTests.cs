@@ -27,7 +27,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
             {
                 _fixture.Server.AddAccount(name, "pw", "Clinic R2");
             }
-            var terminal = new vCloudTerminalBuilderV2().Connect(_fixture.V2ConnectionInfo(name, "pw", TerminalFeatureType.Remedical), false, false, "", "");
+            var terminal = _fixture.ConnectV2(_fixture.V2ConnectionInfo(name, "pw", TerminalFeatureType.Remedical));
             return (terminal, terminal.GetFeature<IRemedicalV2>(TerminalFeatureType.Remedical));
         }
 

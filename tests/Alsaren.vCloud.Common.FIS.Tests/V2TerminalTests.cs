@@ -19,7 +19,7 @@ namespace Alsaren.vCloud.Common.FIS.Tests
 
         private IvCloudTerminalV2 Connect(string name, string password, params TerminalFeatureType[] features)
         {
-            return new vCloudTerminalBuilderV2().Connect(_fixture.V2ConnectionInfo(name, password, features), false, false, "", "");
+            return _fixture.ConnectV2(_fixture.V2ConnectionInfo(name, password, features));
         }
 
         [Fact]
