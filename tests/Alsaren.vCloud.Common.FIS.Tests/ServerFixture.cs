@@ -58,14 +58,16 @@ namespace Alsaren.vCloud.Common.FIS.Tests
         /// drops a loopback connect that completes at once, and that notification socket never opens: such a device logs on again.</summary>
         public IvCloudTerminalV2 ConnectV2(ConnectionInfo connectionInfo)
         {
-            var terminal = new vCloudTerminalBuilderV2().Connect(connectionInfo, false, false, "", "");
-            for (var attempt = 0; attempt < 2 && terminal.Status == TerminalStatus.Logon && !WaitFor(() =>
-                Server.V2Tokens.TryGetValue(connectionInfo.Account.Name, out var token) && Server.Http.IsNotificationConnected(token), 5); attempt++)
+            for (var attempt = 0; ; attempt++)
             {
+                var terminal = new vCloudTerminalBuilderV2().Connect(connectionInfo, false, false, "", "");
+                if (attempt == 2 || terminal.Status != TerminalStatus.Logon || WaitFor(() =>
+                    Server.V2Tokens.TryGetValue(connectionInfo.Account.Name, out var token) && Server.Http.IsNotificationConnected(token), 5))
+                {
+                    return terminal;
+                }
                 terminal.Disconnect();
-                terminal = new vCloudTerminalBuilderV2().Connect(connectionInfo, false, false, "", "");
             }
-            return terminal;
         }
 
         /// <summary>Polls until the condition holds or the seconds run out.</summary>
